@@ -1,0 +1,150 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Data.Converters;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml.MarkupExtensions;
+using Avalonia.Media;
+using System;
+
+namespace RalmeRex
+{
+    public partial class BulkMigrationWindow : Window
+    {
+        private partial class XamlClosure_5
+        {
+            public static Object Build_16(IServiceProvider serviceProvider)
+            {
+                var comboBox = new ComboBox
+                {
+                    Margin = new Thickness(5, 0, 5, 0),
+                    HorizontalAlignment = HorizontalAlignment.Center
+                };
+                comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("MailboxTypes"));
+                var converter = new StaticResourceExtension("MailboxTypeToStringConverter").ProvideValue(serviceProvider);
+                comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMailboxType")
+                {
+                    Mode = BindingMode.TwoWay,
+                    UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged,
+                    Converter = (IValueConverter)converter
+                });
+                return comboBox;
+            }
+
+            public static Object Build_17(IServiceProvider serviceProvider)
+            {
+                return new TextBlock
+                {
+                    Text = "Date Filter",
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+            }
+
+            public static Object Build_18(IServiceProvider serviceProvider)
+            {
+                var checkBox = new CheckBox();
+                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDateFilterEnabled")
+                {
+                    Mode = BindingMode.TwoWay
+                });
+                checkBox.HorizontalAlignment = HorizontalAlignment.Center;
+                return checkBox;
+            }
+
+            public static Object Build_19(IServiceProvider serviceProvider)
+            {
+                return new TextBlock
+                {
+                    Text = "From",
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+            }
+
+            public static Object Build_20(IServiceProvider serviceProvider)
+            {
+                var viewbox = new Viewbox
+                {
+                    Stretch = Stretch.Uniform,
+                    Width = 240,
+                    Margin = new Thickness(5, 0, 5, 0)
+                };
+                var datePicker = new DatePicker();
+                viewbox.Child = datePicker;
+                datePicker.Classes.Add("DatePicker");
+                datePicker.Height = 35;
+                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("FromDate"));
+                return viewbox;
+            }
+
+            public static Object Build_21(IServiceProvider serviceProvider)
+            {
+                return new TextBlock
+                {
+                    Text = "To",
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+            }
+
+            public static Object Build_22(IServiceProvider serviceProvider)
+            {
+                var viewbox = new Viewbox
+                {
+                    Stretch = Stretch.Uniform,
+                    Width = 240,
+                    Margin = new Thickness(5, 0, 5, 0)
+                };
+                var datePicker = new DatePicker();
+                viewbox.Child = datePicker;
+                datePicker.Classes.Add("DatePicker");
+                datePicker.Height = 35;
+                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("ToDate"));
+                return viewbox;
+            }
+
+            public static Object Build_23(IServiceProvider serviceProvider)
+            {
+                return new TextBlock
+                {
+                    Text = "Create Sub-folder",
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+            }
+
+            public static Object Build_24(IServiceProvider serviceProvider)
+            {
+                var textBox = new TextBox();
+                textBox.Bind(TextBox.TextProperty, new Binding("SubFolderName")
+                {
+                    Mode = BindingMode.TwoWay,
+                    UpdateSourceTrigger = UpdateSourceTrigger.LostFocus
+                });
+                textBox.VerticalAlignment = VerticalAlignment.Center;
+                textBox.Margin = new Thickness(5, 0, 5, 0);
+                return textBox;
+            }
+
+            public static Object Build_25(IServiceProvider serviceProvider)
+            {
+                return new TextBlock
+                {
+                    Text = "Incremental",
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center
+                };
+            }
+
+            public static Object Build_26(IServiceProvider serviceProvider)
+            {
+                var checkBox = new CheckBox();
+                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("MigrateAsIncremental"));
+                checkBox.HorizontalAlignment = HorizontalAlignment.Center;
+                return checkBox;
+            }
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace RalmeRex.ViewModels
+{
+    public class ViewModelBase : ObservableObject
+    {
+        public ViewModelBase()
+        {
+
+        }
+    }
+}

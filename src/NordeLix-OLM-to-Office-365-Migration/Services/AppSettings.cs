@@ -1,0 +1,8 @@
+namespace RalmeRex.Services
+{
+    public class AppSettings
+    {
+        public string? LastOpenedFile { get; set; }
+    }
+
+}

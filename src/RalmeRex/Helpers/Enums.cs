@@ -1,0 +1,14 @@
+namespace RalmeRex.Helpers
+{
+    public enum ExportOptions
+    {
+        PST,
+        MSG,
+        EML,
+        EMLX,
+        HTML,
+        MHTML,
+        SingleMBOX,
+        SeparateMBOX
+    }
+}

@@ -1,0 +1,17 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace RalmeRex.ViewModels
+{
+    internal partial class ActivateWindowViewModel : ViewModelBase
+    {
+        [ObservableProperty]
+        private string _actvationMessage = "Activate purchased license";
+
+        [ObservableProperty]
+        private string _serialNumber = "";
+
+        public ActivateWindowViewModel()
+        {
+        }
+    }
+}

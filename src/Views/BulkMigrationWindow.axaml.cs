@@ -1,0 +1,162 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Media;
+using System;
+using System.Threading.Tasks;
+
+namespace RalmeRex
+{
+    public partial class BulkMigrationWindow : Window
+    {
+        private void InitializeComponent()
+        {
+            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+        }
+        public BulkMigrationWindow()
+        {
+            InitializeComponent();
+            DataContext = new ViewModels.BulkMigrationViewModel(
+                new UI.WindowService(this),
+                new UI.MockThemeService(),
+                new Services.UserConfigurationService()
+            );
+            if (DataContext is ViewModels.BulkMigrationViewModel viewModel)
+            {
+                viewModel.ProcessingStarted += () =>
+                {
+                    viewModel.IsProcessing = true;
+                    Cursor = new Cursor(StandardCursorType.Wait);
+                };
+                viewModel.ProcessingCompleted += async () =>
+                {
+                    // Small delay so wait cursor is clearly visible
+                    await Task.Delay(300);
+                    viewModel.IsProcessing = false;
+                    // Restore on UI thread
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        Cursor = new Cursor(StandardCursorType.Arrow);
+                    });
+                };
+                viewModel.ProcessingFailed += () =>
+                {
+                    viewModel.IsProcessing = false;
+                    Cursor = new Cursor(StandardCursorType.Arrow);
+                };
+            }
+        }
+        private void MoreButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+        {
+            if (sender is Button btn && btn.ContextMenu != null)
+            {
+                btn.ContextMenu.PlacementTarget = btn;
+                btn.ContextMenu.IsVisible = true;
+            }
+        }
+
+        private static Control BuildSelectAllHeader()
+        {
+            var checkBox = new CheckBox
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                Margin = new Thickness(20, 0, 0, 0)
+            };
+            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("DataContext.IsAllSelected")
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+            });
+            return checkBox;
+        }
+
+        private static Control BuildSelectCell()
+        {
+            return BuildCenteredCheckBox("IsSelected");
+        }
+
+        private Control BuildSourceCell()
+        {
+            var panel = new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                Spacing = 5
+            };
+
+            var text = new TextBlock
+            {
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(4)
+            };
+            text.Bind(TextBlock.TextProperty, new Binding("SourcePath") { Mode = BindingMode.TwoWay });
+            panel.Children.Add(text);
+
+            var moreButton = new Button();
+            moreButton.Click += MoreButton_Click;
+            moreButton.Content = new PathIcon
+            {
+                Data = this.FindResource("MoreRegular") as Geometry,
+                Width = 12,
+                Height = 12
+            };
+            panel.Children.Add(moreButton);
+
+            return panel;
+        }
+
+        private static Control BuildTargetMailboxEditor()
+        {
+            var textBox = new TextBox
+            {
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(4, 0, 4, 0)
+            };
+            textBox.Bind(TextBox.TextProperty, new Binding("TargetMailbox"));
+            return textBox;
+        }
+
+        private static Control BuildEmailsHeader() => BuildHeader("Emails");
+
+        private static Control BuildEmailsCell() => BuildCenteredCheckBox("MigrateEmails");
+
+        private static Control BuildContactsHeader() => BuildHeader("Contacts");
+
+        private static Control BuildContactsCell() => BuildCenteredCheckBox("MigrateContacts");
+
+        private static Control BuildCalendarHeader() => BuildHeader("Calendar");
+
+        private static Control BuildCalendarCell() => BuildCenteredCheckBox("MigrateCalendar");
+
+        private static Control BuildTasksHeader() => BuildHeader("Tasks");
+
+        private static Control BuildTasksCell() => BuildCenteredCheckBox("MigrateTasks");
+
+        private static Control BuildNotesHeader() => BuildHeader("Notes");
+
+        private static Control BuildNotesCell() => BuildCenteredCheckBox("MigrateNotes");
+
+        private static Control BuildMigrateToHeader() => BuildHeader("Migrate to");
+
+        private static Control BuildHeader(string text)
+        {
+            return new TextBlock
+            {
+                Text = text,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            };
+        }
+
+        private static Control BuildCenteredCheckBox(string path)
+        {
+            var checkBox = new CheckBox
+            {
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding(path));
+            return checkBox;
+        }
+    }
+}

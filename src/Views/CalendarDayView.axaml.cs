@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace RalmeRex.Views
+{
+    public partial class CalendarDayView : UserControl
+    {
+        public CalendarDayView()
+        {
+            InitializeComponent();
+        }
+    }
+}

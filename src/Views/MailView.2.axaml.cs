@@ -1,0 +1,82 @@
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Interactivity;
+using Avalonia.Layout;
+using Avalonia.Media;
+using RalmeRex.ViewModels;
+
+namespace RalmeRex.Views;
+
+public partial class MailView : UserControl
+{
+    private void ExportMenuItem_Click(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MailViewModel viewModel)
+        {
+            return;
+        }
+
+        viewModel.ExportCommand.Execute(null);
+    }
+
+    private void RemoveNode_Click(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MailViewModel viewModel)
+        {
+            return;
+        }
+
+        viewModel.RemoveFromTreeCommand.Execute(null);
+    }
+
+    private Control BuildMailNodeItem()
+    {
+        var panel = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Spacing = 8
+        };
+
+        var contextMenu = new ContextMenu();
+        contextMenu.Bind(IsVisibleProperty, new Binding("IsMenuVisible"));
+
+        var migrateItem = new MenuItem
+        {
+            Header = "Migrate",
+            Icon = new PathIcon { Data = this.FindResource("ShareRegular") as Geometry }
+        };
+        migrateItem.Click += ExportMenuItem_Click;
+        contextMenu.Items.Add(migrateItem);
+
+        var removeItem = new MenuItem
+        {
+            Header = "Remove",
+            Icon = new PathIcon { Data = this.FindResource("DeleteRegular") as Geometry }
+        };
+        removeItem.Click += RemoveNode_Click;
+        contextMenu.Items.Add(removeItem);
+
+        panel.ContextMenu = contextMenu;
+
+        var icon = new PathIcon { Width = 16 };
+        icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
+        icon.Bind(IsVisibleProperty, new Binding("HasIcon"));
+        panel.Children.Add(icon);
+
+        var nameText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
+        panel.Children.Add(nameText);
+
+        var countText = new TextBlock
+        {
+            Opacity = 0.6,
+            FontSize = 12,
+            VerticalAlignment = VerticalAlignment.Center
+        };
+        countText.Bind(TextBlock.TextProperty, new Binding("CountText"));
+        countText.Bind(IsVisibleProperty, new Binding("HasCount"));
+        panel.Children.Add(countText);
+
+        return panel;
+    }
+}
