@@ -44,6 +44,50 @@ public class ConverterTests
     }
 
     [Fact]
+    public void And_converter_needs_every_value_true_and_counts_non_zero_as_true()
+    {
+        var converter = new AndBooleanMultiConverter();
+        Assert.Equal(true, converter.Convert(new List<object> { true, 3 }, typeof(bool), null!, Culture));
+        Assert.Equal(false, converter.Convert(new List<object> { true, 0 }, typeof(bool), null!, Culture));
+        Assert.Equal(false, converter.Convert(new List<object> { true, null! }, typeof(bool), null!, Culture));
+    }
+
+    [Fact]
+    public void Folder_count_parameter_picks_the_empty_or_the_filled_state()
+    {
+        var converter = new ObjectToHasCountConverter();
+        var empty = new RalmeRex.Models.TreeNode { Count = 0 };
+        var filled = new RalmeRex.Models.TreeNode { Count = 4 };
+        Assert.Equal(true, converter.Convert(filled, typeof(bool), "True", Culture));
+        Assert.Equal(false, converter.Convert(empty, typeof(bool), "True", Culture));
+        Assert.Equal(true, converter.Convert(empty, typeof(bool), "False", Culture));
+        Assert.Equal(false, converter.Convert(null!, typeof(bool), "False", Culture));
+    }
+
+    [Fact]
+    public void Null_and_empty_checks_treat_a_missing_list_as_empty()
+    {
+        Assert.Equal(true, new IsListEmptyConverter().Convert(null!, typeof(bool), null!, Culture));
+        Assert.Equal(true, new IsListEmptyConverter().Convert(new List<int>(), typeof(bool), null!, Culture));
+        Assert.Equal(true, new IsListNotEmptyConverter().Convert(new List<int> { 1 }, typeof(bool), null!, Culture));
+        Assert.Equal(true, new IsNullConverter().Convert(null!, typeof(bool), null!, Culture));
+        Assert.Equal(false, new IsNotNullConverter().Convert(null!, typeof(bool), null!, Culture));
+        Assert.Equal(false, new StringNotEmptyConverter().Convert("  ", typeof(bool), null!, Culture));
+    }
+
+    [Fact]
+    public void Week_number_counts_weeks_from_sunday_and_only_processing_files_can_be_cancelled()
+    {
+        var week = new DateToWeekNumberConverter();
+        Assert.Equal("Week 1", week.Convert(new DateTime(2026, 1, 3), typeof(string), null!, Culture));
+        Assert.Equal("Week 2", week.Convert(new DateTime(2026, 1, 4), typeof(string), null!, Culture));
+
+        var status = new StatusToBooleanConverter();
+        Assert.Equal(true, status.Convert(RalmeRex.Helpers.Enums.Status.Processing, typeof(bool), null!, Culture));
+        Assert.Equal(false, status.Convert(RalmeRex.Helpers.Enums.Status.Completed, typeof(bool), null!, Culture));
+    }
+
+    [Fact]
     public void Password_converter_flags_a_mismatch()
     {
         var converter = new PasswordMatchToBoolConverter();

@@ -12,3 +12,30 @@ namespace RalmeRex.Helpers
         SeparateMBOX
     }
 }
+
+namespace RalmeRex.Helpers.Enums
+{
+    public enum DialogResult
+    {
+        None,
+        Ok,
+        Cancel,
+        Error
+    }
+
+    public enum MailboxType
+    {
+        Primary,
+        Archive,
+        Group
+    }
+
+    public enum Status
+    {
+        Processing,
+        Completed,
+        Failed,
+        Canceled,
+        Stoped
+    }
+}

@@ -13,6 +13,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RalmeRex.Helpers;
+using Enums = RalmeRex.Helpers.Enums;
 
 namespace RalmeRex.ViewModels
 {

@@ -10,7 +10,7 @@ using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Graph;
 using System.Text;
 using TreeksLicensingLibrary2;
-using static RalmeRex.Helpers.Enums;
+using RalmeRex.Helpers.Enums;
 using DialogResult = RalmeRex.Helpers.Enums.DialogResult;
 
 namespace RalmeRex;

@@ -48,7 +48,7 @@ public partial class SelectedExportWindow : Window
                 return;
             }
 
-            vm.SelectedMailboxOption = MailboxCombo.SelectedIndex == 0 ? MailboxType.PrimaryMailbox : MailboxCombo.SelectedIndex == 1 ? MailboxType.ArchiveMailbox : MailboxType.GroupMailbox;
+            vm.SelectedMailboxOption = MailboxCombo.SelectedIndex == 0 ? MailboxType.Primary : MailboxCombo.SelectedIndex == 1 ? MailboxType.Archive : MailboxType.Group;
             vm.ArchiveName = FolderNameText.Text;
 
             var progressViewModel = new ExportProgressViewModel(vm.Messages, vm.DestinationPath, vm.SelectedMailboxOption, vm.ArchiveName);

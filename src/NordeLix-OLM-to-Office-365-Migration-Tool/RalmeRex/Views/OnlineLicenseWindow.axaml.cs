@@ -3,6 +3,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using RalmeRex.Helpers;
+using Enums = RalmeRex.Helpers.Enums;
 using System;
 using System.Text.RegularExpressions;
 using TreeksLicensingLibrary2.EasyIntegration;

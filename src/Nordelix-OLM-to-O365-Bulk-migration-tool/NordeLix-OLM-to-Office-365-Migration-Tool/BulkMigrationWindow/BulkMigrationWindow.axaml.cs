@@ -17,7 +17,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using static RalmeRex.Helpers.Enums;
+using RalmeRex.Helpers.Enums;
 
 namespace RalmeRex
 {
@@ -404,7 +404,7 @@ namespace RalmeRex
                         item.StartDate = optionWindow.StartDate;
                         item.EndDate = optionWindow.EndDate;
                         item.SubFolderName = optionWindow.ArchiveName;
-                        item.SelectedMailboxType = optionWindow.IsGroupChecked ? MailboxType.GroupMailbox : optionWindow.IsPrimaryChecked ? MailboxType.PrimaryMailbox : MailboxType.ArchiveMailbox;
+                        item.SelectedMailboxType = optionWindow.IsGroupChecked ? MailboxType.Group : optionWindow.IsPrimaryChecked ? MailboxType.Primary : MailboxType.Archive;
                     }
                 }
             }

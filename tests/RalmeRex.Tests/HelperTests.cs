@@ -1,0 +1,28 @@
+using Avalonia.Styling;
+using RalmeRex.Helpers;
+using Xunit;
+
+namespace RalmeRex.Tests;
+
+public class HelperTests
+{
+    [Fact]
+    public void Start_of_week_is_the_sunday_before_at_midnight()
+    {
+        Assert.Equal(new DateTime(2026, 12, 6), new DateTime(2026, 12, 9, 15, 30, 0).StartOfWeek(DayOfWeek.Sunday));
+        Assert.Equal(new DateTime(2026, 12, 6), new DateTime(2026, 12, 6, 8, 0, 0).StartOfWeek(DayOfWeek.Sunday));
+        Assert.Equal(new DateTime(2026, 12, 7), new DateTime(2026, 12, 13).StartOfWeek(DayOfWeek.Monday));
+    }
+
+    [Fact]
+    public void A_sender_keeps_its_colour_and_the_dark_theme_lightens_it()
+    {
+        var mapper = new EmailColorMapper();
+        var first = mapper.GetColorForEmail("Anna@Example.com").Color;
+        Assert.Equal(first, new EmailColorMapper().GetColorForEmail("anna@example.com").Color);
+
+        mapper.CurrentTheme = ThemeVariant.Dark;
+        var dark = mapper.GetColorForEmail("anna@example.com").Color;
+        Assert.True(dark.R >= first.R && dark.G >= first.G && dark.B >= first.B && dark != first);
+    }
+}
