@@ -16,7 +16,7 @@ namespace RalmeRex.Helpers
     {
         OlmStorage olm;
         OlmFolder OlmFolder;
-        IncrementalTracker tracker { get; set; }
+        IncrementalHelper tracker { get; set; }
         string targetFolderId;
         int success;
         int failed;

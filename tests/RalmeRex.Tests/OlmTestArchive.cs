@@ -1,6 +1,9 @@
 // Writes a small Outlook for Mac archive (.olm) for tests, in the layout the Aspose.Email stand-in
 // (stubs/Aspose.Email, a replacement written for this project) reads: a ZIP of XML items.
+using System.Collections.Generic;
+using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Xml.Linq;
 
 namespace RalmeRex.Tests;
@@ -74,7 +77,7 @@ internal static class OlmTestArchive
         new("emails", new XElement("email",
             Els(("OPFMessageCopySubject", subject), ("OPFMessageCopySentTime", sent), ("OPFMessageCopyReceivedTime", sent),
                 ("OPFMessageGetIsRead", read ? "1" : "0"), ("OPFMessageCopyBody", body), ("OPFMessageCopyHTMLBody", html),
-                ("OPFMessageCopyMessageID", $"{subject.GetHashCode():x}@example.com")),
+                ("OPFMessageCopyMessageID", string.Concat(subject.Where(char.IsLetterOrDigit)).ToLowerInvariant() + sent[..10] + "@example.com")),
             Addresses("OPFMessageCopySenderAddress", [from]), Addresses("OPFMessageCopyToAddresses", to),
             cc.Length > 0 ? Addresses("OPFMessageCopyCCAddresses", cc) : null, attachments));
 
