@@ -12,52 +12,6 @@ namespace RalmeRex
 {
     public partial class BulkMigrationWindow : Window
     {
-        private void InitializeComponent()
-        {
-            Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
-        }
-        public BulkMigrationWindow()
-        {
-            InitializeComponent();
-            DataContext = new ViewModels.BulkMigrationViewModel(
-                new UI.WindowService(this),
-                new UI.MockThemeService(),
-                new Services.UserConfigurationService()
-            );
-            if (DataContext is ViewModels.BulkMigrationViewModel viewModel)
-            {
-                viewModel.ProcessingStarted += () =>
-                {
-                    viewModel.IsProcessing = true;
-                    Cursor = new Cursor(StandardCursorType.Wait);
-                };
-                viewModel.ProcessingCompleted += async () =>
-                {
-                    // Small delay so wait cursor is clearly visible
-                    await Task.Delay(300);
-                    viewModel.IsProcessing = false;
-                    // Restore on UI thread
-                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-                    {
-                        Cursor = new Cursor(StandardCursorType.Arrow);
-                    });
-                };
-                viewModel.ProcessingFailed += () =>
-                {
-                    viewModel.IsProcessing = false;
-                    Cursor = new Cursor(StandardCursorType.Arrow);
-                };
-            }
-        }
-        private void MoreButton_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
-        {
-            if (sender is Button btn && btn.ContextMenu != null)
-            {
-                btn.ContextMenu.PlacementTarget = btn;
-                btn.ContextMenu.IsVisible = true;
-            }
-        }
-
         private static Control BuildSelectAllHeader()
         {
             var checkBox = new CheckBox

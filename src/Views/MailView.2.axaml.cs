@@ -9,25 +9,6 @@ namespace RalmeRex.Views;
 
 public partial class MailView : UserControl
 {
-    private void ExportMenuItem_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MailViewModel viewModel)
-        {
-            return;
-        }
-
-        viewModel.ExportCommand.Execute(null);
-    }
-
-    private void RemoveNode_Click(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is not MailViewModel viewModel)
-        {
-            return;
-        }
-
-        viewModel.RemoveFromTreeCommand.Execute(null);
-    }
 
     private Control BuildMailNodeItem()
     {

@@ -18,26 +18,6 @@ namespace RalmeRex.Views;
 
 public partial class CalendarMonthView : UserControl
 {
-    public CalendarMonthView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
-    // Event handler for opening the popup when the title box is pressed
-    private void EventPopup_PointerPressed(object? sender, PointerPressedEventArgs e)
-    {
-        if (sender is Border border)
-        {
-            var flyout = FlyoutBase.GetAttachedFlyout(border) as Flyout;
-            if (flyout != null)
-            {
-                FlyoutBase.SetAttachedFlyout(border, flyout);
-                flyout.Placement = PlacementMode.Bottom;
-                flyout.ShowAt(border);
-            }
-        }
-    }
-
     // Item shown for a calendar entry inside a day cell, with its details popup attached
     private Border BuildEventItem()
     {
@@ -102,7 +82,7 @@ public partial class CalendarMonthView : UserControl
         eventPanel.Bind(Visual.IsVisibleProperty, ItemBinding("ObjectToIsEventBoolConverter"));
         eventPanel.Children.Add(eventSubject);
         eventPanel.Children.Add(CreateSeparator());
-        eventPanel.Children.Add(CreateDateRow("EventDateToStringConverter", "(All day)"));
+        eventPanel.Children.Add(CreateConverterDateRow("EventDateToStringConverter", "(All day)"));
 
         var appointmentSubject = new TextBlock
         {
@@ -120,9 +100,9 @@ public partial class CalendarMonthView : UserControl
         appointmentPanel.Bind(Visual.IsVisibleProperty, ItemBinding("ObjectToIsAppointmentConverter"));
         appointmentPanel.Children.Add(appointmentSubject);
         appointmentPanel.Children.Add(CreateSeparator());
-        appointmentPanel.Children.Add(CreateDateRow("StartDateToStringConverter", "Start Date"));
+        appointmentPanel.Children.Add(CreateConverterDateRow("StartDateToStringConverter", "Start Date"));
         appointmentPanel.Children.Add(CreateSeparator());
-        appointmentPanel.Children.Add(CreateDateRow("EndDateToStringConverter", "End Date"));
+        appointmentPanel.Children.Add(CreateConverterDateRow("EndDateToStringConverter", "End Date"));
 
         var body = new Grid
         {
@@ -168,7 +148,7 @@ public partial class CalendarMonthView : UserControl
     }
 
     // Clock icon, a date text and a caption in one row
-    private StackPanel CreateDateRow(string converterKey, string caption)
+    private StackPanel CreateConverterDateRow(string converterKey, string caption)
     {
         var icon = new PathIcon
         {
@@ -205,16 +185,6 @@ public partial class CalendarMonthView : UserControl
         row.Children.Add(label);
 
         return row;
-    }
-
-    private static Panel CreateSeparator()
-    {
-        return new Panel
-        {
-            Height = 0.5,
-            Background = new ImmutableSolidColorBrush(0xFF808080),
-            Opacity = 0.8
-        };
     }
 
     private IValueConverter? FindConverter(string key)

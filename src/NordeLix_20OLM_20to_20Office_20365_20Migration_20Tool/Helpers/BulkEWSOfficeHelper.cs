@@ -11,6 +11,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using _Folder = Microsoft.Exchange.WebServices.Data.Folder;
+using Task = System.Threading.Tasks.Task;
 
 namespace RalmeRex.Helpers
 {

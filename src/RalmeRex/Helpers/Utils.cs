@@ -5,3 +5,11 @@ namespace RalmeRex.Helpers
     {
     }
 }
+
+namespace RalmeRex.Helpers
+{
+    // Imported statically by GraphOfficeHelper.3; holds nothing that is called.
+    public static class CommonHelper
+    {
+    }
+}

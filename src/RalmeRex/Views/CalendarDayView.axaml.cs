@@ -17,11 +17,6 @@ namespace RalmeRex.Views;
 
 public partial class CalendarDayView : UserControl
 {
-    public CalendarDayView()
-    {
-        InitializeComponent();
-    }
-
     private Control BuildEventItem()
     {
         var item = new Border

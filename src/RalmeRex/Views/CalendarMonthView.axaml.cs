@@ -16,7 +16,7 @@ namespace RalmeRex.Views;
 
 public partial class CalendarMonthView : UserControl
 {
-    private Control BuildEventItem()
+    private Control BuildAllDayEventItem()
     {
         var root = new Border
         {
@@ -182,11 +182,4 @@ public partial class CalendarMonthView : UserControl
         return root;
     }
 
-    private static void BindResource(Control target, AvaloniaProperty property, string key)
-    {
-        target.Bind(property, target.GetResourceObservable(key, ToBrush));
-    }
-
-    private static object? ToBrush(object? value) =>
-        value is Color color ? new ImmutableSolidColorBrush(color) : value;
 }

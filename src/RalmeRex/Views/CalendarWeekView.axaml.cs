@@ -12,11 +12,6 @@ namespace RalmeRex.Views
 {
     public partial class CalendarWeekView : UserControl
     {
-        public CalendarWeekView()
-        {
-            InitializeComponent();
-        }
-
         // Seven equal columns, one per weekday.
         private static ITemplate<Panel?> CreateWeekDaysPanel()
         {

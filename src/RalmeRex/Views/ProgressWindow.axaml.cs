@@ -12,6 +12,7 @@ using System.Text;
 using TreeksLicensingLibrary2;
 using RalmeRex.Helpers.Enums;
 using DialogResult = RalmeRex.Helpers.Enums.DialogResult;
+using Task = System.Threading.Tasks.Task;
 
 namespace RalmeRex;
 
