@@ -51,22 +51,22 @@ namespace RalmeRex
             #endregion
             if (!IsMail && !IsContact && !IsCalendar && !IsTask && !IsNote)
             {
-                await MessageBox.ShowAsync(HostWindow, "Please select at least one migrate option (Mail, Contacts, Calendar, Tasks, or Notes).", "Messages", isInputBox: false, btnText: "OK");
+                await MessageBox.ShowAsync(HostWindow, "Please select at least one migrate option (Mail, Contacts, Calendar, Tasks, or Notes).", "Messages", showCancel: false, okButtonText: "OK");
                 return;
             }
             if (checkPrimary.IsChecked.Value && PrimaryText.Text == "")
             {
-                await MessageBox.ShowAsync(this, "Please enter a folder name to migrate OLM file data inside that folder!", "Message", isInputBox: false, btnText: "OK");
+                await MessageBox.ShowAsync(this, "Please enter a folder name to migrate OLM file data inside that folder!", "Message", showCancel: false, okButtonText: "OK");
                 return;
             }
             if (checkArchive.IsChecked.Value && ArchiveText.Text == "")
             {
-                await MessageBox.ShowAsync(this, "Please enter folder name to migrate OLM file data inside that folder!", "Message", isInputBox: false, btnText: "OK");
+                await MessageBox.ShowAsync(this, "Please enter folder name to migrate OLM file data inside that folder!", "Message", showCancel: false, okButtonText: "OK");
                 return;
             }
             if ((checkGroup.IsChecked ?? false) && string.IsNullOrWhiteSpace(GroupText.Text))
             {
-                await MessageBox.ShowAsync(this, "Please enter folder name to migrate OLM file data inside that folder!", "Message", isInputBox: false, btnText: "OK");
+                await MessageBox.ShowAsync(this, "Please enter folder name to migrate OLM file data inside that folder!", "Message", showCancel: false, okButtonText: "OK");
                 return;
             }
 
@@ -74,12 +74,12 @@ namespace RalmeRex
             {
                 if (!StartDate.HasValue || !EndDate.HasValue)
                 {
-                    await MessageBox.ShowAsync(HostWindow, "Please select both start and end dates to apply date filter.", "Message", isInputBox: false, btnText: "OK");
+                    await MessageBox.ShowAsync(HostWindow, "Please select both start and end dates to apply date filter.", "Message", showCancel: false, okButtonText: "OK");
                     return;
                 }
                 else if (StartDate > EndDate)
                 {
-                    await MessageBox.ShowAsync(HostWindow, "Please select a valid date range to filter messages by date.", "Message", isInputBox: false, btnText: "OK");
+                    await MessageBox.ShowAsync(HostWindow, "Please select a valid date range to filter messages by date.", "Message", showCancel: false, okButtonText: "OK");
                     return;
                 }
             }
@@ -87,7 +87,7 @@ namespace RalmeRex
             string secondaryFolderName = rbtnPrimary.IsChecked ?? false ? PrimaryText.Text : rbtnArchive.IsChecked ?? false ? ArchiveText.Text : GroupText.Text;
             if (!string.IsNullOrEmpty(secondaryFolderName) && ContainsInvalidFolderCharacters(secondaryFolderName))
             {
-                await MessageBox.ShowAsync(HostWindow, "The folder name should not contain any character from ('\\', '/', ':', '*', '?', '', '<', '>', '|', '[', ']' ).", "Invalid Folder Name", isInputBox: false, btnText: "OK");
+                await MessageBox.ShowAsync(HostWindow, "The folder name should not contain any character from ('\\', '/', ':', '*', '?', '', '<', '>', '|', '[', ']' ).", "Invalid Folder Name", showCancel: false, okButtonText: "OK");
                 return;
             }
             if ((rbtnPrimary.IsChecked ?? false) || (rbtnArchive.IsChecked ?? false) || (rbtnGroup.IsChecked ?? false))

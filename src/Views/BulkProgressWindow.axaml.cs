@@ -475,7 +475,7 @@ namespace RalmeRex
             {
                 if (viewModel.IsProcessing)
                 {
-                    var response = await MessageBox.ShowAsync(HostWindow, $"Are you sure! you want to stop processing files?", "Confirm", showCancel: true, okText: "Yes");
+                    var response = await MessageBox.ShowAsync(HostWindow, $"Are you sure! you want to stop processing files?", "Confirm", showCancel: true, okButtonText: "Yes");
 
                     if (response == MessageBox.MessageBoxResult.Ok)
                     {
@@ -506,7 +506,7 @@ namespace RalmeRex
 
         private async void StopButton_Click(object? sender, RoutedEventArgs e)
         {
-            var confirm = await MessageBox.ShowAsync(HostWindow, $"Are you sure! you want to stop processing files?", "Confirm", showCancel: true, okText: "Yes");
+            var confirm = await MessageBox.ShowAsync(HostWindow, $"Are you sure! you want to stop processing files?", "Confirm", showCancel: true, okButtonText: "Yes");
             if (confirm == MessageBox.MessageBoxResult.Ok)
             {
                 if (DataContext is BulkProgressViewModel viewModel)

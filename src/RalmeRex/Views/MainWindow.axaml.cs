@@ -32,7 +32,7 @@ public partial class MainWindow : Window
 
         using (var stream = ResourceHelper.GetResourceStream("Assets/Aspose.Email.NET.lic"))
         {
-            var license = new License();
+            var license = new Aspose.Email.License();
             license.SetLicense(stream);
         }
 

@@ -61,7 +61,7 @@ namespace RalmeRex
                         HostWindow,
                         "Are you sure! you want to stop processing failed items?",
                         "Confirm",
-                        showOkCancel: true,
+                        showCancel: true,
                         okButtonText: "Yes");
 
                     if (result != MessageBox.MessageBoxResult.Ok)
@@ -177,7 +177,7 @@ namespace RalmeRex
             }
             else
             {
-                await MessageBox.ShowAsync(HostWindow, "Credentials not found for the selected history item.", "Error", showOkCancel: false, okButtonText: "OK");
+                await MessageBox.ShowAsync(HostWindow, "Credentials not found for the selected history item.", "Error", showCancel: false, okButtonText: "OK");
             }
         }
 
@@ -248,7 +248,7 @@ namespace RalmeRex
             }
             else
             {
-                await MessageBox.ShowAsync(HostWindow, "Credentials not found for the selected history item.", "Error", showOkCancel: false, okButtonText: "OK");
+                await MessageBox.ShowAsync(HostWindow, "Credentials not found for the selected history item.", "Error", showCancel: false, okButtonText: "OK");
             }
         }
 
