@@ -174,7 +174,7 @@ public partial class CalendarWeekView : UserControl
         var dayHeaders = new ItemsControl
         {
             ItemsPanel = CreateDayHeaderPanelTemplate(),
-            ItemTemplate = CreateDayHeaderItemTemplate()
+            ItemTemplate = CreateDayHeaderItemTemplate(view)
         };
         Grid.SetRow(dayHeaders, 0);
         Grid.SetColumn(dayHeaders, 1);
@@ -254,7 +254,7 @@ public partial class CalendarWeekView : UserControl
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch,
             ItemsPanel = CreateDayColumnPanelTemplate(),
-            ItemTemplate = CreateDayColumnItemTemplate()
+            ItemTemplate = CreateDayColumnItemTemplate(view)
         };
         Grid.SetRow(dayColumns, 1);
         Grid.SetColumn(dayColumns, 1);

@@ -71,8 +71,8 @@ public partial class ContactView : UserControl
             SelectionMode = SelectionMode.Single
         };
         nameScope.Register("ContactsFolderTree", ContactsFolderTree);
-        ContactsFolderTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Folders"));
-        ContactsFolderTree.Bind(TreeView.SelectedItemProperty, new Binding("SelectedFolder") { Mode = BindingMode.TwoWay });
+        ContactsFolderTree.Bind(ItemsControl.ItemsSourceProperty, new Binding("Nodes"));
+        ContactsFolderTree.Bind(TreeView.SelectedItemProperty, new Binding("SelectedNode") { Mode = BindingMode.TwoWay });
         ContactsFolderTree.SelectionChanged += TreeView_SelectionChanged;
         ContactsFolderTree.Styles.Add(new Style(x => x.OfType<TreeViewItem>())
         {
@@ -86,7 +86,7 @@ public partial class ContactView : UserControl
         });
         ContactsFolderTree.ItemTemplate = new TreeDataTemplate
         {
-            ItemsSource = new Binding("SubFolders"),
+            ItemsSource = new Binding("Nodes"),
             Content = DeferContent(BuildFolderTreeItem)
         };
 
@@ -125,7 +125,7 @@ public partial class ContactView : UserControl
             FontSize = 14
         };
         nameScope.Register("SearchBox", SearchBox);
-        SearchBox.Bind(TextBox.TextProperty, new Binding("SearchText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        SearchBox.Bind(TextBox.TextProperty, new Binding("FilterText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
 
         var searchIcon = new PathIcon
         {
@@ -153,7 +153,7 @@ public partial class ContactView : UserControl
         Grid.SetRow(listHeader, 1);
         BindResource(listHeader, Border.BackgroundProperty, "SystemControlBackgroundChromeMediumLowBrush");
         BindResource(listHeader, Border.BorderBrushProperty, "SystemBaseLowColor");
-        listHeader.Bind(IsVisibleProperty, new Binding("Contacts.Count"));
+        listHeader.Bind(IsVisibleProperty, new Binding("FilteredContacts.Count"));
 
         var contactsIcon = new PathIcon
         {
@@ -190,10 +190,10 @@ public partial class ContactView : UserControl
         };
         nameScope.Register("ContactListView", ContactListView);
         Grid.SetRow(ContactListView, 2);
-        ContactListView.Bind(ItemsControl.ItemsSourceProperty, new Binding("Contacts"));
+        ContactListView.Bind(ItemsControl.ItemsSourceProperty, new Binding("FilteredContacts"));
         ContactListView.SelectionChanged += ListBox_SelectionChanged;
         BindResource(ContactListView, TemplatedControl.BackgroundProperty, "ThemeBackgroundBrush");
-        ContactListView.Bind(IsVisibleProperty, new Binding("Contacts.Count"));
+        ContactListView.Bind(IsVisibleProperty, new Binding("FilteredContacts.Count"));
         ContactListView.Styles.Add(new Style(x => x.OfType<ListBoxItem>())
         {
             Setters =
@@ -254,7 +254,7 @@ public partial class ContactView : UserControl
         spinner.Bind(IsVisibleProperty, new MultiBinding
         {
             Converter = this.FindResource("AndBooleanMultiConverter") as IMultiValueConverter,
-            Bindings = { new Binding("IsLoading"), new Binding("!Contacts.Count") }
+            Bindings = { new Binding("IsLoading"), new Binding("!FilteredContacts.Count") }
         });
         var spinnerTrack = new Arc { StartAngle = 0, SweepAngle = 360, StrokeThickness = 3 };
         BindResource(spinnerTrack, Shape.StrokeProperty, "SystemControlForegroundBaseLowBrush");
@@ -274,7 +274,7 @@ public partial class ContactView : UserControl
         emptyState.Bind(IsVisibleProperty, new MultiBinding
         {
             Converter = this.FindResource("AndBooleanMultiConverter") as IMultiValueConverter,
-            Bindings = { new Binding("!IsLoading"), new Binding("!Contacts.Count") }
+            Bindings = { new Binding("!IsLoading"), new Binding("!FilteredContacts.Count") }
         });
         emptyState.Children.Add(new Image
         {
@@ -344,7 +344,7 @@ public partial class ContactView : UserControl
             Child = initials
         };
         Grid.SetColumn(avatar, 0);
-        avatar.Bind(Border.BackgroundProperty, new Binding("SelectedContact.AvatarBrush"));
+        avatar.Bind(Border.BackgroundProperty, new Binding("SelectedContact.RandomColor"));
 
         var displayName = new TextBlock
         {
@@ -353,8 +353,8 @@ public partial class ContactView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxLines = 1
         };
-        displayName.Bind(ToolTip.TipProperty, new Binding("SelectedContact.DisplayName"));
-        displayName.Bind(TextBlock.TextProperty, new Binding("SelectedContact.DisplayName"));
+        displayName.Bind(ToolTip.TipProperty, new Binding("SelectedContact.FullName"));
+        displayName.Bind(TextBlock.TextProperty, new Binding("SelectedContact.FullName"));
 
         var phone = new TextBlock
         {
@@ -362,7 +362,7 @@ public partial class ContactView : UserControl
             Opacity = 0.7,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        phone.Bind(TextBlock.TextProperty, new Binding("SelectedContact.MobilePhone"));
+        phone.Bind(TextBlock.TextProperty, new Binding("SelectedContact.Mobile"));
 
         var phoneLine = new StackPanel
         {
@@ -404,13 +404,13 @@ public partial class ContactView : UserControl
         var leftColumn = new StackPanel { Spacing = 16 };
         Grid.SetColumn(leftColumn, 0);
         leftColumn.Children.Add(BuildDetailField("Company", "BuildingRegular", "Company", false));
-        leftColumn.Children.Add(BuildDetailField("HomePhone", "PhoneRegular", "Home", false));
-        leftColumn.Children.Add(BuildDetailField("BusinessPhone", "PhoneRegular", "Business", false));
-        leftColumn.Children.Add(BuildDetailField("MobilePhone", "PhoneRegular", "Mobile", false));
+        leftColumn.Children.Add(BuildDetailField("Home", "PhoneRegular", "Home", false));
+        leftColumn.Children.Add(BuildDetailField("Business", "PhoneRegular", "Business", false));
+        leftColumn.Children.Add(BuildDetailField("Mobile", "PhoneRegular", "Mobile", false));
 
         var rightColumn = new StackPanel { Spacing = 16 };
         Grid.SetColumn(rightColumn, 1);
-        rightColumn.Children.Add(BuildDetailField("JobTitle", "BriefcaseRegular", "Title", false));
+        rightColumn.Children.Add(BuildDetailField("Title", "BriefcaseRegular", "Title", false));
         rightColumn.Children.Add(BuildDetailField("Email", "MailRegular", "Email", true));
         rightColumn.Children.Add(BuildDetailField("PersonalHomePage", "GlobeRegular", "Personal Home Page", true));
         rightColumn.Children.Add(BuildDetailField("BusinessHomePage", "GlobeRegular", "Business Home Page", true));

@@ -12,6 +12,32 @@ namespace RalmeRex.Views
 {
     public partial class CalendarWeekView : UserControl
     {
+        // Header row: seven day headings with the day's all-day events
+        private static ITemplate<Panel?> CreateDayHeaderPanelTemplate() => CreateWeekDaysPanel();
+
+        private static IDataTemplate CreateDayHeaderItemTemplate(CalendarWeekView view)
+        {
+            var provider = new RootObjectServiceProvider(null, view);
+            return CreateDayTemplate(new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_13.Build_3(provider)));
+        }
+
+        // Schedule: seven day columns with the day's appointments placed by their offsets
+        private static ITemplate<Panel?> CreateDayColumnPanelTemplate() => CreateWeekDaysPanel();
+
+        private static IDataTemplate CreateDayColumnItemTemplate(CalendarWeekView view)
+        {
+            return new FuncDataTemplate<object>((_, _) =>
+            {
+                var appointments = new ItemsControl
+                {
+                    ItemsPanel = new FuncTemplate<Panel?>(() => new Panel()),
+                    ItemTemplate = new FuncDataTemplate<object>((_, _) => view.BuildAppointmentTemplate())
+                };
+                appointments.Bind(ItemsControl.ItemsSourceProperty, new Binding("Appointments"));
+                return appointments;
+            });
+        }
+
         // Seven equal columns, one per weekday.
         private static ITemplate<Panel?> CreateWeekDaysPanel()
         {

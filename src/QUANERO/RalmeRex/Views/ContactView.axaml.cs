@@ -17,7 +17,7 @@ namespace RalmeRex.Views
 
         public ContactView()
         {
-            InitializeComponent();
+            BuildLayout();
         }
 
         private async void AboutButton_Click(object sender, RoutedEventArgs e)

@@ -10,7 +10,7 @@ public partial class CalendarWeekView : UserControl
 {
     public CalendarWeekView()
     {
-        InitializeComponent();
+        BuildLayout(this);
     }
 
     private void Event_PointerPressed(object? sender, PointerPressedEventArgs e)

@@ -8,6 +8,11 @@ namespace RalmeRex.Views
 {
     public partial class ContactView : UserControl
     {
+        // Folder tree row and contact list row, as the layout's templates take them
+        private static Control BuildFolderTreeItem(IServiceProvider serviceProvider) => BuildSummaryRow();
+
+        private static Control BuildContactListItem(IServiceProvider serviceProvider) => BuildContactItem();
+
         private static Control BuildSummaryRow()
         {
             var root = new StackPanel
@@ -20,22 +25,22 @@ namespace RalmeRex.Views
 
             var icon = new PathIcon();
             root.Children.Add(icon);
-            icon.Bind(PathIcon.DataProperty, new Binding("Display"));
+            icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
             icon.Width = 16d;
-            icon.Bind(Visual.IsVisibleProperty, new Binding("ShowAvatar"));
+            icon.Bind(Visual.IsVisibleProperty, new Binding("IsIconVisible"));
 
             var displayText = new TextBlock();
             root.Children.Add(displayText);
-            displayText.Bind(TextBlock.TextProperty, new Binding("DisplayText"));
+            displayText.Bind(TextBlock.TextProperty, new Binding("Name"));
             displayText.VerticalAlignment = VerticalAlignment.Center;
 
             var emailAddresses = new TextBlock();
             root.Children.Add(emailAddresses);
-            emailAddresses.Bind(TextBlock.TextProperty, new Binding("EmailAddressesTextBlock"));
+            emailAddresses.Bind(TextBlock.TextProperty, new Binding("Count"));
             emailAddresses.Opacity = 0.7d;
             emailAddresses.FontSize = 12d;
             emailAddresses.VerticalAlignment = VerticalAlignment.Center;
-            emailAddresses.Bind(Visual.IsVisibleProperty, new Binding("ShowEmailAddress"));
+            emailAddresses.Bind(Visual.IsVisibleProperty, new Binding("IsCountVisible"));
 
             return root;
         }
@@ -58,11 +63,11 @@ namespace RalmeRex.Views
             avatar.Width = 40d;
             avatar.Height = 40d;
             avatar.CornerRadius = new CornerRadius(20d, 20d, 20d, 20d);
-            avatar.Bind(Border.BackgroundProperty, new Binding("AvatarColor"));
+            avatar.Bind(Border.BackgroundProperty, new Binding("RandomColor"));
 
             var initial = new TextBlock();
             avatar.Child = initial;
-            initial.Bind(TextBlock.TextProperty, new Binding("InitialLetter"));
+            initial.Bind(TextBlock.TextProperty, new Binding("Initials"));
             initial.HorizontalAlignment = HorizontalAlignment.Center;
             initial.VerticalAlignment = VerticalAlignment.Center;
             initial.Foreground = Brushes.White;
@@ -77,7 +82,7 @@ namespace RalmeRex.Views
 
             var name = new TextBlock();
             details.Children.Add(name);
-            name.Bind(TextBlock.TextProperty, new Binding("ContactDisplayName"));
+            name.Bind(TextBlock.TextProperty, new Binding("FullName"));
             name.FontSize = 14d;
             name.FontWeight = FontWeight.Normal;
             name.TextTrimming = TextTrimming.CharacterEllipsis;
