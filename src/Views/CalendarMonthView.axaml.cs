@@ -53,9 +53,9 @@ public partial class CalendarMonthView : UserControl
                     Margin = new Thickness(5, 0, 5, 10)
                 },
                 CreateSeparator(),
-                CreateDateRow("StartTime", "Start Date"),
+                CreateDateRow("StartDate", "Start Date"),
                 CreateSeparator(),
-                CreateDateRow("EndTime", "End Date")
+                CreateDateRow("EndDate", "End Date")
             }
         };
 
@@ -123,8 +123,8 @@ public partial class CalendarMonthView : UserControl
                         Converter = (IMultiValueConverter?)this.FindResource("DateTimeToTimeRangeConverter"),
                         Bindings =
                         {
-                            new Binding("StartTime"),
-                            new Binding("EndTime")
+                            new Binding("StartDate"),
+                            new Binding("EndDate")
                         }
                     },
                     Classes = { "NoWrapEllipses" },

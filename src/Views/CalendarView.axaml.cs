@@ -28,8 +28,8 @@ namespace RalmeRex.Views
                 CornerRadius = new CornerRadius(4),
                 Padding = new Thickness(3)
             };
-            appointment.Bind(Border.BackgroundProperty, new Binding("Background"));
-            appointment.Bind(Layoutable.HeightProperty, new Binding("Height"));
+            appointment.Bind(Border.BackgroundProperty, new Binding("Color"));
+            appointment.Bind(Layoutable.HeightProperty, new Binding("Duration"));
             appointment.AddHandler(InputElement.PointerPressedEvent, Appointment_PointerPressed, RoutingStrategies.Direct | RoutingStrategies.Bubble);
 
             appointment.Bind(Layoutable.WidthProperty, new MultiBinding
@@ -38,7 +38,7 @@ namespace RalmeRex.Views
                 Bindings =
                 {
                     CreateItemsControlWidthBinding(),
-                    new Binding("WidthPercentage")
+                    new Binding("Width")
                 }
             });
 
@@ -48,8 +48,8 @@ namespace RalmeRex.Views
                 Bindings =
                 {
                     CreateItemsControlWidthBinding(),
-                    new Binding("LeftOffset"),
-                    new Binding("TopOffset")
+                    new Binding("XOffset"),
+                    new Binding("YOffset")
                 }
             });
 
@@ -71,7 +71,7 @@ namespace RalmeRex.Views
             header.Bind(Border.BackgroundProperty, header.GetResourceObservable("SystemAltHighColor", ToBrush));
 
             var headerText = new TextBlock();
-            headerText.Bind(TextBlock.TextProperty, new Binding("DataContext.SelectedFolder")
+            headerText.Bind(TextBlock.TextProperty, new Binding("DataContext.SelectedNode")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
@@ -99,9 +99,9 @@ namespace RalmeRex.Views
             body.Children.Add(subject);
 
             body.Children.Add(CreateSeparator());
-            body.Children.Add(CreateDateRow("Start", "Start Date"));
+            body.Children.Add(CreateDateRow("StartDate", "Start Date"));
             body.Children.Add(CreateSeparator());
-            body.Children.Add(CreateDateRow("End", "End Date"));
+            body.Children.Add(CreateDateRow("EndDate", "End Date"));
 
             cardGrid.Children.Add(body);
             card.Child = cardGrid;

@@ -100,7 +100,7 @@ public partial class CalendarWeekView : UserControl
             Margin = new Thickness(5),
             VerticalAlignment = VerticalAlignment.Center
         };
-        weekRangeText.Bind(TextBlock.TextProperty, new Binding("SelectedDate")
+        weekRangeText.Bind(TextBlock.TextProperty, new Binding("CurrentDate")
         {
             Converter = FindStaticResource(view, "DayToWeekStringConverter") as IValueConverter
         });
@@ -152,7 +152,7 @@ public partial class CalendarWeekView : UserControl
             FontSize = 16,
             HorizontalAlignment = HorizontalAlignment.Center
         };
-        weekNumberText.Bind(TextBlock.TextProperty, new Binding("SelectedDate")
+        weekNumberText.Bind(TextBlock.TextProperty, new Binding("CurrentDate")
         {
             Converter = FindStaticResource(view, "DateToWeekNumberConverter") as IValueConverter
         });
@@ -179,7 +179,7 @@ public partial class CalendarWeekView : UserControl
         Grid.SetRow(dayHeaders, 0);
         Grid.SetColumn(dayHeaders, 1);
         Grid.SetColumnSpan(dayHeaders, 7);
-        dayHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("WeekDays"));
+        dayHeaders.Bind(ItemsControl.ItemsSourceProperty, new Binding("CalendarDays"));
         dayHeaders.Styles.Add(CreateDayPresenterStyle(view, weekViewScroller, true));
 
         var dayHeaderGrid = new Grid
@@ -260,7 +260,7 @@ public partial class CalendarWeekView : UserControl
         Grid.SetColumn(dayColumns, 1);
         Grid.SetColumnSpan(dayColumns, 7);
         Grid.SetRowSpan(dayColumns, 24);
-        dayColumns.Bind(ItemsControl.ItemsSourceProperty, new Binding("WeekDays"));
+        dayColumns.Bind(ItemsControl.ItemsSourceProperty, new Binding("CalendarDays"));
         dayColumns.Styles.Add(CreateDayPresenterStyle(view, weekViewScroller, false));
         scheduleGrid.Children.Add(dayColumns);
 

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 
 namespace RalmeRex.Views;
@@ -9,6 +10,9 @@ public partial class CalendarDayView : UserControl
     public CalendarDayView()
     {
         InitializeComponent();
+        // The item templates are built in code
+        AllDayEvents.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEventItem());
+        DaySchedule.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAppointmentTemplate());
     }
 
     private void Appointment_PointerPressed(object? sender, PointerPressedEventArgs e)

@@ -86,7 +86,7 @@ public partial class CalendarWeekView : UserControl
                 FontSize = 14,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            start.Bind(TextBlock.TextProperty, new Binding("Start")
+            start.Bind(TextBlock.TextProperty, new Binding("Date")
             {
                 Converter = LookupResource(root, "DateToStringConverter") as IValueConverter
             });

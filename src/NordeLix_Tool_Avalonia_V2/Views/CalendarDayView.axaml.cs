@@ -18,9 +18,9 @@ namespace RalmeRex.Views
 
             var appointmentBorder = new Border
             {
-                [!Border.BackgroundProperty] = new Binding("MainColorBrush"),
+                [!Border.BackgroundProperty] = new Binding("Color"),
                 BorderThickness = new Thickness(1),
-                [!Layoutable.HeightProperty] = new Binding("Height"),
+                [!Layoutable.HeightProperty] = new Binding("Duration"),
                 CornerRadius = new CornerRadius(5),
                 Padding = new Thickness(5),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -31,8 +31,8 @@ namespace RalmeRex.Views
                     Bindings =
                     {
                         new Binding { Source = daySchedule, Path = "Bounds.Width" },
-                        new Binding("LeftOffset"),
-                        new Binding("TopOffset")
+                        new Binding("XOffset"),
+                        new Binding("YOffset")
                     }
                 }
             };

@@ -42,6 +42,10 @@ namespace RalmeRex.ViewModels
         [ObservableProperty]
         private DateTime _calendarDate;
 
+        // Loading of the selected folder's events (the view shows a spinner until it completes)
+        [ObservableProperty]
+        private Task _loadingStatus = Task.CompletedTask;
+
         public ObservableCollection<TreeNode> Nodes { get; set; } = [];
 
         [ObservableProperty]

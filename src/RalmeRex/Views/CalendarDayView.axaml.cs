@@ -78,7 +78,7 @@ public partial class CalendarDayView : UserControl
             FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center
         };
-        startText.Bind(TextBlock.TextProperty, new Binding("StartTime")
+        startText.Bind(TextBlock.TextProperty, new Binding("Date")
         {
             Converter = this.FindResource("DateToStringConverter") as IValueConverter
         });

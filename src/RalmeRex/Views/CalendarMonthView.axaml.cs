@@ -109,7 +109,7 @@ public partial class CalendarMonthView : UserControl
             FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center
         };
-        startText.Bind(TextBlock.TextProperty, new Binding("Start")
+        startText.Bind(TextBlock.TextProperty, new Binding("Date")
         {
             Converter = this.FindResource("DateToStringConverter") as IValueConverter
         });

@@ -60,7 +60,7 @@ namespace RalmeRex.Views
                     FontWeight = FontWeight.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
-                dayName.Bind(TextBlock.TextProperty, new Binding("DayName"));
+                dayName.Bind(TextBlock.TextProperty, new Binding("WeekDay"));
 
                 var dayNumber = new TextBlock
                 {
@@ -69,7 +69,7 @@ namespace RalmeRex.Views
                     FontWeight = FontWeight.SemiBold,
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
-                dayNumber.Bind(TextBlock.TextProperty, new Binding("DayNumber"));
+                dayNumber.Bind(TextBlock.TextProperty, new Binding("Day"));
 
                 var events = new ItemsControl
                 {
