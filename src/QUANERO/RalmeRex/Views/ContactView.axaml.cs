@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using RalmeRex.Helpers;
@@ -19,6 +20,9 @@ namespace RalmeRex.Views
         {
             BuildLayout();
         }
+
+        // The layout is built before the view joins a window: the application's resources answer then
+        private object? FindResource(string key) => this.TryFindResource(key, out var value) ? value : Application.Current?.FindResource(key);
 
         private async void AboutButton_Click(object sender, RoutedEventArgs e)
         {

@@ -1,0 +1,97 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RalmeRex.Models;
+using RalmeRex.ViewModels;
+using RalmeRex.Views;
+using Xunit;
+
+namespace RalmeRex.Tests;
+
+// J7: the calendar tab as MainWindow hosts it (CalendarView over MainWindowViewModel.CalendarView),
+// filled the way MailView fills it after opening an archive (PopulateTree, UpdateCalendar).
+public class CalendarViewTests
+{
+    [AvaloniaFact]
+    public async Task Calendar_folder_events_show_in_the_list_day_and_month_views()
+    {
+        var archive = OlmTestArchive.Create(Directory.CreateTempSubdirectory().FullName);
+        var main = App.ServiceProvider!.GetRequiredService<MainWindowViewModel>();
+        var calendar = main.CalendarView;
+        var view = new CalendarView { DataContext = calendar };
+        var window = new Window { Content = view, Width = 1400, Height = 900 };
+        window.Show();
+
+        await calendar.PopulateTree(archive);
+        await calendar.UpdateCalendar();
+        var list = (ListViewModel)calendar.ListView.DataContext!;
+        await UiTest.WaitUntil(() => list.FilteredCalendars.Count == 2);
+
+        // List view (the one shown first): both events, the first one's details
+        Assert.Equal(["Holiday", "Team meeting"], list.FilteredCalendars.Select(c => c.Subject));
+        Assert.Equal("Holiday", list.SelectedCalendar?.Subject);
+        Assert.Contains("Team meeting", UiTest.Texts(calendar.ListView));
+        Assert.Contains("Holiday", UiTest.Texts(calendar.ListView));
+
+        // Day view on the weekly meeting's day
+        var day = (DayViewModel)calendar.DayView.DataContext!;
+        calendar.CalendarDate = new DateTime(2024, 3, 11);
+        await UiTest.WaitUntil(() => day.CalendarDay?.Appointments.Count == 1);
+        view.FindControl<ToggleButton>("DayViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await UiTest.WaitUntil(() => day.CalendarDay?.Appointments.Count == 1);
+        Assert.Same(calendar.DayView, calendar.CurrentView);
+        Assert.Equal("Team meeting", day.CalendarDay.Appointments[0].Subject);
+        Assert.Contains(UiTest.Texts(calendar.DayView), t => t.Contains("Team meeting"));
+
+        // Month view: the meeting on the 11th, the all-day holiday on the 15th
+        view.FindControl<ToggleButton>("MonthViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var month = (MonthViewModel)calendar.MonthView.DataContext!;
+        await UiTest.WaitUntil(() => month.CalendarDays.Any(d => d.Date == new DateTime(2024, 3, 15) && d.Events.Count == 1));
+        Assert.Same(calendar.MonthView, calendar.CurrentView);
+        Assert.Equal("March, 2024", month.CurrentMonthYear);
+        Assert.Equal("Team meeting", month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, 11)).Appointments.Single().Subject);
+        Assert.Equal("Holiday", month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, 15)).Events.Single().Subject);
+        var monthTexts = UiTest.Texts(calendar.MonthView);
+        Assert.Contains("Team meeting", monthTexts);
+        Assert.Contains("Holiday", monthTexts);
+
+        // Picking a day opens the drawer with that day's events
+        month.SelectedDay = month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, 15));
+        await UiTest.WaitUntil(() => calendar.MonthView.FindControl<Border>("Offcanvas")!.IsVisible);
+        Assert.Single(calendar.MonthView.FindControl<ListBox>("EventsListBox")!.Items);
+        window.Close();
+    }
+}
+
+internal static class UiTest
+{
+    public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var end = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            if (DateTime.UtcNow > end)
+            {
+                throw new TimeoutException("The view did not reach the expected state.");
+            }
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    // Texts of the TextBlocks that a control shows (after a layout pass)
+    public static List<string> Texts(Control control)
+    {
+        Dispatcher.UIThread.RunJobs();
+        (TopLevel.GetTopLevel(control) as Window)?.UpdateLayout();
+        return control.GetVisualDescendants().OfType<TextBlock>()
+            .Where(t => t.IsEffectivelyVisible && !string.IsNullOrEmpty(t.Text))
+            .Select(t => t.Text!).ToList();
+    }
+}
