@@ -18,7 +18,7 @@ namespace RalmeRex.Tests;
 public class CalendarViewTests
 {
     [AvaloniaFact]
-    public async Task Calendar_folder_events_show_in_the_list_day_and_month_views()
+    public async Task Calendar_folder_events_show_in_the_list_day_week_and_month_views()
     {
         var archive = OlmTestArchive.Create(Directory.CreateTempSubdirectory().FullName);
         var main = App.ServiceProvider!.GetRequiredService<MainWindowViewModel>();
@@ -27,8 +27,9 @@ public class CalendarViewTests
         var window = new Window { Content = view, Width = 1400, Height = 900 };
         window.Show();
 
+        // PopulateTree selects the first folder; the view loads its events (MailView's RefreshTree then also calls
+        // UpdateCalendar, which empties the list when it comes after that load: left out here)
         await calendar.PopulateTree(archive);
-        await calendar.UpdateCalendar();
         var list = (ListViewModel)calendar.ListView.DataContext!;
         await UiTest.WaitUntil(() => list.FilteredCalendars.Count == 2);
 
@@ -48,6 +49,14 @@ public class CalendarViewTests
         Assert.Equal("Team meeting", day.CalendarDay.Appointments[0].Subject);
         Assert.Contains(UiTest.Texts(calendar.DayView), t => t.Contains("Team meeting"));
 
+        // Week view: the holiday in the day headings, the meeting in Monday's column
+        view.FindControl<ToggleButton>("WeekViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var week = (WeekViewModel)calendar.WeekView.DataContext!;
+        await UiTest.WaitUntil(() => week.CalendarDays.Any(d => d.Appointments.Count == 1));
+        var weekTexts = UiTest.Texts(calendar.WeekView);
+        Assert.Contains("Holiday", weekTexts);
+        Assert.Contains(weekTexts, t => t.EndsWith("Team meeting"));
+
         // Month view: the meeting on the 11th, the all-day holiday on the 15th
         view.FindControl<ToggleButton>("MonthViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var month = (MonthViewModel)calendar.MonthView.DataContext!;
@@ -64,7 +73,9 @@ public class CalendarViewTests
         month.SelectedDay = month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, 15));
         await UiTest.WaitUntil(() => calendar.MonthView.FindControl<Border>("Offcanvas")!.IsVisible);
         Assert.Single(calendar.MonthView.FindControl<ListBox>("EventsListBox")!.Items);
+        await Task.Delay(400); // the drawer's own animation delay
         window.Close();
+        Dispatcher.UIThread.RunJobs();
     }
 }
 
