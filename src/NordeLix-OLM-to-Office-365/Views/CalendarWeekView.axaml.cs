@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -85,7 +86,7 @@ public partial class CalendarWeekView : UserControl
                 FontSize = 14,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            start.Bind(TextBlock.TextProperty, new Binding("Start")
+            start.Bind(TextBlock.TextProperty, new Binding("Date")
             {
                 Converter = LookupResource(root, "DateToStringConverter") as IValueConverter
             });

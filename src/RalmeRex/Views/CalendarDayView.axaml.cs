@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Shapes;
+using Path = Avalonia.Controls.Shapes.Path;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
 using Avalonia.Input;
@@ -77,7 +78,7 @@ public partial class CalendarDayView : UserControl
             FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center
         };
-        startText.Bind(TextBlock.TextProperty, new Binding("StartTime")
+        startText.Bind(TextBlock.TextProperty, new Binding("Date")
         {
             Converter = this.FindResource("DateToStringConverter") as IValueConverter
         });
