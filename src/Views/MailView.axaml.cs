@@ -122,7 +122,7 @@ public partial class MailView : UserControl
         {
             if (mainWindow?.DataContext is RalmeRex.ViewModels.MainWindowViewModel)
             {
-                var bulkWindow = new RalmeRex.Views.BulkMigrationWindow(mainWindow);
+                var bulkWindow = new RalmeRex.BulkMigrationWindow(mainWindow);
                 await bulkWindow.ShowDialog(mainWindow);
             }
         }
@@ -439,7 +439,7 @@ public partial class MailView : UserControl
                                             string tempPdf = Path.Combine(Path.GetTempPath(), $"md_pdf_{Guid.NewGuid():N}.pdf");
                                             try
                                             {
-                                                await PdfHelper.SaveAsPdfAsync(mapiMessage, tempPdf, includeHeader: true, renderInlineImages: true)
+                                                await PdfHelper.SaveAsPdfAsync(mapiMessage, tempPdf, renderCidImages: true, renderExternalImages: true)
                                                                .ConfigureAwait(false);
 
                                                 await using var pdfStream = new FileStream(

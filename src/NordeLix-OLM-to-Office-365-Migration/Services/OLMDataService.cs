@@ -35,7 +35,7 @@ public class OLMDataService : IOLMDataService
         using var storage = new OlmStorage(fileStream);
             foreach (var folder in storage.FolderHierarchy)
             {
-                if (!TFolders.Any(f => f.Contains(folder.Name, StringComparison.OrdinalIgnoreCase)) && 
+                if (!TFolders.Any(f => folder.Name.Contains(f, StringComparison.OrdinalIgnoreCase)) && 
                     !folder.Name.Contains("Contacts", StringComparison.OrdinalIgnoreCase) &&
                     !folder.Name.Contains("Address Book", StringComparison.OrdinalIgnoreCase) &&
                     !folder.Name.Contains("Calendar", StringComparison.OrdinalIgnoreCase) &&

@@ -24,9 +24,9 @@ namespace RalmeRex.Converters
                 {
                     themedHtml = OLMHelper.ConvertToDarkTheme(
                         message.DisplayBody,
-                        foregroundColorHex: "#000000",
-                        backgroundColorHex: "#ffffff",
-                        linkColorHex      : "#A9A9A9"
+                        foregroundColor: "#000000",
+                        backgroundColor: "#ffffff",
+                        borderColor      : "#A9A9A9"
                     );
                 }
                 else

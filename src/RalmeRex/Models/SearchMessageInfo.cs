@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Aspose.Email.Mapi;
+using Avalonia.Controls;
 using Avalonia.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RalmeRex.ViewModels;

@@ -13,6 +13,11 @@ public sealed class PlaywrightPdfService : IAsyncDisposable
         "--disable-dev-shm-usage"
     ];
 
+    // The browser to print with: NORDELIX_CHROMIUM_PATH, else the system's chromium where present, else Playwright's own.
+    private static readonly string? ChromiumPath =
+        Environment.GetEnvironmentVariable("NORDELIX_CHROMIUM_PATH") is { Length: > 0 } path ? path
+        : File.Exists("/usr/bin/chromium") ? "/usr/bin/chromium" : null;
+
     private readonly SemaphoreSlim _concurrencyGate;
     private readonly SemaphoreSlim _initializationGate = new(1, 1);
     private Task<BrowserResources> _browserResourcesTask;
@@ -201,6 +206,7 @@ public sealed class PlaywrightPdfService : IAsyncDisposable
                 var browser = await playwright.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
                 {
                     Headless = true,
+                    ExecutablePath = ChromiumPath,
                     Args = ChromiumArguments
                 }).ConfigureAwait(false);
 
