@@ -1,0 +1,203 @@
+using System.Diagnostics;
+using System.Reflection;
+using Aspose.Email;
+using Aspose.Email.Mapi;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using Microsoft.Extensions.DependencyInjection;
+using RalmeRex.Helpers;
+using RalmeRex.Helpers.Enums;
+using RalmeRex.Models;
+using RalmeRex.ViewModels;
+using RalmeRex.Views;
+using Xunit;
+
+namespace RalmeRex.Tests;
+
+// Mail, search, save and the licence windows (area "mail"), through the windows and view models the program creates.
+public class MailViewTests
+{
+    private static void WaitFor(Func<bool> condition, int timeoutMs = 20000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > timeoutMs)
+                throw new TimeoutException("condition not met");
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(20);
+        }
+    }
+
+    private static IEnumerable<Window> Owned(Window window) =>
+        window.OwnedWindows.SelectMany(w => new[] { w }.Concat(Owned(w)));
+
+    private static string? MessageText(Window owner) =>
+        Owned(owner).OfType<MessageBox>().LastOrDefault()?.FindControl<TextBlock>("MessageText")?.Text;
+
+    private static void Click(Control control, string name) =>
+        control.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    // The main window as App creates it (App itself builds no window in headless).
+    private static MainWindow ShowMainWindow()
+    {
+        var window = new MainWindow { DataContext = App.ServiceProvider!.GetRequiredService<MainWindowViewModel>() };
+        window.Show();
+        WaitFor(() => window.OwnedWindows.OfType<OnlineLicenseWindow>().Any());
+        return window;
+    }
+
+    private static async Task<(MainWindow Window, MailView View, MailViewModel Vm)> OpenTestArchiveAsync()
+    {
+        var window = ShowMainWindow();
+        var view = window.GetVisualDescendants().OfType<MailView>().Single();
+        var vm = (MailViewModel)view.DataContext!;
+        var path = OlmTestArchive.Create(Path.Combine(Path.GetTempPath(), "mail-tests-" + Guid.NewGuid().ToString("N")));
+        var open = (Task)typeof(MailView).GetMethod("OpenFile", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [path])!;
+        WaitFor(() => open.IsCompleted);
+        await open;
+        return (window, view, vm);
+    }
+
+    [AvaloniaFact]
+    public void J1_start_shows_the_licence_window_and_every_activation_is_refused()
+    {
+        var main = ShowMainWindow();
+        var licence = main.OwnedWindows.OfType<OnlineLicenseWindow>().Single();
+
+        Click(licence, "btnGetDemo");
+        WaitFor(() => MessageText(licence) != null);
+        Assert.StartsWith("We were unable to activate your demo license: ", MessageText(licence));
+        Owned(licence).OfType<MessageBox>().Single().Close();
+
+        licence.FindControl<TextBox>("tbxSerialNumber")!.Text = "AAAA-BBBB-CCCC";
+        Click(licence, "btnActivate");
+        WaitFor(() => MessageText(licence) != null);
+        Assert.StartsWith("We were unable to activate your license: ", MessageText(licence));
+        Assert.NotEqual(DialogResult.Ok, licence.Result);
+        Owned(licence).OfType<MessageBox>().Single().Close();
+
+        // Closing the licence window without a licence: the program says so and closes.
+        licence.Close();
+        WaitFor(() => MessageText(main) != null);
+        Assert.Equal("This application can't run without valid license.", MessageText(main));
+        Owned(main).OfType<MessageBox>().Single().Close();
+        WaitFor(() => !main.IsVisible);
+    }
+
+    [AvaloniaFact]
+    public void J14_J15_activate_and_offline_windows_refuse_and_the_offline_window_shows_the_hardware_id()
+    {
+        var tlli = new TreeksLicensingLibrary2.EasyIntegration.TLLInterface();
+        var owner = new Window();
+        owner.Show();
+
+        var activate = new ActivateWindow(tlli);
+        _ = activate.ShowDialog(owner);
+        activate.FindControl<TextBox>("tbxSerialNumber")!.Text = "AAAA-BBBB-CCCC";
+        Click(activate, "btnActivate");
+        WaitFor(() => MessageText(activate) != null);
+        Assert.StartsWith("We were unable to activate your license: ", MessageText(activate));
+        Assert.NotEqual(DialogResult.Ok, activate.Result);
+
+        var offline = new OfflineLicenseWindow(tlli);
+        _ = offline.ShowDialog(owner);
+        var hardwareId = offline.FindControl<TextBox>("tbxHardwareID")!;
+        WaitFor(() => !string.IsNullOrEmpty(hardwareId.Text));
+        Assert.Equal(new TreeksLicensingLibrary2.HardwareID().ActualHardwareID(), hardwareId.Text);
+
+        var licenceFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".lic");
+        File.WriteAllText(licenceFile, "not a licence");
+        offline.FindControl<TextBox>("tbxLicenceFilePath")!.Text = licenceFile;
+        typeof(OfflineLicenseWindow).GetMethod("ActivateButton_Click", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(offline, [offline, new RoutedEventArgs()]);
+        WaitFor(() => MessageText(offline) != null);
+        Assert.StartsWith("We were unable to activate your license: ", MessageText(offline));
+        Assert.NotEqual(DialogResult.Ok, offline.Result);
+    }
+
+    [AvaloniaFact]
+    public async Task J2_J6_an_archive_shows_its_folders_a_page_of_messages_a_body_and_an_attachment()
+    {
+        var (main, view, vm) = await OpenTestArchiveAsync();
+
+        var root = Assert.Single(vm.Nodes);
+        var inbox = root.Nodes.Single(n => n.Name == "Inbox");
+        Assert.Equal(2, inbox.Count);
+        Assert.Contains(inbox.Nodes, n => n.Name == "Projects");
+        Assert.Contains(root.Nodes, n => n.Name == "Sent Items");
+        Assert.True(main.GetVisualDescendants().OfType<TabItem>().Skip(1).First().IsVisible); // calendar tab once a file is open
+
+        view.FindControl<TreeView>("FolderTree")!.SelectedItem = inbox;
+        WaitFor(() => vm.FilteredMessages.OfType<MessageInfo>().Count() == 2);
+        Assert.IsType<GroupHeaderItem>(vm.FilteredMessages[0]);
+
+        var report = vm.FilteredMessages.OfType<MessageInfo>().Single(m => m.Subject == "Quarterly report");
+        view.FindControl<ListBox>("ListView")!.SelectedItem = report;
+        WaitFor(() => vm.Attachments.Count == 1);
+        Assert.Same(report, vm.SelectedMessage);
+        Assert.Contains("<b>report</b>", vm.SelectedMessage.DisplayBody);
+        Assert.Equal("report.txt", vm.Attachments[0].LongFileName);
+        Assert.Equal("Revenue: 42\n", System.Text.Encoding.UTF8.GetString(vm.Attachments[0].BinaryData));
+
+        // The demo may not open attachments: the code's own refusal.
+        var open = new MenuItem { CommandParameter = vm.Attachments[0] };
+        typeof(MailView).GetMethod("OpenAttachment_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [open, new RoutedEventArgs()]);
+        WaitFor(() => MessageText(main) != null);
+        Assert.Equal("Please purchase a suitable license to use this feature.", MessageText(main));
+    }
+
+    [AvaloniaFact]
+    public async Task J3_search_over_the_ticked_folders_finds_two_and_then_none()
+    {
+        var (_, _, vm) = await OpenTestArchiveAsync();
+        void Tick(TreeNode node) { node.IsChecked = true; foreach (var child in node.Nodes) Tick(child); }
+        foreach (var node in vm.Nodes) Tick(node);
+
+        var search = new SearchMailViewModel(vm.Nodes) { Subject = "lunch" };
+        var run = search.SearchCommand();
+        WaitFor(() => run.IsCompleted);
+        await run;
+        Assert.Equal(new[] { "Lunch?", "Re: Lunch?" }, search.FilteredMessages.Select(m => m.Subject).OrderBy(s => s));
+        Assert.Equal("2 Messages Found.", search.ItemsCount);
+
+        search.IsHasAttachmentChecked = true;
+        run = search.SearchCommand();
+        WaitFor(() => run.IsCompleted);
+        await run;
+        Assert.Empty(search.FilteredMessages);
+
+        search.ClearFilterCommand();
+        Assert.False(search.IsHasAttachmentChecked);
+        Assert.Equal(string.Empty, search.Subject);
+    }
+
+    [AvaloniaFact]
+    public async Task J4_a_message_saved_as_eml_msg_and_pdf_reads_back()
+    {
+        var (_, _, vm) = await OpenTestArchiveAsync();
+        var inbox = vm.Nodes[0].Nodes.Single(n => n.Name == "Inbox");
+        var olm = new Aspose.Email.Storage.Olm.OlmStorage(inbox.File);
+        var entryId = olm.GetFolder(inbox.EntryIdString).EnumerateMessages().First().EntryId;
+        var mapiMessage = await OLMHelper.FetchMessageAsync(inbox.File, entryId);
+        var msg = mapiMessage.ToMailMessage(new MailConversionOptions { ConvertAsTnef = false });
+
+        var eml = new MemoryStream();
+        msg.Save(eml, SaveOptions.DefaultEml);
+        eml.Position = 0;
+        Assert.Equal("Quarterly report", MimeKit.MimeMessage.Load(eml).Subject);
+
+        var msgFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msg");
+        using (var stream = File.Create(msgFile))
+            msg.Save(stream, SaveOptions.DefaultMsgUnicode);
+        using (var read = new MsgReader.Outlook.Storage.Message(msgFile))
+            Assert.Equal("Quarterly report", read.Subject);
+
+        var pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
+        await PdfHelper.SaveAsPdfAsync(mapiMessage, pdf, renderCidImages: true, renderExternalImages: true);
+        Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
+    }
+}
