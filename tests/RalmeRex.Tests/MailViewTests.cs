@@ -18,6 +18,11 @@ using Xunit;
 namespace RalmeRex.Tests;
 
 // Mail, search, save and the licence windows (area "mail"), through the windows and view models the program creates.
+// They open archives through the program's settings (the last opened file): kept apart from the tests that write settings.
+[CollectionDefinition("MailView", DisableParallelization = true)]
+public class MailViewCollection;
+
+[Collection("MailView")]
 public class MailViewTests
 {
     private static void WaitFor(Func<bool> condition, int timeoutMs = 20000)
@@ -44,6 +49,11 @@ public class MailViewTests
     // The main window as App creates it (App itself builds no window in headless).
     private static MainWindow ShowMainWindow()
     {
+        // No archive from an earlier test comes back through MailView's Loaded.
+        var settings = App.ServiceProvider!.GetRequiredService<RalmeRex.Services.ISettingsService>();
+        var clear = settings.SaveLastOpenedFilePathAsync(null!);
+        WaitFor(() => clear.IsCompleted);
+
         var window = new MainWindow { DataContext = App.ServiceProvider!.GetRequiredService<MainWindowViewModel>() };
         window.Show();
         WaitFor(() => window.OwnedWindows.OfType<OnlineLicenseWindow>().Any());
@@ -199,5 +209,28 @@ public class MailViewTests
         var pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
         await PdfHelper.SaveAsPdfAsync(mapiMessage, pdf, renderCidImages: true, renderExternalImages: true);
         Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
+    }
+
+    [AvaloniaFact]
+    public void J16_J17_about_opens_from_the_mail_view_and_closing_asks_first()
+    {
+        var main = ShowMainWindow();
+        var view = main.GetVisualDescendants().OfType<MailView>().Single();
+        typeof(MailView).GetMethod("AboutButton_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [view, new RoutedEventArgs()]);
+        WaitFor(() => main.OwnedWindows.OfType<AboutWindow>().Any());
+        main.OwnedWindows.OfType<AboutWindow>().Single().Close();
+
+        main.Close();
+        WaitFor(() => MessageText(main) != null);
+        Assert.Equal("Are you sure you want to close this application?", MessageText(main));
+        var question = Owned(main).OfType<MessageBox>().Single();
+        question.FindControl<Button>("CancelButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        WaitFor(() => !question.IsVisible);
+        Assert.True(main.IsVisible);
+
+        main.Close();
+        WaitFor(() => MessageText(main) != null);
+        Owned(main).OfType<MessageBox>().Single().FindControl<Button>("OkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        WaitFor(() => !main.IsVisible);
     }
 }
