@@ -174,6 +174,22 @@ public class MailViewTests
         Assert.Equal(new[] { "Lunch?", "Re: Lunch?" }, search.FilteredMessages.Select(m => m.Subject).OrderBy(s => s));
         Assert.Equal("2 Messages Found.", search.ItemsCount);
 
+        // A double-click on a hit opens it in the preview window.
+        var window = new SearchMailWindow();
+        window.Show();
+        window.DataContext = search;
+        var grid = window.GetVisualDescendants().OfType<DataGrid>().Single();
+        var hit = new TextBlock { DataContext = search.FilteredMessages.Single(m => m.Subject == "Lunch?") };
+        typeof(SearchMailWindow).GetMethod("DataGrid_DoubleTapped", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(window, [grid, new Avalonia.Input.TappedEventArgs(Avalonia.Input.InputElement.DoubleTappedEvent, null!) { Source = hit }]);
+        WaitFor(() => window.OwnedWindows.OfType<MessagePreviewWindow>().Any());
+        var preview = window.OwnedWindows.OfType<MessagePreviewWindow>().Single();
+        var source = preview.FindControl<NativeWebView>("MailViewer")!.Source!.OriginalString;
+        var html = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(source[(source.IndexOf("base64,") + 7)..]));
+        Assert.Contains("Shall we meet at noon?", html);
+        preview.Close();
+        window.Close();
+
         search.IsHasAttachmentChecked = true;
         run = search.SearchCommand();
         WaitFor(() => run.IsCompleted);
