@@ -249,4 +249,26 @@ public class MailViewTests
         Owned(main).OfType<MessageBox>().Single().FindControl<Button>("OkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         WaitFor(() => !main.IsVisible);
     }
+
+    [AvaloniaFact]
+    public async Task Folders_named_in_the_blocked_list_stay_out_of_the_mail_tree_and_others_stay_in()
+    {
+        var path = OlmTestArchive.Create(Path.Combine(Path.GetTempPath(), "mail-tests-" + Guid.NewGuid().ToString("N")));
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            const string messages = "Accounts/tester@example.com/com.microsoft.__Messages/";
+            string xml;
+            using (var reader = new StreamReader(zip.GetEntry(messages + "Inbox/message_00001.xml")!.Open()))
+                xml = reader.ReadToEnd();
+            foreach (var folder in new[] { "Sync Issues (This computer only)", "Feeds" })
+                using (var writer = new StreamWriter(zip.CreateEntry(messages + folder + "/message_00000.xml").Open()))
+                    writer.Write(xml);
+        }
+
+        var folders = await App.ServiceProvider!.GetRequiredService<RalmeRex.Services.IOLMDataService>().GetEmailFoldersAsync(path);
+        var names = folders.Select(f => f.Name).ToList();
+        Assert.Contains("Inbox", names);
+        Assert.Contains("Feeds", names);
+        Assert.DoesNotContain("Sync Issues (This computer only)", names);
+    }
 }
