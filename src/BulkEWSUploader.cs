@@ -160,7 +160,7 @@ namespace RalmeRex.Helpers
                     if (attempt > maxRetries) return false;
                     try
                     {
-                        helper.RefreshOAuthCredentialsAsync(service, forceRefresh: true).GetAwaiter().GetResult();
+                        helper.RefreshOAuthCredentialsAsync(service, force: true).GetAwaiter().GetResult();
                     }
                     catch { }
                     return true;
@@ -238,7 +238,7 @@ namespace RalmeRex.Helpers
                 {
                     attempt++;
                     if (attempt > maxRetries) throw;
-                    try { await ewsHelper.RefreshOAuthCredentialsAsync(service, forceRefresh: true); } catch { }
+                    try { await ewsHelper.RefreshOAuthCredentialsAsync(service, force: true); } catch { }
                     await Task.Delay(ComputeDelay(null, attempt, baseDelayMs), token);
                     continue;
                 }

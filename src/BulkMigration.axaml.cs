@@ -21,7 +21,7 @@ namespace RalmeRex
                     Margin = new Thickness(5, 0, 5, 0),
                     HorizontalAlignment = HorizontalAlignment.Center
                 };
-                comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("MailboxTypes"));
+                comboBox.Bind(ItemsControl.ItemsSourceProperty, new Binding("MailboxTypeOptions"));
                 var converter = new StaticResourceExtension("MailboxTypeToStringConverter").ProvideValue(serviceProvider);
                 comboBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMailboxType")
                 {
@@ -45,7 +45,7 @@ namespace RalmeRex
             public static Object Build_18(IServiceProvider serviceProvider)
             {
                 var checkBox = new CheckBox();
-                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDateFilterEnabled")
+                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDateFilterChecked")
                 {
                     Mode = BindingMode.TwoWay
                 });
@@ -75,7 +75,7 @@ namespace RalmeRex
                 viewbox.Child = datePicker;
                 datePicker.Classes.Add("DatePicker");
                 datePicker.Height = 35;
-                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("FromDate"));
+                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("StartDate"));
                 return viewbox;
             }
 
@@ -101,7 +101,7 @@ namespace RalmeRex
                 viewbox.Child = datePicker;
                 datePicker.Classes.Add("DatePicker");
                 datePicker.Height = 35;
-                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("ToDate"));
+                datePicker.Bind(DatePicker.SelectedDateProperty, new Binding("EndDate"));
                 return viewbox;
             }
 
@@ -141,7 +141,7 @@ namespace RalmeRex
             public static Object Build_26(IServiceProvider serviceProvider)
             {
                 var checkBox = new CheckBox();
-                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("MigrateAsIncremental"));
+                checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsIncrementalChecked"));
                 checkBox.HorizontalAlignment = HorizontalAlignment.Center;
                 return checkBox;
             }

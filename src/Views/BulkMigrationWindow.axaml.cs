@@ -19,7 +19,7 @@ namespace RalmeRex
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(20, 0, 0, 0)
             };
-            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("DataContext.IsAllSelected")
+            checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("DataContext.SelectAll")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
@@ -28,7 +28,7 @@ namespace RalmeRex
 
         private static Control BuildSelectCell()
         {
-            return BuildCenteredCheckBox("IsSelected");
+            return BuildCenteredCheckBox("IsChecked");
         }
 
         private Control BuildSourceCell()
@@ -44,7 +44,7 @@ namespace RalmeRex
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(4)
             };
-            text.Bind(TextBlock.TextProperty, new Binding("SourcePath") { Mode = BindingMode.TwoWay });
+            text.Bind(TextBlock.TextProperty, new Binding("PstFilePath") { Mode = BindingMode.TwoWay });
             panel.Children.Add(text);
 
             var moreButton = new Button();
@@ -67,29 +67,29 @@ namespace RalmeRex
                 VerticalAlignment = VerticalAlignment.Center,
                 Margin = new Thickness(4, 0, 4, 0)
             };
-            textBox.Bind(TextBox.TextProperty, new Binding("TargetMailbox"));
+            textBox.Bind(TextBox.TextProperty, new Binding("UserName"));
             return textBox;
         }
 
         private static Control BuildEmailsHeader() => BuildHeader("Emails");
 
-        private static Control BuildEmailsCell() => BuildCenteredCheckBox("MigrateEmails");
+        private static Control BuildEmailsCell() => BuildCenteredCheckBox("IsMail");
 
         private static Control BuildContactsHeader() => BuildHeader("Contacts");
 
-        private static Control BuildContactsCell() => BuildCenteredCheckBox("MigrateContacts");
+        private static Control BuildContactsCell() => BuildCenteredCheckBox("IsContact");
 
         private static Control BuildCalendarHeader() => BuildHeader("Calendar");
 
-        private static Control BuildCalendarCell() => BuildCenteredCheckBox("MigrateCalendar");
+        private static Control BuildCalendarCell() => BuildCenteredCheckBox("IsCalendar");
 
         private static Control BuildTasksHeader() => BuildHeader("Tasks");
 
-        private static Control BuildTasksCell() => BuildCenteredCheckBox("MigrateTasks");
+        private static Control BuildTasksCell() => BuildCenteredCheckBox("IsTask");
 
         private static Control BuildNotesHeader() => BuildHeader("Notes");
 
-        private static Control BuildNotesCell() => BuildCenteredCheckBox("MigrateNotes");
+        private static Control BuildNotesCell() => BuildCenteredCheckBox("IsNote");
 
         private static Control BuildMigrateToHeader() => BuildHeader("Migrate to");
 

@@ -122,7 +122,7 @@ public partial class MailView : UserControl
         {
             if (mainWindow?.DataContext is RalmeRex.ViewModels.MainWindowViewModel)
             {
-                var bulkWindow = new RalmeRex.Views.BulkMigrationWindow(mainWindow);
+                var bulkWindow = new RalmeRex.BulkMigrationWindow(mainWindow);
                 await bulkWindow.ShowDialog(mainWindow);
             }
         }

@@ -314,6 +314,113 @@ namespace RalmeRex.Helpers
             return MigrateOlmFolders(rootFolder, olm, service, tracker, file, viewModel, token, rootFolderId);
         }
 
+        // Walks the archive's top folders into the target root folder
+        public async Task MigratePstFolders(OlmStorage olm, ExchangeService service, IncrementalHelper tracker, QueueItem file, BulkProgressViewModel viewModel, CancellationToken token, FolderId rootFolderId)
+        {
+            foreach (var folder in olm.FolderHierarchy)
+                await MigrateOlmFolders(folder, olm, service, tracker, file, viewModel, token, rootFolderId);
+        }
+
+        // Migrates one folder and its sub-folders below rootFolderId: mails into a folder of the same name,
+        // contacts, events, tasks and notes into the mailbox's own folders (BulkEWSUploader)
+        public async Task MigrateOlmFolders(OlmFolder rootFolder, OlmStorage olm, ExchangeService service, IncrementalHelper tracker, QueueItem file, BulkProgressViewModel viewModel, CancellationToken token, FolderId rootFolderId)
+        {
+            if (IsSystemFolder(rootFolder.Name) || !IsSpecialFolderAllowed(rootFolder.Name, file))
+                return;
+
+            int success = 0, failed = 0, skipped = 0, alreadyMigrated = 0, taken = 0;
+            FolderId? targetFolderId = null;
+            var batches = new Dictionary<string, List<(MapiMessage mapi, string entryId)>>();
+            try
+            {
+                async Task Upload(string kind, List<(MapiMessage mapi, string entryId)> batch)
+                {
+                    await EnsureValidOAuthAsync(service, file);
+                    if (kind == "IPM.Note")
+                    {
+                        targetFolderId ??= await CreateSubFolder(service, rootFolderId, rootFolder.Name, file.MigrationInfo.UserName, "IPF.Note");
+                        var (s, f, a) = await BulkEWSUploader.UploadMailAsync(batch, targetFolderId, service, this, file, rootFolder.Name, tracker, token);
+                        success += s; failed += f; alreadyMigrated += a;
+                    }
+                    else
+                    {
+                        var (s, f) = kind switch
+                        {
+                            "IPM.Contact" => await BulkEWSUploader.UploadContactAsync(batch, service, this, file, rootFolder.Name, tracker, token),
+                            "IPM.Appointment" => await BulkEWSUploader.UploadCalendarEventAsync(batch, service, this, file, rootFolder.Name, tracker, token),
+                            "IPM.Task" => await BulkEWSUploader.UploadTaskAsync(batch, service, this, file, rootFolder.Name, tracker, token),
+                            _ => await BulkEWSUploader.UploadNoteAsync(batch, service, this, file, rootFolder.Name, tracker, token)
+                        };
+                        success += s; failed += f;
+                    }
+                    batch.Clear();
+                }
+
+                foreach (var info in rootFolder.EnumerateMessages())
+                {
+                    token.ThrowIfCancellationRequested();
+
+                    // Demo version: at most 20 items a folder
+                    if (App.IsDemo && (taken >= 20 || alreadyMigrated >= 20))
+                        break;
+
+                    if (file.MigrationInfo.IsIncrementalChecked && tracker.HasMigrated(info.EntryId))
+                    {
+                        alreadyMigrated++;
+                        tracker.MarkAsProcessed(info.EntryId, "K");
+                        continue;
+                    }
+
+                    MapiMessage mapi;
+                    try
+                    {
+                        mapi = olm.ExtractMapiMessage(info);
+                    }
+                    catch (Exception ex)
+                    {
+                        failed++;
+                        Log(file.OstFileInfo.LogPath, $"Failed to extract message: {ex.Message}");
+                        continue;
+                    }
+
+                    if (file.MigrationInfo.IsDateFilterChecked && (mapi.DeliveryTime < file.MigrationInfo.StartDate || mapi.DeliveryTime > file.MigrationInfo.EndDate))
+                    {
+                        skipped++;
+                        continue;
+                    }
+
+                    var kind = mapi.MessageClass is "IPM.Contact" or "IPM.Appointment" or "IPM.Task" or "IPM.StickyNote" ? mapi.MessageClass : "IPM.Note";
+                    if (!batches.TryGetValue(kind, out var batch))
+                        batches[kind] = batch = new();
+                    batch.Add((mapi, info.EntryId));
+                    taken++;
+
+                    if (batch.Count >= 20)
+                        await Upload(kind, batch);
+                }
+
+                foreach (var (kind, batch) in batches)
+                    if (batch.Count > 0)
+                        await Upload(kind, batch);
+
+                Log(file.OstFileInfo.LogPath, $"Folder '{rootFolder.Name}' completed: success: {success}, failed: {failed}, skipped: {skipped}, alreadyMigrated: {alreadyMigrated}");
+
+                foreach (var subFolder in rootFolder.SubFolders)
+                {
+                    targetFolderId ??= await CreateSubFolder(service, rootFolderId, rootFolder.Name, file.MigrationInfo.UserName, "IPF.Note");
+                    await MigrateOlmFolders(subFolder, olm, service, tracker, file, viewModel, token, targetFolderId);
+                }
+            }
+            catch (OperationCanceledException)
+            {
+                throw;
+            }
+            catch (Exception ex)
+            {
+                Log(file.OstFileInfo.LogPath, $"Error migrating folder '{rootFolder.Name}': {ex.Message}");
+            }
+        }
+
         public async Task MigrateFailedMessages(
     PersonalStorage pst,
     ExchangeService service,

@@ -46,6 +46,15 @@ namespace RalmeRex.ViewModels
         public Credentials Credentials { get; set; }
         #endregion - - - - - - - - - - - - Public / Private Properties - - - - - - - - - - - -
 
+        public BulkProgressViewModel(Credentials credentials, ObservableCollection<BulkMigrationInfo> migrationJobs, string logDestinationPath)
+        {
+            Credentials = credentials;
+            MigrationJobs = migrationJobs;
+            LogDestinationPath = logDestinationPath;
+            ProcessingFiles = new();
+            ProcessedFiles = new();
+        }
+
         #region - - - - - - - - - - - - Custom Functions - - - - - - - - - - - -
 
         public async Task AddFileToDataGrid(BulkMigrationInfo migrationInfo)

@@ -197,7 +197,7 @@ namespace RalmeRex
             {
                 Name = "DataGrid",
                 [Grid.RowProperty] = 1,
-                [!DataGrid.ItemsSourceProperty] = new Binding("BulkMigrationItems"),
+                [!DataGrid.ItemsSourceProperty] = new Binding("CsvLines"),
                 GridLinesVisibility = DataGridGridLinesVisibility.All,
                 CanUserResizeColumns = false,
                 BorderBrush = new ImmutableSolidColorBrush(0x75757575),
@@ -211,7 +211,7 @@ namespace RalmeRex
                 Setters =
                 {
                     new Setter(TemplatedControl.BackgroundProperty, new Binding("RowBackground")),
-                    new Setter(ToolTip.TipProperty, new Binding("RowToolTip"))
+                    new Setter(ToolTip.TipProperty, new Binding("ErrorMessage"))
                 }
             });
             DataGrid.Columns.Add(new DataGridTemplateColumn { HeaderTemplate = CreateTemplate(BuildColumn1Header), CellTemplate = CreateTemplate(BuildColumn1Cell) });
@@ -263,7 +263,7 @@ namespace RalmeRex
                                 Height = 42,
                                 Width = 42,
                                 CornerRadius = new CornerRadius(21),
-                                [!Button.CommandProperty] = new Binding("DestinationPathFolder"),
+                                [!Button.CommandProperty] = new Binding("DestinationPathFolderCommand"),
                                 [ToolTip.TipProperty] = "Select destination path",
                                 Content = new PathIcon { Data = FindIcon("FolderOpenRegular"), Width = 20 }
                             }
@@ -279,7 +279,7 @@ namespace RalmeRex
             {
                 [Grid.RowProperty] = 3,
                 ColumnDefinitions = new ColumnDefinitions("Auto,Auto"),
-                [!Visual.IsVisibleProperty] = new Binding("IsValidating"),
+                [!Visual.IsVisibleProperty] = new Binding("IsProcessing"),
                 HorizontalAlignment = HorizontalAlignment.Left,
                 Margin = new Thickness(0, 20, 0, 0),
                 Children =
@@ -416,5 +416,33 @@ namespace RalmeRex
         {
             return new FuncDataTemplate(_ => true, (_, _) => build());
         }
+
+        // Column templates: the builders of Views/BulkMigrationWindow.axaml.cs and BulkMigration.axaml.cs
+        private Control BuildColumn1Header() => BuildSelectAllHeader();
+        private Control BuildColumn1Cell() => BuildSelectCell();
+        private Control BuildColumn2Cell() => BuildSourceCell();
+        private Control BuildColumn3Cell() => BuildTargetMailboxEditor();
+        private Control BuildColumn4Header() => BuildEmailsHeader();
+        private Control BuildColumn4Cell() => BuildEmailsCell();
+        private Control BuildColumn5Header() => BuildContactsHeader();
+        private Control BuildColumn5Cell() => BuildContactsCell();
+        private Control BuildColumn6Header() => BuildCalendarHeader();
+        private Control BuildColumn6Cell() => BuildCalendarCell();
+        private Control BuildColumn7Header() => BuildTasksHeader();
+        private Control BuildColumn7Cell() => BuildTasksCell();
+        private Control BuildColumn8Header() => BuildNotesHeader();
+        private Control BuildColumn8Cell() => BuildNotesCell();
+        private Control BuildColumn9Header() => BuildMigrateToHeader();
+        private Control BuildColumn9Cell() => (Control)XamlClosure_5.Build_16(null);
+        private Control BuildColumn10Header() => (Control)XamlClosure_5.Build_17(null);
+        private Control BuildColumn10Cell() => (Control)XamlClosure_5.Build_18(null);
+        private Control BuildColumn11Header() => (Control)XamlClosure_5.Build_19(null);
+        private Control BuildColumn11Cell() => (Control)XamlClosure_5.Build_20(null);
+        private Control BuildColumn12Header() => (Control)XamlClosure_5.Build_21(null);
+        private Control BuildColumn12Cell() => (Control)XamlClosure_5.Build_22(null);
+        private Control BuildColumn13Header() => (Control)XamlClosure_5.Build_23(null);
+        private Control BuildColumn13Cell() => (Control)XamlClosure_5.Build_24(null);
+        private Control BuildColumn14Header() => (Control)XamlClosure_5.Build_25(null);
+        private Control BuildColumn14Cell() => (Control)XamlClosure_5.Build_26(null);
     }
 }
