@@ -928,7 +928,7 @@ namespace RalmeRex.Helpers
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {
-                    tracker.MarkAsProcessed(entryId, "F");
+                    tracker.MarkAsProcessed(entryId, "F", archiveFolderId.UniqueId);
                     Interlocked.Increment(ref failed);
                     try { using (var logWriter = new StreamWriter(file.OstFileInfo.LogPath, true)) { logWriter.WriteLine($"{DateTime.Now} [ERROR] Migrating item '{mapi.Subject}': {ex.Message}"); } } catch { }
                 }

@@ -61,7 +61,7 @@ namespace RalmeRex.Helpers
         {
             var key = $"{info.Prefix}|{Path.GetFullPath(info.OstFilePath)}|{info.UserEmail}".ToLowerInvariant();
             var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..12];
-            var name = $"{Path.GetFileNameWithoutExtension(info.OstFilePath)}_{info.UserEmail}_{hash}";
+            var name = $"{(info.Prefix.StartsWith("P") ? "Graph" : "EWS")}_{Path.GetFileNameWithoutExtension(info.OstFilePath)}_{info.UserEmail}_{hash}";
             foreach (var c in Path.GetInvalidFileNameChars())
                 name = name.Replace(c, '_');
             return Path.Combine(HistoryRoot, name);

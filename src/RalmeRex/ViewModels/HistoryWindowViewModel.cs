@@ -31,7 +31,7 @@ public partial class HistoryWindowViewModel : ViewModelBase
         set => SetProperty(ref _isPageLoading, value);
     }
 
-    public ObservableCollection<HistoryInfo> HistoryCollection { get; set; }
+    public ObservableCollection<HistoryInfo> HistoryCollection { get; set; } = new();
 
     private ImmutableHashSet<string> TFolders = ImmutableHashSet.Create(StringComparer.OrdinalIgnoreCase, new[] { "Deleted Items", "Junk", "RSS Feeds", "Journal", "Archive Folders", "Conversation Action Settings", "Drafts", "Outbox", "Infected Items", "Infected", "Quarantine", "Recoverable Items", "Calendar Logging", "Junk E-Mail Quarantine", "Quarantine", "Conflicts", "Junk Email Validation", "Outbox", "Tasks", "Calendar", "Contacts", "Notes" });
 

@@ -34,6 +34,7 @@ namespace RalmeRex
             InitializeComponent();
             this.Closed += OnClosed;
             DataContext = new HistoryWindowViewModel();
+            viewModel = new ExportProgressViewModel([], string.Empty, Helpers.Enums.MailboxType.Primary, string.Empty);
         }
 
         private void OnClosed(object? sender, EventArgs e)
@@ -137,6 +138,7 @@ namespace RalmeRex
 
             if (!string.IsNullOrWhiteSpace(clientSecretLocal) && !string.IsNullOrWhiteSpace(clientIdLocal))
             {
+                viewModel.LogFilePath = history.LogFilePath; viewModel.TargetMailbox = viewModel.UserEmail = history.UserEmail;
                 var folderInfo = new DirectoryInfo(history.DbFolderPath);
                 try
                 {
@@ -216,6 +218,7 @@ namespace RalmeRex
 
             if (!string.IsNullOrWhiteSpace(clientSecretLocal) && !string.IsNullOrWhiteSpace(clientIdLocal))
             {
+                viewModel.LogFilePath = history.LogFilePath; viewModel.TargetMailbox = viewModel.UserEmail = history.UserEmail;
                 var folderInfo = new DirectoryInfo(history.DbFolderPath);
                 if (folderInfo.Name.StartsWith("Graph"))
                 {
