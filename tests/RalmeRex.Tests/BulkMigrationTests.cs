@@ -1,0 +1,231 @@
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using RalmeRex.Helpers.Enums;
+using RalmeRex.Models;
+using RalmeRex.Services;
+using RalmeRex.ViewModels;
+using Xunit;
+
+namespace RalmeRex.Tests;
+
+// J11 (bulk migration from a CSV) and J13 (migration history), begun behind the licence check: the licensing
+// stand-in refuses, so the program runs as a demo (App.IsDemo), and the tests make the windows' view models themselves.
+[Collection("StandIn")]
+public class BulkMigrationTests(StandInServer server)
+{
+    private static string NewFolder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "bulk-tests-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        return folder;
+    }
+
+    // A test archive under its own name (the log of each row is named after its archive).
+    private static string Archive(string folder, string name)
+    {
+        var path = Path.Combine(folder, name + ".olm");
+        File.Move(OlmTestArchive.Create(Path.Combine(folder, name)), path);
+        return path;
+    }
+
+    // What BulkMigrationWindow ("Browse CSV file", Next), BulkMicrosoftLoginWindow and BulkProgressWindow do with a CSV.
+    private static async Task<(BulkMigrationViewModel Rows, BulkProgressViewModel Progress)> RunCsvAsync(
+        string csv, string logFolder, MailboxType type, string subFolder, Credentials? credentials = null, bool mailOnly = false)
+    {
+        App.IsDemo = true;
+        var rows = new BulkMigrationViewModel { DestinationPath = logFolder };
+        await rows.LoadCsvAsync(csv);
+        credentials ??= new Credentials(0, "outlook.office365.com", StandInServer.Admin, StandInServer.TenantId, StandInServer.ClientId, StandInServer.ClientSecret);
+        foreach (var row in rows.CsvLines)
+        {
+            row.IsChecked = true;
+            row.SelectedMailboxType = type;
+            row.SubFolderName = subFolder;
+            row.Server = credentials.Server;
+            row.IsContact = row.IsCalendar = row.IsTask = row.IsNote = !mailOnly;
+            rows.BulkMigrationList.Add(row);
+        }
+
+        var progress = new BulkProgressViewModel(credentials, rows.BulkMigrationList, rows.DestinationPath);
+        var window = new BulkProgressWindow { DataContext = progress };
+        progress.TotalFiles = progress.MigrationJobs.Count;
+        foreach (var job in progress.MigrationJobs.ToList())
+            await progress.AddFileToDataGrid(job);
+        await window.ProcessFilesAsync(progress, CancellationToken.None);
+        return (rows, progress);
+    }
+
+    // The stand-in's listing of folder `name` and all below it.
+    private static string Under(string listing, string name)
+    {
+        var lines = listing.Split('\n');
+        var start = Array.FindIndex(lines, l => l.TrimStart().StartsWith($"[{name}]"));
+        if (start < 0)
+            return "";
+        static int Indent(string l) => l.Length - l.TrimStart().Length;
+        return string.Join('\n', lines.Skip(start + 1).TakeWhile(l => Indent(l) > Indent(lines[start])));
+    }
+
+    [AvaloniaFact]
+    public async Task A_csv_of_two_rows_puts_each_archive_in_its_own_mailbox()
+    {
+        var folder = NewFolder();
+        var sub = "Bulk " + Guid.NewGuid().ToString("N")[..8];
+        var csv = Path.Combine(folder, "mapping.csv");
+        File.WriteAllLines(csv, ["OLM File Path,Username",
+            $"{Archive(folder, "alpha")},{StandInServer.Admin}", $"{Archive(folder, "beta")},{StandInServer.Adele}"]);
+
+        var (rows, progress) = await RunCsvAsync(csv, folder, MailboxType.Primary, sub);
+
+        Assert.Equal(2, rows.CsvLines.Count);
+        Assert.Equal(2, progress.ProcessedFiles.Count);
+        Assert.All(progress.ProcessedFiles, f => Assert.Equal(Status.Completed, f.Status));
+        Assert.All(progress.ProcessedFiles, f => Assert.Contains("Migration completed.", File.ReadAllText(f.LogPath)));
+        foreach (var mailbox in new[] { StandInServer.Admin, StandInServer.Adele })
+        {
+            var landed = Under(await server.ListAsync(mailbox), sub);
+            Assert.Contains("Quarterly report", landed);
+            Assert.Contains("Project kickoff", landed);
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task A_row_naming_an_unknown_mailbox_fails_and_the_other_row_still_runs()
+    {
+        var folder = NewFolder();
+        var sub = "Bulk " + Guid.NewGuid().ToString("N")[..8];
+        const string unknown = "nobody@contoso.onmicrosoft.com";
+        var csv = Path.Combine(folder, "mapping.csv");
+        File.WriteAllLines(csv, [$"{Archive(folder, "gamma")},{unknown}", $"{Archive(folder, "delta")},{StandInServer.Adele}"]);
+
+        var (rows, progress) = await RunCsvAsync(csv, folder, MailboxType.Archive, sub);
+
+        // The window's own check before the run marks the row too.
+        var graph = Helpers.BulkGraphOfficeHelper.CreateGraphClient(StandInServer.ClientId, StandInServer.TenantId, StandInServer.ClientSecret);
+        var check = await new BulkMigrationInfo { PstFilePath = rows.CsvLines[0].PstFilePath, UserName = unknown }.IsValidAsync(graph);
+        Assert.False(check.Success);
+
+        var failed = Assert.Single(progress.ProcessedFiles, f => f.FileName == "gamma.olm");
+        Assert.Equal(Status.Failed, failed.Status);
+        Assert.NotEmpty(failed.Error);
+        Assert.Equal(Status.Completed, Assert.Single(progress.ProcessedFiles, f => f.FileName == "delta.olm").Status);
+        Assert.Contains("Quarterly report", Under(await server.ListAsync(StandInServer.Adele), sub));
+    }
+
+    // The stand-in on data of this test's own; throttleEvery > 0 refuses every N-th write (a forced failure).
+    private static async Task<(Process Process, string Url)> StartStandInAsync(string data, int throttleEvery)
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "RalmeRex.slnx")))
+            root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var url = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { Path.Combine(root, "stubs", "Office365StandIn", "bin", "Debug", "net10.0", "Office365StandIn.dll"),
+                     "--urls", url, "--data", data, "--throttle-every", throttleEvery.ToString(),
+                     "--cert", Environment.GetEnvironmentVariable("O365_STANDIN_CERT") ?? "/var/tmp/o365-standin/standin-cert.pfx" })
+            start.ArgumentList.Add(arg);
+        var process = Process.Start(start)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var http = new HttpClient();
+        for (int i = 0; i < 100; i++)
+        {
+            try { await http.GetAsync(url + "/standin/mailboxes"); break; }
+            catch (HttpRequestException) { await Task.Delay(200); }
+        }
+        Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", url);
+        return (process, url);
+    }
+
+    [AvaloniaFact]
+    public async Task The_history_lists_both_runs_with_their_counts_retries_the_failed_items_and_deletes_a_run()
+    {
+        var folder = NewFolder();
+        var data = Path.Combine(folder, "o365");
+        var sub = "Bulk " + Guid.NewGuid().ToString("N")[..8];
+        var csv = Path.Combine(folder, "mapping.csv");
+        File.WriteAllLines(csv, [$"{Archive(folder, "epsilon")},{StandInServer.Admin}", $"{Archive(folder, "zeta")},{StandInServer.Adele}"]);
+        // Saved as the login window saves it, so that the history's retry finds the secret again.
+        var credentials = new Credentials(0, "outlook.office365.com", StandInServer.Admin, StandInServer.TenantId, StandInServer.ClientId, StandInServer.ClientSecret);
+        credentials.Id = await new SettingsService().SaveCredentialsAsync(credentials);
+
+        // Five more mails in Inbox\Projects, so that its batch meets the refused writes.
+        foreach (var archive in new[] { "epsilon", "zeta" })
+        {
+            using var zip = ZipFile.Open(Path.Combine(folder, archive + ".olm"), ZipArchiveMode.Update);
+            var mail = zip.GetEntry("Accounts/tester@example.com/com.microsoft.__Messages/Inbox/Projects/message_00000.xml")!;
+            string xml;
+            using (var reader = new StreamReader(mail.Open()))
+                xml = reader.ReadToEnd();
+            for (int i = 1; i <= 5; i++)
+            {
+                using var writer = new StreamWriter(zip.CreateEntry(mail.FullName.Replace("00000", $"0000{i}")).Open());
+                writer.Write(xml);
+            }
+        }
+
+        var (throttled, _) = await StartStandInAsync(data, throttleEvery: 2);
+        BulkProgressViewModel progress;
+        try
+        {
+            (_, progress) = await RunCsvAsync(csv, folder, MailboxType.Primary, sub, credentials, mailOnly: true);
+        }
+        finally
+        {
+            throttled.Kill(entireProcessTree: true);
+            throttled.WaitForExit();
+            Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", server.BaseUrl);
+        }
+
+        var window = new HistoryWindow();
+        var history = (HistoryWindowViewModel)window.DataContext!;
+        await history.LoadHistoryData();
+        var runs = history.HistoryCollection.Where(h => h.OstFileName is "epsilon.olm" or "zeta.olm").ToList();
+        Assert.Equal(2, runs.Count);
+        foreach (var run in runs)
+        {
+            var file = progress.ProcessedFiles.Single(f => f.FileName == run.OstFileName);
+            Assert.Equal(file.ProcessedItems, run.SuccessCount);
+            Assert.True(run.TotalItems > 0);
+            Assert.Contains(run.UserEmail, new[] { StandInServer.Admin, StandInServer.Adele });
+        }
+        var retried = runs.OrderByDescending(r => r.FailedCount).First();
+        var failedBefore = retried.FailedCount;
+        Assert.True(failedBefore > 0, "every second write was refused, so some items failed");
+
+        // The retry button of the history window, against the same data served without refusals.
+        var (clean, cleanUrl) = await StartStandInAsync(data, throttleEvery: 0);
+        string listing;
+        try
+        {
+            typeof(HistoryWindow).GetMethod("RetryFailedButton_Click", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(window, [new Button { CommandParameter = retried }, new RoutedEventArgs()]);
+            for (int i = 0; i < 600 && retried.tracker != null; i++)
+                await Task.Delay(100);
+            using var http = new HttpClient();
+            listing = await http.GetStringAsync($"{cleanUrl}/standin/mailboxes/{retried.UserEmail}?format=text");
+        }
+        finally
+        {
+            clean.Kill(entireProcessTree: true);
+            Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", server.BaseUrl);
+        }
+        Assert.True(retried.FailedCount < failedBefore);
+        Assert.Equal(6, Under(Under(listing, sub), "Projects").Split('\n').Count(l => l.Contains("Project kickoff")));
+
+        await history.DeleteHistory(retried);
+        Assert.DoesNotContain(retried, history.HistoryCollection);
+        Assert.False(Directory.Exists(retried.DbFolderPath));
+    }
+}
