@@ -6,6 +6,8 @@ using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using RalmeRex.Helpers.Enums;
 using RalmeRex.Models;
 using RalmeRex.Services;
@@ -227,5 +229,31 @@ public class BulkMigrationTests(StandInServer server)
         await history.DeleteHistory(retried);
         Assert.DoesNotContain(retried, history.HistoryCollection);
         Assert.False(Directory.Exists(retried.DbFolderPath));
+    }
+}
+
+// The bulk window built in code shows each row of a loaded CSV with its options (BulkMigrationWindow's column builders).
+public class BulkMigrationWindowTests
+{
+    [AvaloniaFact]
+    public async Task The_bulk_window_shows_a_loaded_csv_row_with_its_options()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "bulk-window-" + Guid.NewGuid().ToString("N"));
+        var olm = OlmTestArchive.Create(folder);
+        var csv = Path.Combine(folder, "mapping.csv");
+        File.WriteAllLines(csv, ["OLM File Path,Username", $"{olm},{StandInServer.Admin}"]);
+        var owner = new Window();
+        owner.Show();
+        var window = new BulkMigrationWindow(owner);
+        window.Show();
+
+        await ((BulkMigrationViewModel)window.DataContext!).LoadCsvAsync(csv);
+        Dispatcher.UIThread.RunJobs();
+        window.UpdateLayout();
+
+        var grid = window.GetVisualDescendants().OfType<DataGrid>().Single();
+        Assert.Contains(olm, grid.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text));
+        Assert.Contains(StandInServer.Admin, grid.GetVisualDescendants().OfType<TextBox>().Select(t => t.Text));
+        Assert.Equal("Primary", grid.GetVisualDescendants().OfType<ComboBox>().Single().SelectedItem);
     }
 }

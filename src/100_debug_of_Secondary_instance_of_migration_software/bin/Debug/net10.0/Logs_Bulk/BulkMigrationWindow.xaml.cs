@@ -433,7 +433,8 @@ namespace RalmeRex
         private Control BuildColumn8Header() => BuildNotesHeader();
         private Control BuildColumn8Cell() => BuildNotesCell();
         private Control BuildColumn9Header() => BuildMigrateToHeader();
-        private Control BuildColumn9Cell() => (Control)XamlClosure_5.Build_16(null);
+        // its StaticResource (MailboxTypeToStringConverter) is looked up from the application's resources
+        private Control BuildColumn9Cell() => (Control)XamlClosure_5.Build_16(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null));
         private Control BuildColumn10Header() => (Control)XamlClosure_5.Build_17(null);
         private Control BuildColumn10Cell() => (Control)XamlClosure_5.Build_18(null);
         private Control BuildColumn11Header() => (Control)XamlClosure_5.Build_19(null);
