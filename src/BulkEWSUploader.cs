@@ -160,7 +160,7 @@ namespace RalmeRex.Helpers
                     if (attempt > maxRetries) return false;
                     try
                     {
-                        helper.RefreshOAuthCredentialsAsync(service, forceRefresh: true).GetAwaiter().GetResult();
+                        helper.RefreshOAuthCredentialsAsync(service, force: true).GetAwaiter().GetResult();
                     }
                     catch { }
                     return true;
@@ -238,7 +238,7 @@ namespace RalmeRex.Helpers
                 {
                     attempt++;
                     if (attempt > maxRetries) throw;
-                    try { await ewsHelper.RefreshOAuthCredentialsAsync(service, forceRefresh: true); } catch { }
+                    try { await ewsHelper.RefreshOAuthCredentialsAsync(service, force: true); } catch { }
                     await Task.Delay(ComputeDelay(null, attempt, baseDelayMs), token);
                     continue;
                 }
@@ -928,7 +928,7 @@ namespace RalmeRex.Helpers
                 catch (OperationCanceledException) { throw; }
                 catch (Exception ex)
                 {
-                    tracker.MarkAsProcessed(entryId, "F");
+                    tracker.MarkAsProcessed(entryId, "F", archiveFolderId.UniqueId);
                     Interlocked.Increment(ref failed);
                     try { using (var logWriter = new StreamWriter(file.OstFileInfo.LogPath, true)) { logWriter.WriteLine($"{DateTime.Now} [ERROR] Migrating item '{mapi.Subject}': {ex.Message}"); } } catch { }
                 }
