@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Avalonia.Styling;
 using RalmeRex.Helpers;
 using Xunit;
@@ -14,7 +15,8 @@ public class HelperTests
         Assert.Equal(new DateTime(2026, 12, 7), new DateTime(2026, 12, 13).StartOfWeek(DayOfWeek.Monday));
     }
 
-    [Fact]
+    // Brushes belong to Avalonia's UI thread: run where the headless App runs.
+    [AvaloniaFact]
     public void A_sender_keeps_its_colour_and_the_dark_theme_lightens_it()
     {
         var mapper = new EmailColorMapper();

@@ -4,6 +4,11 @@ using Xunit;
 
 namespace RalmeRex.Tests;
 
+// app.db and settings.json are shared with the tests that open archives and save connections: run alone.
+[CollectionDefinition("Settings", DisableParallelization = true)]
+public class SettingsCollection;
+
+[Collection("Settings")]
 public class SettingsServiceTests
 {
     [Fact]
