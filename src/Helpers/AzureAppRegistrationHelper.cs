@@ -111,7 +111,7 @@ public class AzureAppRegistrationHelper
 
         var graphClient = new GraphServiceClient(credential, [
             "https://graph.microsoft.com/.default"
-        ]);
+        ], MicrosoftEndpoints.Graph);
 
         // Discover tenant from /organization.
         var organization = await graphClient.Organization.GetAsync(req =>
@@ -279,7 +279,7 @@ public class AzureAppRegistrationHelper
         try
         {
             var cca = ConfidentialClientApplicationBuilder.Create(clientId)
-                .WithAuthority($"https://login.microsoftonline.com/{tenantId}", true)
+                .WithAuthority(MicrosoftEndpoints.Authority(tenantId), true).WithInstanceDiscovery(!MicrosoftEndpoints.IsLocal)
                 .WithClientSecret(clientSecret)
                 .Build();
 

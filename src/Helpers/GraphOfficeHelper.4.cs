@@ -15,7 +15,12 @@ namespace RalmeRex.Helpers
 {
     public partial class GraphOfficeHelper : IDisposable
     {
-        private async Task ProduceFailedMessagesAsync()
+        private async Task RetryFailedMessagesAsync(Aspose.Email.Storage.Olm.OlmStorage olm, IncrementalHelper tracker, List<(string entryId, string folderId)> failedEntries, HistoryInfo history, int batchMaxRequests, int batchMaxBytes, CancellationToken token)
+        {
+        string folderName;
+        await Task.WhenAll(ProduceFailedMessagesAsync(), ConsumerLoop(null));
+
+        async Task ProduceFailedMessagesAsync()
         {
             int retryIndex = 0;
 
@@ -110,7 +115,7 @@ namespace RalmeRex.Helpers
             }
         }
 
-        private async Task ConsumerLoop(SemaphoreSlim uploadLimit)
+        async Task ConsumerLoop(SemaphoreSlim uploadLimit)
         {
             var batchList = new List<(
                 MapiMessage msg,
@@ -162,7 +167,7 @@ namespace RalmeRex.Helpers
             await FlushBatch();
         }
 
-        private async Task<string> GetOrCreateFolderAsync(string parentFolderId, string folderName)
+        async Task<string> GetOrCreateFolderAsync(string parentFolderId, string folderName)
         {
             string escaped = folderName.Replace("'", "''");
 
@@ -181,5 +186,6 @@ namespace RalmeRex.Helpers
 
             return await CreateCustomFolder(folderName, parentFolderId).ConfigureAwait(false);
         }
+    }
     }
 }

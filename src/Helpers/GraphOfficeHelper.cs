@@ -43,7 +43,7 @@ namespace RalmeRex.Helpers
             string folderDisplayName = preparedBatch[0].folderName;
         try
         {
-                var batchRequestContentCollection = new BatchRequestContentCollection(_graphClient.RequestAdapter, maxRequests: GraphBatchMaxRequests);
+                var batchRequestContentCollection = new BatchRequestContentCollection(_graphClient.RequestAdapter, GraphBatchMaxRequests);
 
                 var requestIdToContext = new Dictionary<string, (MapiMessage mapi, int estimatedBytes, string entryId, string folderId, string folderName, int index, int attempt)>(preparedBatch.Count);
                 var requestIdToHasAttachments = new Dictionary<string, bool>(preparedBatch.Count);
@@ -69,7 +69,7 @@ namespace RalmeRex.Helpers
         {
                 batchResponse = await ExecuteWithRetryAsync(
                     () => _graphClient.Batch.PostAsync(batchRequestContentCollection, cancellationToken: token),
-                    operationName: "PostBatchRequest",
+                    operation: "PostBatchRequest",
                     token: token
                 ).ConfigureAwait(false);
         }
@@ -90,7 +90,7 @@ namespace RalmeRex.Helpers
         {
                 statusCodes = await ExecuteWithRetryAsync(
                     () => batchResponse.GetResponsesStatusCodesAsync(),
-                    operationName: "FetchBatchStatusCodes",
+                    operation: "FetchBatchStatusCodes",
                     token: token
                 ).ConfigureAwait(false);
         }
@@ -140,7 +140,7 @@ namespace RalmeRex.Helpers
                 {
                     messageResponse = await ExecuteWithRetryAsync(
                         () => batchResponse.GetResponseByIdAsync<Message>(requestId),
-                        operationName: "FetchMessageByReqId",
+                        operation: "FetchMessageByReqId",
                         token: token
                     ).ConfigureAwait(false);
                 }
@@ -383,7 +383,7 @@ namespace RalmeRex.Helpers
 
                     await ExecuteWithRetryAsync(
                         () => _graphClient.Users[viewModel.TargetMailbox].Messages[messageId].Attachments.PostAsync(fileAttachment, requestConfiguration: default, cancellationToken: token),
-                        operationName: "UploadSmallAttachment", token: token
+                        operation: "UploadSmallAttachment", token: token
                     ).ConfigureAwait(false);
 
                     return true; 
@@ -403,7 +403,7 @@ namespace RalmeRex.Helpers
                                     requestConfig.QueryParameters.Select = new[] { "id", "changeKey" };
 
                                 }, default),
-                                operationName: "RefreshMessageAfter412_Small", token: token
+                                operation: "RefreshMessageAfter412_Small", token: token
                             ).ConfigureAwait(false);
 
                             messageId = refreshed?.Id ?? messageId;
@@ -470,7 +470,7 @@ namespace RalmeRex.Helpers
 
                     await ExecuteWithRetryAsync(
                         () => _graphClient.Users[userEmail].Messages[messageId].Attachments.PostAsync(fileAttachment, requestConfiguration: default, cancellationToken: token),
-                        operationName: "UploadSmallAttachment", token: token
+                        operation: "UploadSmallAttachment", token: token
                     ).ConfigureAwait(false);
 
                     return true;
@@ -490,7 +490,7 @@ namespace RalmeRex.Helpers
                                     requestConfig.QueryParameters.Select = new[] { "id", "changeKey" };
 
                                 }, default),
-                                operationName: "RefreshMessageAfter412_Small", token: token
+                                operation: "RefreshMessageAfter412_Small", token: token
                             ).ConfigureAwait(false);
 
                             messageId = refreshed?.Id ?? messageId;

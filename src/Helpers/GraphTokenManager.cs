@@ -16,7 +16,7 @@ namespace RalmeRex.Helpers
         {
             _app = ConfidentialClientApplicationBuilder
                                             .Create(clientId)
-                                            .WithAuthority($"https://login.microsoftonline.com/{tenantId}")
+                                            .WithAuthority(MicrosoftEndpoints.Authority(tenantId)).WithInstanceDiscovery(!MicrosoftEndpoints.IsLocal)
                                             .WithClientSecret(clientSecret)
                                             .Build();
 

@@ -347,7 +347,7 @@ namespace RalmeRex
 
             var ewsService = new Microsoft.Exchange.WebServices.Data.ExchangeService
             {
-                Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx"),
+                Url = MicrosoftEndpoints.Ews("https://outlook.office365.com/EWS/Exchange.asmx"),
                 Credentials = new Microsoft.Exchange.WebServices.Data.OAuthCredentials(accessToken)
             };
 

@@ -20,7 +20,7 @@ public class EWSTokenManager : IDisposable
             _app = ConfidentialClientApplicationBuilder
                 .Create(clientId)
                 .WithClientSecret(clientSecret)
-                .WithAuthority($"https://login.microsoftonline.com/{tenantId}", true)
+                .WithAuthority(MicrosoftEndpoints.Authority(tenantId), true).WithInstanceDiscovery(!MicrosoftEndpoints.IsLocal)
                 .Build();
             _scopes = scopes;
         }

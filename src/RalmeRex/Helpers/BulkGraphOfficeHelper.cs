@@ -164,7 +164,7 @@ namespace RalmeRex.Helpers
             httpClient.Timeout = TimeSpan.FromMinutes(30);
             httpClient.DefaultRequestHeaders.Accept.Clear();
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            return new GraphServiceClient(httpClient, _credentials, scopes);
+            return new GraphServiceClient(httpClient, _credentials, scopes, MicrosoftEndpoints.Graph);
         }
         private static async Task<T> ExecuteWithRetryAsync<T>(Func<Task<T>> action, string operation, Sys.Threading.CancellationToken token, int maxRetries = DefaultMaxRetries)
         {
@@ -318,7 +318,7 @@ namespace RalmeRex.Helpers
 
             _ewsService = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
             {
-                Url = new System.Uri("https://outlook.office365.com/EWS/Exchange.asmx"),
+                Url = MicrosoftEndpoints.Ews("https://outlook.office365.com/EWS/Exchange.asmx"),
                 Credentials = new OAuthCredentials(token1),
                 ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, file.MigrationInfo.UserName)
             };
@@ -1392,7 +1392,7 @@ namespace RalmeRex.Helpers
             if (mapi.Attachments == null || mapi.Attachments.Count == 0)
                 return;
 
-            var url = $"https://graph.microsoft.com/v1.0/users/{file.MigrationInfo.UserName}/contacts/{contactId}/attachments";
+            var url = $"{MicrosoftEndpoints.Graph}/users/{file.MigrationInfo.UserName}/contacts/{contactId}/attachments";
 
             foreach (var attachment in mapi.Attachments)
             {

@@ -193,7 +193,7 @@ namespace RalmeRex.Helpers
             if (mapi.Attachments == null || mapi.Attachments.Count == 0)
                 return;
 
-            var url = "https://graph.microsoft.com/v1.0/users/" + viewModel.TargetMailbox + "/contacts/" + contactId + "/attachments";
+            var url = MicrosoftEndpoints.Graph + "/users/" + viewModel.TargetMailbox + "/contacts/" + contactId + "/attachments";
             foreach (var attachment in mapi.Attachments)
             {
                 try
@@ -341,7 +341,7 @@ namespace RalmeRex.Helpers
                     {
                         try
                         {
-                            foreach (var msg in OlmFolder.GetContacts())
+                            foreach (var msg in OlmFolder.EnumerateMapiMessages())
                             {
                                 token.ThrowIfCancellationRequested();
                                 if (msg == null) continue;
@@ -381,7 +381,7 @@ namespace RalmeRex.Helpers
                                 contactBuffer.Add((item.contact, item.entryId, item.folderDisplayName));
                                 if (contactBuffer.Count >= 10)
                                 {
-                                    var (batchSuccess, batchFailed) = await MigrateContactsBatch(new List<(MapiMessage contact, string entryId, string folderDisplayName)>(contactBuffer), tracker, token);
+                                    var (batchSuccess, batchFailed) = await MigrateBatch(contactBuffer.Select(c => (c.contact, c.entryId)).ToList(), OlmFolder.Name, targetFolderId, tracker, token);
                                     success += batchSuccess;
                                     failed += batchFailed;
                                     contactBuffer.Clear();
@@ -390,7 +390,7 @@ namespace RalmeRex.Helpers
 
                             if (contactBuffer.Count > 0)
                             {
-                                var (batchSuccess, batchFailed) = await MigrateContactsBatch(new List<(MapiMessage contact, string entryId, string folderDisplayName)>(contactBuffer), tracker, token);
+                                var (batchSuccess, batchFailed) = await MigrateBatch(contactBuffer.Select(c => (c.contact, c.entryId)).ToList(), OlmFolder.Name, targetFolderId, tracker, token);
                                 success += batchSuccess;
                                 failed += batchFailed;
                                 contactBuffer.Clear();

@@ -41,7 +41,7 @@ namespace RalmeRex.Helpers
         public ExportProgressViewModel viewModel;
         private GraphServiceClient _graphClient;
         private static Azure.Core.TokenCredential _credentials;
-        private Channel<(MapiMessage, int, string, string, string,int,int)> ChannelGlobal;
+        private Channel<(MapiMessage Message, int size, string EntryId, string GraphFolderId, string GraphFolderName, int MessageIndex, int RetryCount)> ChannelGlobal;
 
         private void Log(string message)
         {
@@ -63,7 +63,7 @@ namespace RalmeRex.Helpers
         private readonly object _logSync = new();
 
         public MigrationConfig _config { get; set; } = new MigrationConfig();
-        private readonly ConcurrentQueue<(MapiMessage, int, string, string, string,int,int)> _retryQueue = new();
+        private readonly ConcurrentQueue<(MapiMessage Message, int size, string EntryId, string GraphFolderId, string GraphFolderName, int MessageIndex, int RetryCount)> _retryQueue = new();
 
         public GraphOfficeHelper(GraphServiceClient client, MigrationConfig config, ExportProgressViewModel vm)
         {
@@ -89,9 +89,9 @@ namespace RalmeRex.Helpers
 
                     return await action().ConfigureAwait(false);
                 }
-                catch (ServiceException svcEx) when (IsTransient(svcEx) && attempt < maxRetries)
+                catch (ServiceException svcEx) when (ShouldRetry<T>(svcEx) && attempt < maxRetries)
                 {
-                    var wait = GetRetryAfterDelay(svcEx, attempt);
+                    var wait = GetRetryDelay(svcEx, attempt);
                     // If we're offline, just wait for reconnect instead of hammering the network.
                     if (!ConnectivityHelper.IsOnline)
                     {
@@ -143,7 +143,7 @@ namespace RalmeRex.Helpers
             httpClient.DefaultRequestHeaders.Accept.Add(
                 new MediaTypeWithQualityHeaderValue("application/json"));
 
-            var client = new GraphServiceClient(httpClient,  _credentials, scopes);
+            var client = new GraphServiceClient(httpClient,  _credentials, scopes, MicrosoftEndpoints.Graph);
             return client;
         }
 
@@ -361,7 +361,7 @@ namespace RalmeRex.Helpers
                 var ewsToken = await ewsHelper.GetTokenAsync();
                 var ewsService = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
                 {
-                    Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx")
+                    Url = MicrosoftEndpoints.Ews("https://outlook.office365.com/EWS/Exchange.asmx")
                 };
                 ewsService.Credentials = new OAuthCredentials(ewsToken);
                 ewsService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, viewModel.TargetMailbox);
@@ -450,7 +450,7 @@ namespace RalmeRex.Helpers
                 var ewsToken = await ewsHelper.GetTokenAsync();
                 var ewsService = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
                 {
-                    Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx")
+                    Url = MicrosoftEndpoints.Ews("https://outlook.office365.com/EWS/Exchange.asmx")
                 };
                 ewsService.Credentials = new OAuthCredentials(ewsToken);
                 ewsService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, viewModel.TargetMailbox);
@@ -537,7 +537,7 @@ namespace RalmeRex.Helpers
                 var ewsToken = await ewsHelper.GetTokenAsync();
                 var ewsService = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
                 {
-                    Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx")
+                    Url = MicrosoftEndpoints.Ews("https://outlook.office365.com/EWS/Exchange.asmx")
                 };
                 ewsService.Credentials = new OAuthCredentials(ewsToken);
                 ewsService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, viewModel.TargetMailbox);
@@ -625,7 +625,7 @@ namespace RalmeRex.Helpers
                 var ewsToken = await ewsHelper.GetTokenAsync();
                 var ewsService = new ExchangeService(ExchangeVersion.Exchange2013_SP1)
                 {
-                    Url = new Uri("https://outlook.office365.com/EWS/Exchange.asmx")
+                    Url = MicrosoftEndpoints.Ews("https://outlook.office365.com/EWS/Exchange.asmx")
                 };
                 ewsService.Credentials = new OAuthCredentials(ewsToken);
                 ewsService.ImpersonatedUserId = new ImpersonatedUserId(ConnectingIdType.SmtpAddress, viewModel.TargetMailbox);

@@ -258,7 +258,7 @@ public partial class ProgressWindow : Window
         string accessToken = await ewsHelper.GetTokenAsync();
         ExchangeService ewsService = new ExchangeService
         {
-            Url = new Uri("https://" + viewModel.Server + "/EWS/Exchange.asmx")
+            Url = MicrosoftEndpoints.Ews("https://" + viewModel.Server + "/EWS/Exchange.asmx")
         };
         ewsService.Credentials = new OAuthCredentials(accessToken);
         await Dispatcher.UIThread.InvokeAsync(() =>
@@ -407,7 +407,7 @@ public partial class ProgressWindow : Window
                 var accessToken = await ewsHelper.GetTokenAsync();
                 var ewsService = new ExchangeService
                 {
-                    Url = new Uri("https://" + viewModel.Server + "/EWS/Exchange.asmx")
+                    Url = MicrosoftEndpoints.Ews("https://" + viewModel.Server + "/EWS/Exchange.asmx")
                 };
                 ewsService.Credentials = new OAuthCredentials(accessToken);
 
@@ -445,7 +445,7 @@ public partial class ProgressWindow : Window
                 var accessToken = await ewsHelper.GetTokenAsync();
                 var ewsService = new ExchangeService
                 {
-                    Url = new Uri("https://" + viewModel.Server + "/EWS/Exchange.asmx")
+                    Url = MicrosoftEndpoints.Ews("https://" + viewModel.Server + "/EWS/Exchange.asmx")
                 };
                 ewsService.Credentials = new OAuthCredentials(accessToken);
 

@@ -154,7 +154,7 @@ namespace RalmeRex
                     {
                         EWSOfficeHelper eWSOfficeHelper = new EWSOfficeHelper(clientIdLocal, resolvedTenant, clientSecretLocal, null, viewModel);
                         var accessToken = await eWSOfficeHelper.GetTokenAsync();
-                        var exchangeService = new ExchangeService { Url = new Uri($"https://{server}/EWS/Exchange.asmx") };
+                        var exchangeService = new ExchangeService { Url = MicrosoftEndpoints.Ews($"https://{server}/EWS/Exchange.asmx") };
                         exchangeService.Credentials = new OAuthCredentials(accessToken);
                         eWSOfficeHelper.ConfigureExchangeService(exchangeService, history.UserEmail);
                         using FileStream ostFileStream = new FileStream(history.OstFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
