@@ -317,6 +317,7 @@ public partial class ExportWindow : Window
 
     private void PrimaryRadioButton_Checked(object? sender, RoutedEventArgs e)
     {
+        if (sender is RadioButton { IsChecked: not true }) return;
         checkArchive.IsChecked = false;
         rbtnArchive.IsChecked = false;
         ArchiveText.Text = "";
@@ -327,6 +328,7 @@ public partial class ExportWindow : Window
     }
     private void ArchiveRadioButton_Checked(object? sender, RoutedEventArgs e)
     {
+        if (sender is RadioButton { IsChecked: not true }) return;
         checkPrimary.IsChecked = false;
         rbtnPrimary.IsChecked = false;
         PrimaryText.Text = "";
@@ -348,6 +350,7 @@ public partial class ExportWindow : Window
 
     private void GroupRadioButton_Checked(object? sender, RoutedEventArgs e)
     {
+        if (sender is RadioButton { IsChecked: not true }) return;
         checkPrimary.IsChecked = false;
         rbtnPrimary.IsChecked = false;
         PrimaryText.Text = "";
