@@ -18,8 +18,12 @@ public class MigrateTests(StandInServer server)
     {
         folder ??= Path.Combine(Path.GetTempPath(), "migrate-" + Guid.NewGuid().ToString("N"));
         var olm = File.Exists(Path.Combine(folder, "test.olm")) ? Path.Combine(folder, "test.olm") : OlmTestArchive.Create(folder);
-        var export = new ExportWindowViewModel(new ObservableCollection<string> { olm });
-        var vm = new ExportProgressViewModel(export.Nodes, folder, mailbox, incremental, "", false,
+        // ExportWindowViewModel is internal: created as ExportWindow's caller creates it, through reflection.
+        var type = typeof(ExportProgressViewModel).Assembly.GetType("RalmeRex.ViewModels.ExportWindowViewModel")!;
+        var export = Activator.CreateInstance(type, new ObservableCollection<string> { olm })!;
+        var nodes = (ObservableCollection<RalmeRex.Models.TreeNode>)type.GetProperty("Nodes")!.GetValue(export)!;
+        CheckAll(nodes); // the user ticks the folders in ExportWindow's tree
+        var vm = new ExportProgressViewModel(nodes, folder, mailbox, incremental, "", false,
             true, true, true, true, true, null, null)
         {
             TargetMailbox = target,
@@ -30,6 +34,15 @@ public class MigrateTests(StandInServer server)
             Server = "outlook.office365.com",
         };
         return vm;
+    }
+
+    private static void CheckAll(IEnumerable<RalmeRex.Models.TreeNode> nodes)
+    {
+        foreach (var node in nodes)
+        {
+            node.IsChecked = true;
+            CheckAll(node.Nodes);
+        }
     }
 
     private static async Task<ProgressWindow> RunAsync(ExportProgressViewModel vm)

@@ -297,7 +297,7 @@ namespace RalmeRex.Helpers
                         continue;
 
                     var folder = olm.GetFolder(subNode.EntryIdString);
-                    var folderNameLower = folder?.Name.ToLower();
+                    var folderNameLower = folder?.Name.ToLower().Replace("address book", "contacts"); // an .olm keeps its contacts in "Address Book"
 
                     if (IsSystemFolder(folderNameLower))
                         continue;
