@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using RalmeRex.Helpers;
@@ -95,5 +96,102 @@ public class MigrateTests(StandInServer server)
         var listing = await server.ListAsync(StandInServer.Admin);
         foreach (var expected in new[] { "Quarterly report", "Project kickoff", "Re: Lunch?" })
             Assert.Contains(expected, listing);
+    }
+
+    [AvaloniaFact]
+    public async Task Demo_run_migrates_at_most_20_items_of_a_folder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "migrate-" + Guid.NewGuid().ToString("N"));
+        var olm = OlmTestArchive.Create(folder);
+        using (var zip = System.IO.Compression.ZipFile.Open(olm, System.IO.Compression.ZipArchiveMode.Update))
+        {
+            var inbox = "Accounts/tester@example.com/com.microsoft.__Messages/Inbox/";
+            string xml;
+            using (var reader = new StreamReader(zip.GetEntry(inbox + "message_00001.xml")!.Open()))
+                xml = reader.ReadToEnd();
+            for (int i = 2; i < 25; i++)
+                using (var writer = new StreamWriter(zip.CreateEntry($"{inbox}message_{i:00000}.xml").Open()))
+                    writer.Write(xml);
+        }
+        var vm = Prepare(MailboxType.Primary, StandInServer.Lee, false, folder);
+        foreach (var root in vm.Nodes)
+            foreach (var node in root.Nodes)
+                node.IsChecked = node.Name == "Inbox";
+
+        App.IsDemo = true; // a demo licence, as MainWindow sets it
+        try { await RunAsync(vm); }
+        finally { App.IsDemo = false; }
+
+        Assert.Contains("[Inbox] 20 item(s)", await server.ListAsync(StandInServer.Lee));
+    }
+
+    [AvaloniaFact]
+    public async Task Picked_messages_land_in_the_named_folder()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "migrate-" + Guid.NewGuid().ToString("N"));
+        using var storage = new Aspose.Email.Storage.Olm.OlmStorage(OlmTestArchive.Create(folder));
+        var picked = storage.GetFolder("Inbox", true).EnumerateMapiMessages().ToList();
+        var vm = new ExportProgressViewModel(picked, folder, MailboxType.Primary, "Picked")
+        {
+            TargetMailbox = StandInServer.Admin,
+            TenantId = StandInServer.TenantId,
+            ClientId = StandInServer.ClientId,
+            ClientSecret = StandInServer.ClientSecret,
+        };
+
+        var window = await RunAsync(vm);
+
+        Assert.Equal(DialogResult.Ok, window.Result);
+        var listing = await server.ListAsync(StandInServer.Admin);
+        Assert.Contains("[Picked] 2 item(s)", listing);
+    }
+
+    // J12: manual tenant/client/secret in MicrosoftLoginWindow is checked against the tenant and saved (app.db + credential
+    // store); a saved connection is used again from the list, and deleted from it.
+    [AvaloniaFact]
+    public async Task Connection_is_validated_saved_used_and_deleted()
+    {
+        var secret = new string('s', 40);
+        var window = new RalmeRex.Views.MicrosoftLoginWindow();
+        window.Show();
+        var vm = (ServerLoginWindowViewModel)window.DataContext!;
+        window.FindControl<Avalonia.Controls.RadioButton>("ManualLoginRadio")!.IsChecked = true;
+        Click(window, "LoginMode_Checked", window.FindControl<Avalonia.Controls.RadioButton>("ManualLoginRadio")!);
+        window.FindControl<Avalonia.Controls.TextBox>("EmailTxt")!.Text = StandInServer.Admin;
+        window.FindControl<Avalonia.Controls.TextBox>("TenantTxt")!.Text = StandInServer.TenantId;
+        window.FindControl<Avalonia.Controls.TextBox>("ClientTxt")!.Text = StandInServer.ClientId;
+        window.FindControl<Avalonia.Controls.TextBox>("ClientSecretTxt")!.Text = secret;
+        Click(window, "LoginButton_Click", window.FindControl<Avalonia.Controls.Button>("LoginButton")!);
+        await Until(() => vm.IsLoggedIn);
+        window.Close();
+
+        var settings = new RalmeRex.Services.SettingsService();
+        var saved = (await settings.GetSavedCredentialsListAsync()).Single(c => c.ClientId == StandInServer.ClientId && c.Username == StandInServer.Admin);
+        Assert.Equal(secret, saved.ClientSecret);
+
+        var again = new RalmeRex.Views.MicrosoftLoginWindow();
+        again.Show();
+        var againVm = (ServerLoginWindowViewModel)again.DataContext!;
+        Click(again, "UseSavedCredentialsItem_Click", new Avalonia.Controls.Button { DataContext = saved });
+        await Until(() => againVm.IsLoggedIn);
+        Assert.Equal(secret, again.Credentials!.ClientSecret);
+
+        Click(again, "DeleteSavedCredentialsItem_Click", new Avalonia.Controls.Button { DataContext = saved });
+        await Until(async () => !(await settings.GetSavedCredentialsListAsync()).Any(c => c.Id == saved.Id));
+        Assert.False(CredentialManagerHelper.TryGetCredential(saved.Id, out _, out _));
+        again.Close();
+    }
+
+    private static void Click(object window, string handler, object sender) =>
+        window.GetType().GetMethod(handler, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(window, [sender, new Avalonia.Interactivity.RoutedEventArgs()]);
+
+    private static Task Until(Func<bool> done) => Until(() => Task.FromResult(done()));
+
+    private static async Task Until(Func<Task<bool>> done)
+    {
+        for (int i = 0; i < 200 && !await done(); i++)
+            await Task.Delay(50);
+        Assert.True(await done());
     }
 }

@@ -341,7 +341,7 @@ namespace RalmeRex.Helpers
                     {
                         try
                         {
-                            foreach (var msg in OlmFolder.EnumerateMapiMessages())
+                            foreach (var msg in OlmFolder.EnumerateMapiMessages().Take(App.IsDemo ? GraphBatchMaxRequests : int.MaxValue))
                             {
                                 token.ThrowIfCancellationRequested();
                                 if (msg == null) continue;
