@@ -76,7 +76,7 @@ public class MigrateTests(StandInServer server)
 
         var listing = await server.ListAsync(StandInServer.Adele);
         foreach (var expected in new[] { "Inbox", "Projects", "Sent Items", "Quarterly report", "report.txt", "Lunch?",
-                     "Project kickoff", "Re: Lunch?" })
+                     "Project kickoff", "Re: Lunch?", "Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password" })
             Assert.Contains(expected, listing);
         Assert.True(File.Exists(vm.LogFilePath));
         Assert.True(Directory.Exists(IncrementalHelper.HistoryRoot));
@@ -94,8 +94,12 @@ public class MigrateTests(StandInServer server)
         Assert.Equal(DialogResult.Ok, window.Result);
 
         var listing = await server.ListAsync(StandInServer.Admin);
-        foreach (var expected in new[] { "Quarterly report", "Project kickoff", "Re: Lunch?" })
+        // The archive receives every item through EwsUploader.UploadMailAsync, each as MIME (attachments inside).
+        foreach (var expected in new[] { "In-Place Archive", "Projects", "Quarterly report", "Lunch?", "Project kickoff",
+                     "Re: Lunch?", "Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password" })
             Assert.Contains(expected, listing);
+        Assert.Contains(Directory.EnumerateFiles(server.DataFolder, "*.eml", SearchOption.AllDirectories).Where(f => f.Contains(StandInServer.Admin)),
+            eml => File.ReadAllText(eml).Contains("report.txt"));
     }
 
     [AvaloniaFact]
@@ -133,7 +137,7 @@ public class MigrateTests(StandInServer server)
         var picked = storage.GetFolder("Inbox", true).EnumerateMapiMessages().ToList();
         var vm = new ExportProgressViewModel(picked, folder, MailboxType.Primary, "Picked")
         {
-            TargetMailbox = StandInServer.Admin,
+            TargetMailbox = StandInServer.Lee,
             TenantId = StandInServer.TenantId,
             ClientId = StandInServer.ClientId,
             ClientSecret = StandInServer.ClientSecret,
@@ -142,8 +146,7 @@ public class MigrateTests(StandInServer server)
         var window = await RunAsync(vm);
 
         Assert.Equal(DialogResult.Ok, window.Result);
-        var listing = await server.ListAsync(StandInServer.Admin);
-        Assert.Contains("[Picked] 2 item(s)", listing);
+        Assert.Contains("[Picked] 2 item(s)", await server.ListAsync(StandInServer.Lee));
     }
 
     // J12: manual tenant/client/secret in MicrosoftLoginWindow is checked against the tenant and saved (app.db + credential
