@@ -29,8 +29,26 @@ namespace RalmeRex.Helpers
         }
         private readonly LogHelper _logHelper = new();
 
+        // The target mailbox's mail folders: a failed message keeps the id of the folder it was to go to.
         private sealed record GraphFolder(string Path, string Id);
-        private readonly List<GraphFolder> _folders = new();
+        private List<GraphFolder>? _mailboxFolders;
+        private List<GraphFolder> _folders => _mailboxFolders ??= LoadMailFolders(null);
+
+        private List<GraphFolder> LoadMailFolders(string? parentId)
+        {
+            var folders = new List<GraphFolder>();
+            var mailbox = _graphClient.Users[viewModel.TargetMailbox];
+            var page = (parentId == null
+                ? mailbox.MailFolders.GetAsync(c => c.QueryParameters.Top = 999)
+                : mailbox.MailFolders[parentId].ChildFolders.GetAsync(c => c.QueryParameters.Top = 999)).GetAwaiter().GetResult();
+            foreach (var folder in page?.Value ?? new List<MailFolder>())
+            {
+                folders.Add(new GraphFolder(folder.Id!, folder.Id!));
+                if (folder.ChildFolderCount > 0)
+                    folders.AddRange(LoadMailFolders(folder.Id));
+            }
+            return folders;
+        }
 
         private sealed class FolderBatch
         {
@@ -46,10 +64,14 @@ namespace RalmeRex.Helpers
                 .PostAsync(new CreateUploadSessionPostRequestBody { AttachmentItem = attachmentItem });
         }
 
-        // Messages with their entry ids, for one target folder.
-        private System.Threading.Tasks.Task<(int success, int failed)> MigrateBatch(List<(MapiMessage message, string entryId)> messages, string folderName, string targetFolderId, IncrementalHelper tracker, CancellationToken token)
+        // Messages with their entry ids, for one target folder; without one (a retry), each goes to the folder its failure was recorded with.
+        private async System.Threading.Tasks.Task<(int success, int failed)> MigrateBatch(List<(MapiMessage message, string entryId)> messages, string folderName, string targetFolderId, IncrementalHelper tracker, CancellationToken token)
         {
-            return MigrateBatch(messages.Select((m, i) => (m.message, EstimateMessageRequestSize(m.message), m.entryId, targetFolderId, folderName, i, 0)).ToList(), tracker, token);
+            var failedFolders = string.IsNullOrEmpty(targetFolderId) ? tracker.EnumerateFailedEntries().ToDictionary(f => f.entryId, f => f.folderInfo) : null;
+            var result = await MigrateBatch(messages.Select((m, i) => (m.message, EstimateMessageRequestSize(m.message), m.entryId, failedFolders?.GetValueOrDefault(m.entryId) ?? targetFolderId, folderName, i, 0)).ToList(), tracker, token);
+            foreach (var m in messages.Where(m => tracker.HasMigrated(m.entryId)))
+                tracker.ClearFailedMessagesAfterSuccess(m.entryId);
+            return result;
         }
 
         private System.Threading.Tasks.Task ProcessBatchAsync(List<(MapiMessage, int, string, string, string, int, int)> batch, CancellationToken token)
