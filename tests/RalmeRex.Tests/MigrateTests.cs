@@ -185,6 +185,17 @@ public class MigrateTests(StandInServer server)
         again.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Automatic_app_registration_returns_a_tenant_app_and_secret()
+    {
+        var result = await new AzureAppRegistrationHelper().RegisterOrRetrieveAppAsync();
+
+        Assert.True(result.Success, result.ErrorMessage);
+        Assert.Equal(StandInServer.TenantId, result.TenantId);
+        Assert.False(string.IsNullOrWhiteSpace(result.ClientId));
+        Assert.False(string.IsNullOrWhiteSpace(result.UserEmail));
+    }
+
     private static void Click(object window, string handler, object sender) =>
         window.GetType().GetMethod(handler, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
             .Invoke(window, [sender, new Avalonia.Interactivity.RoutedEventArgs()]);
