@@ -432,7 +432,7 @@ public sealed class GraphApi(Tenant tenant, MailStore store, Throttle throttle, 
                 var sub = r["body"];
                 if (sub is JsonValue sv && sv.TryGetValue<string>(out var b64))
                 {
-                    try { sub = JsonNode.Parse(Convert.FromBase64String(b64)); } catch { sub = null; }
+                    try { sub = LenientJson.Parse(Convert.FromBase64String(b64)); } catch { sub = null; }
                 }
                 res = Handle(new GraphRequest(((string?)r["method"] ?? "GET").ToUpperInvariant(), path, query, sub?.DeepClone(), baseUrl));
             }

@@ -68,7 +68,7 @@ async Task<JsonNode?> ReadJson(HttpRequest r)
     using var sr = new StreamReader(r.Body);
     var text = await sr.ReadToEndAsync();
     if (string.IsNullOrWhiteSpace(text)) return null;
-    try { return JsonNode.Parse(text); } catch (JsonException) { return JsonValue.Create(text); }
+    try { return LenientJson.Parse(text); } catch (JsonException) { return JsonValue.Create(text); }
 }
 
 // ---- Graph v1.0 ----
@@ -152,3 +152,22 @@ app.MapGet("/", () => Results.Text(
 
 Console.WriteLine($"Office 365 stand-in on {urls}; tenant {tenant.TenantId}; data in {dataDir}");
 app.Run();
+
+// The Graph SDK may write a property twice (a file attachment's "@odata.type"): the last one wins, as in Graph.
+static class LenientJson
+{
+    public static JsonNode? Parse(string text)
+    {
+        using var doc = JsonDocument.Parse(text);
+        return From(doc.RootElement);
+    }
+
+    public static JsonNode? Parse(byte[] utf8) => Parse(System.Text.Encoding.UTF8.GetString(utf8));
+
+    static JsonNode? From(JsonElement e) => e.ValueKind switch
+    {
+        JsonValueKind.Object => e.EnumerateObject().Aggregate(new JsonObject(), (o, p) => { o[p.Name] = From(p.Value); return o; }),
+        JsonValueKind.Array => new JsonArray(e.EnumerateArray().Select(From).ToArray()),
+        _ => JsonNode.Parse(e.GetRawText())
+    };
+}

@@ -1,4 +1,5 @@
-// TEMPORARY (area branch migrate): GetBackoffDelay as MigrationHelper.cs holds it, while that file stays out of this branch's build.
+// ResilientRetryHandler.GetBackoffDelay as MigrationHelper.cs holds it: that file stays out of the build
+// (its other methods belong to another product, see README), and GraphOfficeHelper.4 calls this one.
 namespace RalmeRex.Helpers
 {
     public partial class GraphOfficeHelper
