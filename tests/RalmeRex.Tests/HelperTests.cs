@@ -27,4 +27,17 @@ public class HelperTests
         var dark = mapper.GetColorForEmail("anna@example.com").Color;
         Assert.True(dark.R >= first.R && dark.G >= first.G && dark.B >= first.B && dark != first);
     }
+
+    [AvaloniaFact]
+    public void The_App_loads_its_theme_icons_and_converters_and_file_icons_come_from_them()
+    {
+        var app = Avalonia.Application.Current!;
+        Assert.Contains(app.Styles, style => style is Avalonia.Themes.Fluent.FluentTheme);
+        Assert.True(app.TryGetResource("MailRegular", null, out var mailIcon) && mailIcon is Avalonia.Media.StreamGeometry);
+        Assert.True(app.TryGetResource("AndBooleanMultiConverter", null, out var converter) && converter is RalmeRex.Converters.AndBooleanMultiConverter);
+
+        app.TryGetResource("DocumentRegular", null, out var document);
+        Assert.Same(document, FileIconHelper.GetIconForExtension(".pdf"));
+        Assert.Same(mailIcon, FileIconHelper.GetIconForExtension(".EML"));
+    }
 }
