@@ -53,14 +53,14 @@ public class ConverterTests
     }
 
     [Fact]
-    public void Folder_count_parameter_picks_the_empty_or_the_filled_state()
+    public void Folder_count_parameter_turns_the_answer_round_for_the_empty_state()
     {
         var converter = new ObjectToHasCountConverter();
         var empty = new RalmeRex.Models.TreeNode { Count = 0 };
         var filled = new RalmeRex.Models.TreeNode { Count = 4 };
-        Assert.Equal(true, converter.Convert(filled, typeof(bool), "True", Culture));
-        Assert.Equal(false, converter.Convert(empty, typeof(bool), "True", Culture));
-        Assert.Equal(true, converter.Convert(empty, typeof(bool), "False", Culture));
+        Assert.Equal(true, converter.Convert(filled, typeof(bool), "False", Culture));
+        Assert.Equal(false, converter.Convert(empty, typeof(bool), "False", Culture));
+        Assert.Equal(true, converter.Convert(empty, typeof(bool), "True", Culture));
         Assert.Equal(false, converter.Convert(null!, typeof(bool), "False", Culture));
     }
 

@@ -5,16 +5,14 @@ using System.Globalization;
 
 namespace RalmeRex.Converters
 {
-    // Parameter "True": the folder holds items; "False": the folder is empty. No folder: false.
+    // Whether the folder holds items; the parameter "True" turns the answer round (the empty state).
     public sealed class ObjectToHasCountConverter : IValueConverter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            if (value is not TreeNode node)
-                return false;
-
-            bool wanted = !string.Equals(parameter?.ToString(), "False", StringComparison.OrdinalIgnoreCase);
-            return (node.Count > 0) == wanted;
+            bool hasCount = value is TreeNode node && node.Count > 0;
+            bool invert = string.Equals(parameter?.ToString(), "True", StringComparison.OrdinalIgnoreCase);
+            return hasCount != invert;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
