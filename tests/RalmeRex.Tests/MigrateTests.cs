@@ -19,10 +19,7 @@ public class MigrateTests(StandInServer server)
     {
         folder ??= Path.Combine(Path.GetTempPath(), "migrate-" + Guid.NewGuid().ToString("N"));
         var olm = File.Exists(Path.Combine(folder, "test.olm")) ? Path.Combine(folder, "test.olm") : OlmTestArchive.Create(folder);
-        // ExportWindowViewModel is internal: created as ExportWindow's caller creates it, through reflection.
-        var type = typeof(ExportProgressViewModel).Assembly.GetType("RalmeRex.ViewModels.ExportWindowViewModel")!;
-        var export = Activator.CreateInstance(type, new ObservableCollection<string> { olm })!;
-        var nodes = (ObservableCollection<RalmeRex.Models.TreeNode>)type.GetProperty("Nodes")!.GetValue(export)!;
+        var nodes = new ExportWindowViewModel(new ObservableCollection<string> { olm }).Nodes;
         CheckAll(nodes); // the user ticks the folders in ExportWindow's tree
         var vm = new ExportProgressViewModel(nodes, folder, mailbox, incremental, "", false,
             true, true, true, true, true, null, null)
