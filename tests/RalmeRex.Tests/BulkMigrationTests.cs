@@ -120,36 +120,6 @@ public class BulkMigrationTests(StandInServer server)
         Assert.Contains("Quarterly report", Under(await server.ListAsync(StandInServer.Adele), sub));
     }
 
-    // The stand-in on data of this test's own; throttleEvery > 0 refuses every N-th write (a forced failure).
-    private static async Task<(Process Process, string Url)> StartStandInAsync(string data, int throttleEvery)
-    {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "RalmeRex.slnx")))
-            root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var url = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { Path.Combine(root, "stubs", "Office365StandIn", "bin", "Debug", "net10.0", "Office365StandIn.dll"),
-                     "--urls", url, "--data", data, "--throttle-every", throttleEvery.ToString(),
-                     "--cert", Environment.GetEnvironmentVariable("O365_STANDIN_CERT") ?? "/var/tmp/o365-standin/standin-cert.pfx" })
-            start.ArgumentList.Add(arg);
-        var process = Process.Start(start)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        using var http = new HttpClient();
-        for (int i = 0; i < 100; i++)
-        {
-            try { await http.GetAsync(url + "/standin/mailboxes"); break; }
-            catch (HttpRequestException) { await Task.Delay(200); }
-        }
-        Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", url);
-        return (process, url);
-    }
-
     [AvaloniaFact]
     public async Task The_history_lists_both_runs_with_their_counts_retries_the_failed_items_and_deletes_a_run()
     {
@@ -177,7 +147,7 @@ public class BulkMigrationTests(StandInServer server)
             }
         }
 
-        var (throttled, _) = await StartStandInAsync(data, throttleEvery: 2);
+        var (throttled, _) = await StandInServer.StartAsync(data, throttleEvery: 2);
         BulkProgressViewModel progress;
         try
         {
@@ -207,7 +177,7 @@ public class BulkMigrationTests(StandInServer server)
         Assert.True(failedBefore > 0, "every second write was refused, so some items failed");
 
         // The retry button of the history window, against the same data served without refusals.
-        var (clean, cleanUrl) = await StartStandInAsync(data, throttleEvery: 0);
+        var (clean, cleanUrl) = await StandInServer.StartAsync(data, throttleEvery: 0);
         string listing;
         try
         {

@@ -33,7 +33,7 @@ public class IncrementalHelperTests
         using var again = new IncrementalHelper(Info(mailbox));
         Assert.True(again.HasMigrated("m1"));
         Assert.False(again.HasMigrated("m3"));
-        Assert.Equal(new[] { ("m3", "Inbox\\Sub") }, again.EnumerateFailedEntries());
+        Assert.Equal(new[] { ("m3", "F:Inbox\\Sub") }, again.EnumerateFailedEntries());
         Assert.Equal(new[] { ("m1", "A:graph-id-1:0") }, again.EnumerateFailedAttachments());
 
         using var other = new IncrementalHelper(Info("someone.else@contoso.example"));

@@ -24,6 +24,13 @@ public sealed class StandInServer : IAsyncLifetime
 
     public async ValueTask InitializeAsync()
     {
+        (_process, BaseUrl) = await StartAsync(DataFolder, throttleEvery: 0);
+    }
+
+    // A stand-in on the given data folder; throttleEvery > 0 refuses every N-th write (a forced failure).
+    // The program's setting then points at it.
+    public static async Task<(Process Process, string Url)> StartAsync(string data, int throttleEvery)
+    {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "RalmeRex.slnx")))
             root = Path.GetDirectoryName(root.TrimEnd('/'))!;
@@ -32,33 +39,33 @@ public sealed class StandInServer : IAsyncLifetime
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        var url = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
         listener.Stop();
-        BaseUrl = $"https://127.0.0.1:{port}";
 
         var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { dll, "--urls", BaseUrl, "--data", DataFolder, "--cert", cert })
+        foreach (var arg in new[] { dll, "--urls", url, "--data", data, "--cert", cert, "--throttle-every", throttleEvery.ToString() })
             start.ArgumentList.Add(arg);
-        _process = Process.Start(start)!;
-        _process.OutputDataReceived += (_, _) => { };
-        _process.ErrorDataReceived += (_, _) => { };
-        _process.BeginOutputReadLine();
-        _process.BeginErrorReadLine();
+        var process = Process.Start(start)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
 
         using var http = new HttpClient();
         for (int i = 0; i < 100; i++)
         {
             try
             {
-                await http.GetAsync(BaseUrl + "/standin/mailboxes");
+                await http.GetAsync(url + "/standin/mailboxes");
                 break;
             }
-            catch (HttpRequestException) when (!_process.HasExited)
+            catch (HttpRequestException) when (!process.HasExited)
             {
                 await Task.Delay(200);
             }
         }
-        Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", BaseUrl);
+        Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", url);
+        return (process, url);
     }
 
     // What landed in a mailbox: the server's plain listing (folders with their items' subjects).

@@ -43,7 +43,7 @@ namespace RalmeRex.Helpers
                 : mailbox.MailFolders[parentId].ChildFolders.GetAsync(c => c.QueryParameters.Top = 999)).GetAwaiter().GetResult();
             foreach (var folder in page?.Value ?? new List<MailFolder>())
             {
-                folders.Add(new GraphFolder(folder.Id!, folder.Id!));
+                folders.Add(new GraphFolder("F:" + folder.Id, folder.Id!)); // Path: as the tracker gives a failure's folder
                 if (folder.ChildFolderCount > 0)
                     folders.AddRange(LoadMailFolders(folder.Id));
             }
@@ -67,7 +67,7 @@ namespace RalmeRex.Helpers
         // Messages with their entry ids, for one target folder; without one (a retry), each goes to the folder its failure was recorded with.
         private async System.Threading.Tasks.Task<(int success, int failed)> MigrateBatch(List<(MapiMessage message, string entryId)> messages, string folderName, string targetFolderId, IncrementalHelper tracker, CancellationToken token)
         {
-            var failedFolders = string.IsNullOrEmpty(targetFolderId) ? tracker.EnumerateFailedEntries().ToDictionary(f => f.entryId, f => f.folderInfo) : null;
+            var failedFolders = string.IsNullOrEmpty(targetFolderId) ? tracker.EnumerateFailedEntries().ToDictionary(f => f.entryId, f => f.folderInfo[2..]) : null;
             var result = await MigrateBatch(messages.Select((m, i) => (m.message, EstimateMessageRequestSize(m.message), m.entryId, failedFolders?.GetValueOrDefault(m.entryId) ?? targetFolderId, folderName, i, 0)).ToList(), tracker, token);
             foreach (var m in messages.Where(m => tracker.HasMigrated(m.entryId)))
                 tracker.ClearFailedMessagesAfterSuccess(m.entryId);

@@ -186,11 +186,11 @@ namespace RalmeRex.Helpers
             }
         }
 
-        // (entry id, the folder it was to go to) of each message that failed.
+        // (entry id, "F:<the folder it was to go to>") of each message that failed.
         public IEnumerable<(string entryId, string folderInfo)> EnumerateFailedEntries()
         {
             lock (_lock)
-                return _failed.Select(kv => (kv.Key, kv.Value)).ToList();
+                return _failed.Select(kv => (kv.Key, "F:" + kv.Value)).ToList();
         }
 
         // (message entry id, "A:<uploaded message id>:<attachment number>") of each attachment that failed.
