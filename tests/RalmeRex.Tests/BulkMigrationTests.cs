@@ -59,7 +59,8 @@ public class BulkMigrationTests(StandInServer server)
         progress.TotalFiles = progress.MigrationJobs.Count;
         foreach (var job in progress.MigrationJobs.ToList())
             await progress.AddFileToDataGrid(job);
-        await window.ProcessFilesAsync(progress, CancellationToken.None);
+        try { await window.ProcessFilesAsync(progress, CancellationToken.None); }
+        finally { App.IsDemo = false; }
         return (rows, progress);
     }
 
