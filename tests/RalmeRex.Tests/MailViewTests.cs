@@ -202,7 +202,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public async Task J4_a_message_saved_as_eml_msg_and_pdf_reads_back()
+    public async Task J4_a_message_saved_in_each_format_reads_back()
     {
         var (_, _, vm) = await OpenTestArchiveAsync();
         var inbox = vm.Nodes[0].Nodes.Single(n => n.Name == "Inbox");
@@ -221,6 +221,28 @@ public class MailViewTests
             msg.Save(stream, SaveOptions.DefaultMsgUnicode);
         using (var read = new MsgReader.Outlook.Storage.Message(msgFile))
             Assert.Equal("Quarterly report", read.Subject);
+
+        var emlx = new MemoryStream();
+        msg.Save(emlx, SaveOptions.DefaultEmlx); // the byte count on the first line, then the message
+        var emlxText = System.Text.Encoding.UTF8.GetString(emlx.ToArray());
+        Assert.Equal("Quarterly report", MimeKit.MimeMessage.Load(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(emlxText[(emlxText.IndexOf('\n') + 1)..]))).Subject);
+
+        var oftFile = Path.ChangeExtension(msgFile, ".oft");
+        using (var stream = File.Create(oftFile))
+            msg.Save(stream, SaveOptions.DefaultOft);
+        using (var read = new MsgReader.Outlook.Storage.Message(oftFile))
+            Assert.Equal("Quarterly report", read.Subject);
+
+        var html = new MemoryStream();
+        msg.Save(html, new HtmlSaveOptions { HtmlFormatOptions = HtmlFormatOptions.WriteHeader | HtmlFormatOptions.WriteCompleteEmailAddress });
+        var htmlText = System.Text.Encoding.UTF8.GetString(html.ToArray());
+        Assert.Contains("Quarterly report", htmlText);
+        Assert.Contains("alice@example.com", htmlText);
+
+        var mht = new MemoryStream();
+        msg.Save(mht, new MhtSaveOptions { MhtFormatOptions = MhtFormatOptions.WriteHeader, SaveAttachments = true });
+        mht.Position = 0;
+        Assert.Contains(MimeKit.MimeMessage.Load(mht).BodyParts, part => part.ContentType.MediaSubtype == "html");
 
         var pdf = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pdf");
         await PdfHelper.SaveAsPdfAsync(mapiMessage, pdf, renderCidImages: true, renderExternalImages: true);
