@@ -130,7 +130,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public async Task J2_J6_an_archive_shows_its_folders_a_page_of_messages_a_body_and_an_attachment()
+    public async Task J2_J5_J6_an_archive_shows_its_folders_a_page_of_messages_a_body_and_an_attachment()
     {
         var (main, view, vm) = await OpenTestArchiveAsync();
 
@@ -156,6 +156,12 @@ public class MailViewTests
         // The demo may not open attachments: the code's own refusal.
         var open = new MenuItem { CommandParameter = vm.Attachments[0] };
         typeof(MailView).GetMethod("OpenAttachment_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [open, new RoutedEventArgs()]);
+        WaitFor(() => MessageText(main) != null);
+        Assert.Equal("Please purchase a suitable license to use this feature.", MessageText(main));
+
+        // J5: nor print (the web view's print dialog is for a licensed copy).
+        Owned(main).OfType<MessageBox>().Single().Close();
+        typeof(MailView).GetMethod("PrintMessage_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [null, new RoutedEventArgs()]);
         WaitFor(() => MessageText(main) != null);
         Assert.Equal("Please purchase a suitable license to use this feature.", MessageText(main));
     }
