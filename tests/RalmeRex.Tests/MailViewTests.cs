@@ -25,7 +25,7 @@ public class MailViewCollection;
 [Collection("MailView")]
 public class MailViewTests
 {
-    private static void WaitFor(Func<bool> condition, int timeoutMs = 20000)
+    internal static void WaitFor(Func<bool> condition, int timeoutMs = 20000)
     {
         var watch = Stopwatch.StartNew();
         while (!condition())
@@ -40,14 +40,14 @@ public class MailViewTests
     private static IEnumerable<Window> Owned(Window window) =>
         window.OwnedWindows.SelectMany(w => new[] { w }.Concat(Owned(w)));
 
-    private static string? MessageText(Window owner) =>
+    internal static string? MessageText(Window owner) =>
         Owned(owner).OfType<MessageBox>().LastOrDefault()?.FindControl<TextBlock>("MessageText")?.Text;
 
     private static void Click(Control control, string name) =>
         control.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     // The main window as App creates it (App itself builds no window in headless).
-    private static MainWindow ShowMainWindow()
+    internal static MainWindow ShowMainWindow()
     {
         // No archive from an earlier test comes back through MailView's Loaded.
         var settings = App.ServiceProvider!.GetRequiredService<RalmeRex.Services.ISettingsService>();
@@ -60,7 +60,7 @@ public class MailViewTests
         return window;
     }
 
-    private static async Task<(MainWindow Window, MailView View, MailViewModel Vm)> OpenTestArchiveAsync()
+    internal static async Task<(MainWindow Window, MailView View, MailViewModel Vm)> OpenTestArchiveAsync()
     {
         var window = ShowMainWindow();
         var view = window.GetVisualDescendants().OfType<MailView>().Single();

@@ -5,6 +5,7 @@ using Avalonia.Threading;
 using RalmeRex.Helpers;
 using RalmeRex.Helpers.Enums;
 using RalmeRex.ViewModels;
+using RalmeRex.Views;
 using Xunit;
 
 namespace RalmeRex.Tests;
@@ -64,23 +65,57 @@ public class MigrateTests(StandInServer server)
         Assert.False(await GraphOfficeHelper.IsGroupAddressValid(graph, "nogroup@contoso.onmicrosoft.com"));
     }
 
-    [AvaloniaFact]
-    public async Task Primary_mailbox_gets_folders_mail_attachment_contact_events_task_and_note_and_a_second_incremental_run_adds_nothing()
+    // MailView opens ExportWindow (its Migrate button, or the archive node's menu); the user ticks the folders and item types,
+    // clicks Next, signs in (automatic app registration), names the target mailbox; ProgressWindow runs; ExportWindow says how it went.
+    private static string MigrateFromMailView(MainWindow main, Action migrate, string target, bool mailOnly, bool incremental)
     {
-        var vm = Prepare(MailboxType.Primary, StandInServer.Adele, true);
-        var window = await RunAsync(vm);
-        Assert.Equal(DialogResult.Ok, window.Result);
+        migrate();
+        MailViewTests.WaitFor(() => main.OwnedWindows.OfType<ExportWindow>().Any());
+        var export = main.OwnedWindows.OfType<ExportWindow>().Single();
+        var vm = (ExportWindowViewModel)export.DataContext!;
+        CheckAll(vm.Nodes);
+        vm.DestinationPath = Directory.CreateTempSubdirectory().FullName;
+        vm.IsIncrementalChecked = incremental;
+        vm.IsContact = vm.IsCalendar = vm.IsTask = vm.IsNote = !mailOnly;
+        Click(export, "NextButton_Click", export);
 
+        MailViewTests.WaitFor(() => export.OwnedWindows.OfType<RalmeRex.Views.MicrosoftLoginWindow>().Any());
+        var login = export.OwnedWindows.OfType<RalmeRex.Views.MicrosoftLoginWindow>().Single();
+        var loginVm = (ServerLoginWindowViewModel)login.DataContext!;
+        Click(login, "LoginButton_Click", login);
+        MailViewTests.WaitFor(() => loginVm.IsLoggedIn);
+        loginVm.TargetMailbox = target;
+        Click(login, "StartMigrationButton_Click", login);
+
+        MailViewTests.WaitFor(() => MailViewTests.MessageText(export) != null, 90000);
+        var said = MailViewTests.MessageText(export)!;
+        export.Close();
+        return said;
+    }
+
+    [AvaloniaFact]
+    public async Task J9_Migrate_from_the_mail_view_lands_only_the_ticked_types_and_an_incremental_run_from_the_menu_adds_the_rest_once()
+    {
+        var (main, view, mail) = await MailViewTests.OpenTestArchiveAsync();
+        const string success = "Your data has been migrated successfully to your Microsoft account, Please check log file for more details.";
+        int Count(string listing, string subject) =>
+            System.Text.RegularExpressions.Regex.Matches(listing, @" via \w+: " + System.Text.RegularExpressions.Regex.Escape(subject) + "$", System.Text.RegularExpressions.RegexOptions.Multiline).Count;
+
+        // Only Emails ticked: the mail and its attachment land, no contact, event, task or note.
+        Assert.Equal(success, MigrateFromMailView(main, () => Click(view, "ExportButton_Click", view), StandInServer.Adele, mailOnly: true, incremental: false));
         var listing = await server.ListAsync(StandInServer.Adele);
-        foreach (var expected in new[] { "Inbox", "Projects", "Sent Items", "Quarterly report", "report.txt", "Lunch?",
-                     "Project kickoff", "Re: Lunch?", "Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password" })
+        foreach (var expected in new[] { "Inbox", "Projects", "Sent Items", "Quarterly report  [attachments: report.txt", "Lunch?", "Project kickoff", "Re: Lunch?" })
             Assert.Contains(expected, listing);
-        Assert.True(File.Exists(vm.LogFilePath));
+        foreach (var unticked in new[] { "Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password" })
+            Assert.DoesNotContain(unticked, listing);
         Assert.True(Directory.Exists(IncrementalHelper.HistoryRoot));
 
-        // The same archive again, incremental: nothing new lands.
-        await RunAsync(Prepare(MailboxType.Primary, StandInServer.Adele, true, vm.DestinationPath));
-        Assert.Equal(listing, await server.ListAsync(StandInServer.Adele));
+        // The archive node's menu "Migrate", every type, incremental: the rest lands, each item once.
+        var archiveNode = new Avalonia.Controls.MenuItem { DataContext = mail.Nodes[0] };
+        Assert.Equal(success, MigrateFromMailView(main, () => Click(view, "ExportMenuItem_Click", archiveNode), StandInServer.Adele, mailOnly: false, incremental: true));
+        listing = await server.ListAsync(StandInServer.Adele);
+        foreach (var once in new[] { "Lunch?", "Project kickoff", "Re: Lunch?", "Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password" })
+            Assert.Equal(1, Count(listing, once));
     }
 
     [AvaloniaFact]
@@ -97,6 +132,15 @@ public class MigrateTests(StandInServer server)
             Assert.Contains(expected, listing);
         Assert.Contains(Directory.EnumerateFiles(server.DataFolder, "*.eml", SearchOption.AllDirectories).Where(f => f.Contains(StandInServer.Admin)),
             eml => File.ReadAllText(eml).Contains("report.txt"));
+
+        // A user without an In-Place Archive: the window that says so, then the run ends in the error, not in "Success".
+        window = new ProgressWindow { DataContext = Prepare(MailboxType.Archive, StandInServer.Lee, false) };
+        window.Show();
+        MailViewTests.WaitFor(() => window.OwnedWindows.OfType<InPlaceArchiveWindow>().Any(), 60000);
+        window.OwnedWindows.OfType<InPlaceArchiveWindow>().Single().Close();
+        MailViewTests.WaitFor(() => !window.IsVisible);
+        Assert.Equal(DialogResult.Error, window.Result);
+        Assert.Equal("In-Place Archive not found for the user.", window.Error);
     }
 
     [AvaloniaFact]

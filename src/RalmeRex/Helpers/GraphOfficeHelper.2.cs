@@ -283,7 +283,7 @@ namespace RalmeRex.Helpers
             if (!viewModel.IsNodeChecked(node))
                 return;
 
-            string folderNameLower = OlmFolder.Name.ToLowerInvariant();
+            string folderNameLower = OlmFolder.Name.ToLowerInvariant().Replace("address book", "contacts"); // as MigarateGraphPSTFile names it
 
             if (IsSpecialSystemFolder(folderNameLower))
             {

@@ -308,13 +308,13 @@ namespace RalmeRex.Helpers
                     }, DispatcherPriority.Background, token);
 
                     // SPECIAL folders
-                    if (IsSpecialSystemFolder(folderNameLower) && (folderNameLower.Contains("calendar", StringComparison.OrdinalIgnoreCase)
+                    if (IsSpecialSystemFolder(folderNameLower) && ((folderNameLower.Contains("calendar", StringComparison.OrdinalIgnoreCase) && viewModel.IsCalendar)
                      || (node.FolderType == "Calendar" && viewModel.IsCalendar)
-                     || folderNameLower.Contains("contacts", StringComparison.OrdinalIgnoreCase)
+                     || (folderNameLower.Contains("contacts", StringComparison.OrdinalIgnoreCase) && viewModel.IsContact)
                      || (node.FolderType == "Contacts" && viewModel.IsContact)
-                     || folderNameLower.Contains("tasks", StringComparison.OrdinalIgnoreCase)
+                     || (folderNameLower.Contains("tasks", StringComparison.OrdinalIgnoreCase) && viewModel.IsTask)
                      || (node.FolderType == "Tasks" && viewModel.IsTask)
-                     || folderNameLower.Contains("notes", StringComparison.OrdinalIgnoreCase)
+                     || (folderNameLower.Contains("notes", StringComparison.OrdinalIgnoreCase) && viewModel.IsNote)
                      || (node.FolderType == "Notes" && viewModel.IsNote)))
                     {
                         if (folderNameLower.Contains("calendar", StringComparison.OrdinalIgnoreCase)|| node.FolderType == "Calendar"&&viewModel.IsCalendar)

@@ -87,7 +87,6 @@ public partial class ProgressWindow : Window
             {
                 await ExportMessagesAsync(viewModel);
             }
-            Result = DialogResult.Ok;
             ConnectivityHelper.Stop();
         }
     }
