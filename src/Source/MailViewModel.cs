@@ -289,13 +289,13 @@ namespace RalmeRex.ViewModels
 
         partial void OnIsReadCheckedChanged(bool value)
         {
-            if (IsUnreadChecked)
+            if (value && IsUnreadChecked)
                 IsUnreadChecked = false;
         }
 
         partial void OnIsUnreadCheckedChanged(bool value)
         {
-            if (IsReadChecked)
+            if (value && IsReadChecked)
                 IsReadChecked = false;
         }
 

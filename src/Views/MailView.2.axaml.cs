@@ -19,7 +19,7 @@ public partial class MailView : UserControl
         };
 
         var contextMenu = new ContextMenu();
-        contextMenu.Bind(IsVisibleProperty, new Binding("IsMenuVisible"));
+        contextMenu.Bind(IsVisibleProperty, new Binding("IsRootNode"));
 
         var migrateItem = new MenuItem
         {
@@ -41,7 +41,7 @@ public partial class MailView : UserControl
 
         var icon = new PathIcon { Width = 16 };
         icon.Bind(PathIcon.DataProperty, new Binding("Icon"));
-        icon.Bind(IsVisibleProperty, new Binding("HasIcon"));
+        icon.Bind(IsVisibleProperty, new Binding("IsIconVisible"));
         panel.Children.Add(icon);
 
         var nameText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
@@ -54,8 +54,8 @@ public partial class MailView : UserControl
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center
         };
-        countText.Bind(TextBlock.TextProperty, new Binding("CountText"));
-        countText.Bind(IsVisibleProperty, new Binding("HasCount"));
+        countText.Bind(TextBlock.TextProperty, new Binding("Count"));
+        countText.Bind(IsVisibleProperty, new Binding("IsCountVisible"));
         panel.Children.Add(countText);
 
         return panel;

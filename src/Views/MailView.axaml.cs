@@ -28,6 +28,7 @@ public partial class MailView : UserControl
     {
 
         InitializeComponent();
+        FolderTree.ItemTemplate = new Avalonia.Controls.Templates.FuncTreeDataTemplate<TreeNode>((_, _) => BuildMailNodeItem(), node => node.Nodes);
 
         this.Loaded += async (sender, eventArgs) =>
         {

@@ -211,6 +211,9 @@ namespace RalmeRex
                         case "emlx":
                             mailMsg.Save(stream, SaveOptions.DefaultEmlx);
                             break;
+                        case "msg":
+                            mailMsg.Save(stream, SaveOptions.DefaultMsgUnicode);
+                            break;
                         case "html":
                             {
                                 var opts = new HtmlSaveOptions

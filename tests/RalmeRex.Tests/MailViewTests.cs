@@ -3,6 +3,7 @@ using System.Reflection;
 using Aspose.Email;
 using Aspose.Email.Mapi;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -145,6 +146,18 @@ public class MailViewTests
         WaitFor(() => vm.FilteredMessages.OfType<MessageInfo>().Count() == 2);
         Assert.IsType<GroupHeaderItem>(vm.FilteredMessages[0]);
 
+        // Quick filters: Read shows the read mail; Unread after it turns Read off and shows the unread one.
+        var toggles = view.GetVisualDescendants().OfType<ToggleButton>().ToList();
+        foreach (var (filter, subject) in new[] { ("Read", "Lunch?"), ("Unread", "Quarterly report") })
+        {
+            var toggle = toggles.Single(t => t.Content as string == filter);
+            toggle.IsChecked = true;
+            var run = ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)toggle.Command!).ExecuteAsync(null);
+            WaitFor(() => run.IsCompleted);
+            Assert.Equal(subject, Assert.Single(vm.FilteredMessages.OfType<MessageInfo>()).Subject);
+        }
+        Assert.False(vm.IsReadChecked);
+
         var report = vm.FilteredMessages.OfType<MessageInfo>().Single(m => m.Subject == "Quarterly report");
         view.FindControl<ListBox>("ListView")!.SelectedItem = report;
         WaitFor(() => vm.Attachments.Count == 1);
@@ -222,11 +235,23 @@ public class MailViewTests
         eml.Position = 0;
         Assert.Equal("Quarterly report", MimeKit.MimeMessage.Load(eml).Subject);
 
-        var msgFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".msg");
-        using (var stream = File.Create(msgFile))
-            msg.Save(stream, SaveOptions.DefaultMsgUnicode);
-        using (var read = new MsgReader.Outlook.Storage.Message(msgFile))
-            Assert.Equal("Quarterly report", read.Subject);
+        // MSG from the preview window's Save, named in the save dialog (Avalonia's managed one in the tests).
+        var preview = new MessagePreviewWindow { DataContext = new MessagePreviewViewModel(mapiMessage, await MessageInfo.FromMapiMessageAsync(mapiMessage, entryId)) };
+        preview.Show();
+        typeof(MessagePreviewWindow).GetMethod("SaveMessage_Click", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .Invoke(preview, [new MenuItem { CommandParameter = mapiMessage }, new RoutedEventArgs()]);
+        WaitFor(() => preview.OwnedWindows.Any());
+        var dialog = (Avalonia.Dialogs.Internal.ManagedFileChooserViewModel)preview.OwnedWindows.Single().DataContext!;
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        dialog.Navigate(folder);
+        dialog.SelectedFilter = dialog.Filters.Single(f => f.Name == "MSG Format");
+        dialog.FileName = "report.msg";
+        dialog.Ok();
+        var msgFile = Path.Combine(folder, "report.msg");
+        string? MsgSubject() { try { using var read = new MsgReader.Outlook.Storage.Message(msgFile); return read.Subject; } catch (Exception) { return null; } }
+        WaitFor(() => MsgSubject() == "Quarterly report");
+        Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, File.ReadAllBytes(msgFile)[..4]);
+        preview.Close();
 
         var emlx = new MemoryStream();
         msg.Save(emlx, SaveOptions.DefaultEmlx); // the byte count on the first line, then the message

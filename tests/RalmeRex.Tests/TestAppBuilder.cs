@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(RalmeRex.Tests.TestAppBuilder))]
@@ -9,5 +10,6 @@ namespace RalmeRex.Tests;
 public static class TestAppBuilder
 {
     public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true });
+        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = true })
+        .UseManagedSystemDialogs(); // save dialogs as windows a test fills in
 }
