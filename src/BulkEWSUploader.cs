@@ -1043,7 +1043,7 @@ namespace RalmeRex.Helpers
                             await _serviceSendLock.WaitAsync(token); // 👈 only serialize the actual send
                             try
                             {
-                                ewsContact.Save(WellKnownFolderName.Contacts);
+                                ewsContact.Save(new FolderId(WellKnownFolderName.Contacts, new Mailbox(file.MigrationInfo.UserName)));
                                 Interlocked.Increment(ref success);
                                 tracker.MarkAsProcessed(item.entryId, "S");
                                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { file.OstFileInfo.ProcessedItems++; }); 
@@ -1090,7 +1090,7 @@ namespace RalmeRex.Helpers
                             await _serviceSendLock.WaitAsync(token);
                             try
                             {
-                                ewsAppt.Save(WellKnownFolderName.Calendar, Microsoft.Exchange.WebServices.Data.SendInvitationsMode.SendToNone);
+                                ewsAppt.Save(new FolderId(WellKnownFolderName.Calendar, new Mailbox(file.MigrationInfo.UserName)), Microsoft.Exchange.WebServices.Data.SendInvitationsMode.SendToNone);
                                 Interlocked.Increment(ref success);
                                 tracker.MarkAsProcessed(item.entryId, "S");
                                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => { file.OstFileInfo.ProcessedItems++; }); 
@@ -1138,7 +1138,7 @@ namespace RalmeRex.Helpers
                             await _serviceSendLock.WaitAsync(token);
                             try
                             {
-                                ewsTask.Save(WellKnownFolderName.Tasks);
+                                ewsTask.Save(new FolderId(WellKnownFolderName.Tasks, new Mailbox(file.MigrationInfo.UserName)));
                             }
                             finally
                             {
@@ -1184,7 +1184,7 @@ namespace RalmeRex.Helpers
                             await _serviceSendLock.WaitAsync(token);
                             try
                             {
-                                ewsNote.Save(WellKnownFolderName.Notes);
+                                ewsNote.Save(new FolderId(WellKnownFolderName.Notes, new Mailbox(file.MigrationInfo.UserName)));
                             }
                             finally
                             {

@@ -92,10 +92,27 @@ public class BulkMigrationTests(StandInServer server)
         Assert.All(progress.ProcessedFiles, f => Assert.Contains("Migration completed.", File.ReadAllText(f.LogPath)));
         foreach (var mailbox in new[] { StandInServer.Admin, StandInServer.Adele })
         {
-            var landed = Under(await server.ListAsync(mailbox), sub);
+            var listing = await server.ListAsync(mailbox);
+            var landed = Under(listing, sub);
             Assert.Contains("Quarterly report", landed);
             Assert.Contains("Project kickoff", landed);
+            Assert.Contains("contact via graph: Dana Miller", Under(listing, "Contacts")); // the archive's "Address Book"
         }
+    }
+
+    [AvaloniaFact]
+    public async Task A_group_row_puts_contacts_events_tasks_and_notes_in_the_group_mailbox()
+    {
+        var folder = NewFolder();
+        var csv = Path.Combine(folder, "mapping.csv");
+        File.WriteAllLines(csv, [$"{Archive(folder, "eta")},{StandInServer.Group}"]);
+
+        var (_, progress) = await RunCsvAsync(csv, folder, MailboxType.Group, "Bulk " + Guid.NewGuid().ToString("N")[..8]);
+
+        Assert.Equal(Status.Completed, Assert.Single(progress.ProcessedFiles).Status);
+        var listing = await server.ListAsync(StandInServer.Group);
+        foreach (var (kind, subject) in new[] { ("Contacts", "Dana Miller"), ("Calendar", "Team meeting"), ("Tasks", "Send invoices"), ("Notes", "Wi-Fi password") })
+            Assert.Contains(subject, Under(listing, kind));
     }
 
     [AvaloniaFact]

@@ -459,7 +459,7 @@ namespace RalmeRex.Helpers
                 {
                     token.ThrowIfCancellationRequested();
 
-                    var folderName = folder.Name.ToLower();
+                    var folderName = folder.Name.ToLower().Replace("address book", "contacts"); // an .olm keeps its contacts in "Address Book"
                     if (IsSystemFolder(folderName)) continue;
 
                     if (IsSpecialSystemFolder(folderName))
