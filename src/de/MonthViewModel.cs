@@ -94,9 +94,9 @@ namespace RalmeRex.ViewModels
             {
                 var day = new CalendarDay { Date = date };
                 var index = date.ToString("d-MM-yy");
-                if (CalendarViewModel.CalendarDictionary.ContainsKey(index))
+                foreach (var calendarList in CalendarViewModel.CalendarDictionary)
                 {
-                    foreach (var calendarItem in CalendarViewModel.CalendarDictionary[index])
+                    foreach (var calendarItem in calendarList.Value.Where(item => calendarList.Key == index || DateOccursInRecurrencePattern(item, date)))
                     {
                         if (calendarItem.IsAllDay) day.Events.Add(EventInfo.FromMapiCalendar(calendarItem));
                         else day.Appointments.Add(AppointmentInfo.FromMapiCalendar(calendarItem));
@@ -155,7 +155,7 @@ namespace RalmeRex.ViewModels
         private static bool DoesDateOccurOnRecurrence(MapiCalendarRecurrencePattern pattern, DateTime startDate,
             DateTime dateToCheck)
         {
-            var patternStartDate = startDate;
+            var patternStartDate = startDate.Date;
 
             switch (pattern.PatternType)
             {

@@ -48,6 +48,10 @@ public class CalendarViewTests
         Assert.Same(calendar.DayView, calendar.CurrentView);
         Assert.Equal("Team meeting", day.CalendarDay.Appointments[0].Subject);
         Assert.Contains(UiTest.Texts(calendar.DayView), t => t.Contains("Team meeting"));
+        // at its offsets from the schedule's top-left: 10:00 is 600 px down
+        var schedule = calendar.DayView.FindControl<ItemsControl>("DaySchedule")!;
+        var dayAppointment = schedule.GetVisualDescendants().OfType<Border>().Single(b => b.Classes.Contains("appointment-info"));
+        Assert.Equal(new Point(0, 600), dayAppointment.TranslatePoint(default, schedule));
 
         // Week view: the holiday in the day headings, the meeting in Monday's column
         view.FindControl<ToggleButton>("WeekViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -56,14 +60,18 @@ public class CalendarViewTests
         var weekTexts = UiTest.Texts(calendar.WeekView);
         Assert.Contains("Holiday", weekTexts);
         Assert.Contains(weekTexts, t => t.EndsWith("Team meeting"));
+        var weekAppointment = calendar.WeekView.GetVisualDescendants().OfType<Border>().Single(b => b.DataContext is AppointmentInfo);
+        var column = weekAppointment.FindAncestorOfType<ItemsControl>()!;
+        Assert.Equal(new DateTime(2024, 3, 11), ((CalendarDay)column.DataContext!).Date);
+        Assert.Equal(new Point(0, 600), weekAppointment.TranslatePoint(default, column));
 
-        // Month view: the meeting on the 11th, the all-day holiday on the 15th
+        // Month view: the weekly meeting on each Monday from the 11th, the all-day holiday on the 15th
         view.FindControl<ToggleButton>("MonthViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var month = (MonthViewModel)calendar.MonthView.DataContext!;
         await UiTest.WaitUntil(() => month.CalendarDays.Any(d => d.Date == new DateTime(2024, 3, 15) && d.Events.Count == 1));
         Assert.Same(calendar.MonthView, calendar.CurrentView);
         Assert.Equal("March, 2024", month.CurrentMonthYear);
-        Assert.Equal("Team meeting", month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, 11)).Appointments.Single().Subject);
+        Assert.All([11, 18, 25], monday => Assert.Equal("Team meeting", month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, monday)).Appointments.Single().Subject));
         Assert.Equal("Holiday", month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, 15)).Events.Single().Subject);
         var monthTexts = UiTest.Texts(calendar.MonthView);
         Assert.Contains("Team meeting", monthTexts);

@@ -11,6 +11,7 @@ public partial class CalendarDayView : UserControl
     {
         InitializeComponent();
         // The item templates are built in code
+        DaySchedule.ItemsPanel = new FuncTemplate<Panel?>(BuildTimelineCanvas);
         AllDayEvents.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildEventItem());
         DaySchedule.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildAppointmentTemplate());
     }

@@ -30,7 +30,7 @@ namespace RalmeRex.Views
             {
                 var appointments = new ItemsControl
                 {
-                    ItemsPanel = new FuncTemplate<Panel?>(() => new Panel()),
+                    ItemsPanel = new FuncTemplate<Panel?>(() => new Canvas()),
                     ItemTemplate = new FuncDataTemplate<object>((_, _) => view.BuildAppointmentTemplate())
                 };
                 appointments.Bind(ItemsControl.ItemsSourceProperty, new Binding("Appointments"));
