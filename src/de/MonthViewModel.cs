@@ -182,7 +182,7 @@ namespace RalmeRex.ViewModels
                     break;
 
                 case MapiCalendarRecurrencePatternType.Month:
-                    var monthlyPattern = (MapiCalendarMonthlyRecurrencePattern)pattern;
+                    var monthlyPattern = (MapiCalendarYearlyAndMonthlyRecurrencePattern)pattern; // monthly and yearly
                     while (patternStartDate <= dateToCheck)
                     {
                         if (patternStartDate == dateToCheck)

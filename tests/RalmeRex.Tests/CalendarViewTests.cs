@@ -65,7 +65,7 @@ public class CalendarViewTests
         Assert.Equal(new DateTime(2024, 3, 11), ((CalendarDay)column.DataContext!).Date);
         Assert.Equal(new Point(0, 600), weekAppointment.TranslatePoint(default, column));
 
-        // Month view: the weekly meeting on each Monday from the 11th, the all-day holiday on the 15th
+        // Month view: the weekly meeting on each Monday from the 11th, the yearly all-day holiday on the 15th
         view.FindControl<ToggleButton>("MonthViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var month = (MonthViewModel)calendar.MonthView.DataContext!;
         await UiTest.WaitUntil(() => month.CalendarDays.Any(d => d.Date == new DateTime(2024, 3, 15) && d.Events.Count == 1));

@@ -98,24 +98,27 @@ public class MigrateTests(StandInServer server)
     {
         var (main, view, mail) = await MailViewTests.OpenTestArchiveAsync();
         const string success = "Your data has been migrated successfully to your Microsoft account, Please check log file for more details.";
-        int Count(string listing, string subject) =>
-            System.Text.RegularExpressions.Regex.Matches(listing, @" via \w+: " + System.Text.RegularExpressions.Regex.Escape(subject) + "$", System.Text.RegularExpressions.RegexOptions.Multiline).Count;
+        string[] mails = ["Quarterly report", "Lunch?", "Project kickoff", "Re: Lunch?"], others = ["Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password"];
+        // How often each item stands in Adele's mailbox (other tests migrate there too: the runs here are told by what they add).
+        async Task<int[]> Counts()
+        {
+            var listing = await server.ListAsync(StandInServer.Adele);
+            return mails.Concat(others).Select(subject => System.Text.RegularExpressions.Regex.Matches(listing,
+                @" via \w+: " + System.Text.RegularExpressions.Regex.Escape(subject) + @"(  \[|$)", System.Text.RegularExpressions.RegexOptions.Multiline).Count).ToArray();
+        }
+        var before = await Counts();
 
-        // Only Emails ticked: the mail and its attachment land, no contact, event, task or note.
+        // Only Emails ticked: each mail lands, no contact, event, task or note.
         Assert.Equal(success, MigrateFromMailView(main, () => Click(view, "ExportButton_Click", view), StandInServer.Adele, mailOnly: true, incremental: false));
-        var listing = await server.ListAsync(StandInServer.Adele);
-        foreach (var expected in new[] { "Inbox", "Projects", "Sent Items", "Quarterly report  [attachments: report.txt", "Lunch?", "Project kickoff", "Re: Lunch?" })
-            Assert.Contains(expected, listing);
-        foreach (var unticked in new[] { "Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password" })
-            Assert.DoesNotContain(unticked, listing);
+        var afterMail = await Counts();
+        Assert.Equal(before.Select((n, i) => i < mails.Length ? n + 1 : n), afterMail);
+        Assert.Contains("Quarterly report  [attachments: report.txt", await server.ListAsync(StandInServer.Adele));
         Assert.True(Directory.Exists(IncrementalHelper.HistoryRoot));
 
-        // The archive node's menu "Migrate", every type, incremental: the rest lands, each item once.
+        // The archive node's menu "Migrate", every type, incremental: the rest lands once, the mail is not sent again.
         var archiveNode = new Avalonia.Controls.MenuItem { DataContext = mail.Nodes[0] };
         Assert.Equal(success, MigrateFromMailView(main, () => Click(view, "ExportMenuItem_Click", archiveNode), StandInServer.Adele, mailOnly: false, incremental: true));
-        listing = await server.ListAsync(StandInServer.Adele);
-        foreach (var once in new[] { "Lunch?", "Project kickoff", "Re: Lunch?", "Dana Miller", "Team meeting", "Holiday", "Send invoices", "Wi-Fi password" })
-            Assert.Equal(1, Count(listing, once));
+        Assert.Equal(afterMail.Select((n, i) => i < mails.Length ? n : n + 1), await Counts());
     }
 
     [AvaloniaFact]

@@ -60,7 +60,9 @@ internal static class OlmTestArchive
                     new XElement("OPFRecurrencePattern", Els(("OPFRecurrencePatternType", "weekly"), ("OPFRecurrencePatternInterval", "1")),
                         new XElement("OPFRecurrencePatternDaysOfWeek", new XElement("monday", "1"))))),
             new XElement("appointment", Els(("OPFCalendarEventCopySummary", "Holiday"), ("OPFCalendarEventCopyStartTime", "2024-03-15T00:00:00"),
-                ("OPFCalendarEventCopyEndTime", "2024-03-16T00:00:00"), ("OPFCalendarEventGetIsAllDayEvent", "1")))));
+                ("OPFCalendarEventCopyEndTime", "2024-03-16T00:00:00"), ("OPFCalendarEventGetIsAllDayEvent", "1")),
+                new XElement("OPFCalendarEventCopyRecurrence", Els(("OPFRecurrenceCopyStartDate", "2024-03-15T00:00:00"), ("OPFRecurrenceIsNoEnd", "1")),
+                    new XElement("OPFRecurrencePattern", Els(("OPFRecurrencePatternType", "yearly"), ("OPFRecurrencePatternInterval", "1")))))));
 
         Add(zip, Root + "Tasks/Tasks.xml", new XElement("tasks", new XElement("task",
             Els(("OPFTaskCopyName", "Send invoices"), ("OPFTaskCopyNotePlain", "Before Friday"), ("OPFTaskCopyStartDateTime", "2024-03-04T00:00:00"),

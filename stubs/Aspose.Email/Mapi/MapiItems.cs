@@ -191,7 +191,7 @@ namespace Aspose.Email.Mapi
     {
         public MapiCalendarRecurrenceFrequency Frequency { get; set; }
         public MapiCalendarRecurrencePatternType PatternType { get; set; }
-        /// <summary>Interval in days, weeks, months or years (by <see cref="Frequency"/>).</summary>
+        /// <summary>Interval in days, weeks or months (by <see cref="Frequency"/>; a yearly one in months: 12).</summary>
         public uint Period { get; set; } = 1;
         public DayOfWeek WeekStartDay { get; set; } = DayOfWeek.Sunday;
         public MapiCalendarRecurrenceEndType EndType { get; set; } = MapiCalendarRecurrenceEndType.NeverEnd;

@@ -280,7 +280,7 @@ namespace Aspose.Email.Storage.Olm
             var days = DaysOfWeek(Child(p, "OPFRecurrencePatternDaysOfWeek"));
             uint.TryParse(Text(p, "OPFRecurrencePatternDayOfMonth"), out var dayOfMonth);
             if (dayOfMonth == 0) dayOfMonth = (uint)Math.Max(1, eventStart.Day);
-            var nth = kind.Contains("nth") || kind.Contains("relative") || (kind.Contains("month") && days != 0 && Text(p, "OPFRecurrencePatternDayOfMonth") == null);
+            var nth = kind.Replace("month", "").Contains("nth") || kind.Contains("relative") || (kind.Contains("month") && days != 0 && Text(p, "OPFRecurrencePatternDayOfMonth") == null);
             var position = (Text(p, "OPFRecurrencePatternWeekOfMonth") ?? Text(p, "OPFRecurrencePatternDayOfWeekIndex") ?? "").ToLowerInvariant() switch
             {
                 "second" or "2" => DayPosition.Second,
@@ -303,6 +303,7 @@ namespace Aspose.Email.Storage.Olm
                 pattern = new MapiCalendarDailyRecurrencePattern();
 
             if (uint.TryParse(Text(p, "OPFRecurrencePatternInterval"), out var interval) && interval > 0) pattern.Period = interval;
+            if (pattern.Frequency == MapiCalendarRecurrenceFrequency.Yearly) pattern.Period *= 12; // a yearly period counts months, as the callers read it
             pattern.StartDate = Date(Text(r, "OPFRecurrenceCopyStartDate")) ?? eventStart;
             var end = Date(Text(r, "OPFRecurrenceCopyEndDate"));
             uint.TryParse(Text(r, "OPFRecurrenceGetOccurenceCount"), out var count);
