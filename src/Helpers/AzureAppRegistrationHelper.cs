@@ -107,11 +107,13 @@ public class AzureAppRegistrationHelper
         {
             ClientId = AzureCliClientId,
             TenantId = CommonTenant,
+            AuthorityHost = MicrosoftEndpoints.AuthorityHost,
+            DisableInstanceDiscovery = MicrosoftEndpoints.IsLocal,
         });
 
-        var graphClient = new GraphServiceClient(credential, [
+        var graphClient = new GraphServiceClient(MicrosoftEndpoints.GraphAuthentication(credential, [
             "https://graph.microsoft.com/.default"
-        ], MicrosoftEndpoints.Graph);
+        ]), MicrosoftEndpoints.Graph);
 
         // Discover tenant from /organization.
         var organization = await graphClient.Organization.GetAsync(req =>

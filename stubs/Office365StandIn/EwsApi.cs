@@ -33,8 +33,7 @@ public sealed class EwsApi(Tenant tenant, MailStore store, SignIn signIn, Thrott
 
     public (int Status, JsonObject Body) Handle(string operation, string? authorization, string? impersonate, JsonNode? body)
     {
-        var authProblem = signIn.CheckBearer(authorization);
-        if (authProblem != null && (tenant.File.Apps.Count > 0 || authorization == null))
+        if (signIn.Refuses(authorization) is { } authProblem)
             return (401, ErrorBody("ErrorInvalidToken", "The request failed. The remote server returned an error: (401) Unauthorized. " + authProblem));
         try
         {

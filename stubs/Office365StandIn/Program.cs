@@ -71,17 +71,20 @@ async Task<JsonNode?> ReadJson(HttpRequest r)
     try { return LenientJson.Parse(text); } catch (JsonException) { return JsonValue.Create(text); }
 }
 
-// ---- Graph v1.0 ----
+// ---- Graph v1.0 (a missing or wrong bearer is refused as EWS refuses it, with Graph's error; upload URLs need none) ----
+GraphResponse? Refused(HttpContext c) => c.Request.Headers.Authorization.FirstOrDefault() is var auth && signIn.Refuses(auth) is { } problem
+    ? GraphApi.Error(401, "InvalidAuthenticationToken", auth == null ? "Access token is empty." : "Access token validation failure. " + problem)
+    : null;
 app.MapPost("/v1.0/$batch", async (HttpContext c) =>
 {
-    var res = graph.Batch(await ReadJson(c.Request), BaseUrl(c));
+    var res = Refused(c) ?? graph.Batch(await ReadJson(c.Request), BaseUrl(c));
     return Json(res.Status, res.Body, res.Headers, c);
 });
 app.Map("/v1.0/{**path}", async (HttpContext c, string? path) =>
 {
     var body = c.Request.Method is "POST" or "PUT" or "PATCH" ? await ReadJson(c.Request) : null;
     var rawPath = c.Request.Path.Value!["/v1.0".Length..];
-    var res = graph.Handle(new GraphRequest(c.Request.Method, rawPath, GraphApi.ParseQuery(c.Request.QueryString.Value ?? ""), body, BaseUrl(c)));
+    var res = Refused(c) ?? graph.Handle(new GraphRequest(c.Request.Method, rawPath, GraphApi.ParseQuery(c.Request.QueryString.Value ?? ""), body, BaseUrl(c)));
     return Json(res.Status, res.Body, res.Headers, c);
 });
 app.MapPut("/standin/upload/{id}", async (HttpContext c, string id) =>
@@ -99,13 +102,15 @@ app.MapPost("/EWS/Exchange.asmx/{operation}", async (HttpContext c, string opera
     return Json(status, body, null, c);
 });
 
-// ---- Entra sign-in (what MSAL's AcquireTokenForClient fetches) ----
+// ---- Entra sign-in (what MSAL's AcquireTokenForClient fetches, and the browser sign-in of AcquireTokenInteractive) ----
 app.MapGet("/common/discovery/instance", (HttpContext c, string? authorization_endpoint) =>
     Json(200, signIn.InstanceDiscovery(BaseUrl(c), c.Request.Host.Value!, authorization_endpoint), null, c));
 app.MapGet("/{tenantSegment}/v2.0/.well-known/openid-configuration", (HttpContext c, string tenantSegment) =>
     Json(200, signIn.OpenIdConfiguration(BaseUrl(c), tenantSegment), null, c));
 app.MapGet("/{tenantSegment}/.well-known/openid-configuration", (HttpContext c, string tenantSegment) =>
     Json(200, signIn.OpenIdConfiguration(BaseUrl(c), tenantSegment), null, c));
+app.MapGet("/{tenantSegment}/oauth2/v2.0/authorize", (string tenantSegment, string client_id, string redirect_uri, string? state) =>
+    Results.Redirect(signIn.Authorize(client_id, redirect_uri, state)));
 app.MapPost("/{tenantSegment}/oauth2/v2.0/token", async (HttpContext c, string tenantSegment) =>
 {
     var form = c.Request.HasFormContentType ? await c.Request.ReadFormAsync() : new FormCollection(null);

@@ -1,4 +1,5 @@
 // Stand-in for Office 365 (Graph v1.0, EWS, Entra sign-in): the sign-in endpoints MSAL calls, the tokens, and the HTTPS certificate.
+using System.Collections.Concurrent;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -9,6 +10,8 @@ namespace Office365StandIn;
 
 public sealed class SignIn(Tenant tenant, byte[] signingKey)
 {
+    readonly ConcurrentDictionary<string, string> _codes = new(); // authorization code -> client id
+
     /// <summary>GET /{tenant}/v2.0/.well-known/openid-configuration (and the v1 form without v2.0).</summary>
     public JsonObject OpenIdConfiguration(string baseUrl, string tenantSegment) => new()
     {
@@ -49,7 +52,16 @@ public sealed class SignIn(Tenant tenant, byte[] signingKey)
         };
     }
 
-    /// <summary>POST /{tenant}/oauth2/v2.0/token, grant_type=client_credentials.</summary>
+    /// <summary>GET /{tenant}/oauth2/v2.0/authorize: the tenant's signed-in user (me) signs in at once, without a page;
+    /// the browser goes back to redirect_uri with a code for the token endpoint.</summary>
+    public string Authorize(string clientId, string redirectUri, string? state)
+    {
+        var code = B64(RandomNumberGenerator.GetBytes(32));
+        _codes[code] = clientId;
+        return $"{redirectUri}{(redirectUri.Contains('?') ? '&' : '?')}code={code}&state={Uri.EscapeDataString(state ?? "")}";
+    }
+
+    /// <summary>POST /{tenant}/oauth2/v2.0/token, grant_type=client_credentials, or authorization_code for a code from Authorize.</summary>
     public (int Status, JsonObject Body) Token(string tenantSegment, IFormCollection form, string? basicAuth)
     {
         string clientId = form["client_id"].ToString(), secret = form["client_secret"].ToString();
@@ -60,6 +72,12 @@ public sealed class SignIn(Tenant tenant, byte[] signingKey)
             secret = pair.Length > 1 ? WebUtility.UrlDecode(pair[1]) : "";
         }
         var grant = form["grant_type"].ToString();
+        var scope = form["scope"].ToString();
+        var audience = scope.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Replace("/.default", "") ?? "https://graph.microsoft.com";
+        if (grant == "authorization_code")
+            return _codes.TryRemove(form["code"].ToString(), out var codeClient) && codeClient == clientId && tenant.Me is { } me
+                ? (200, Tokens(clientId, audience, me))
+                : (400, AadError("invalid_grant", 70000, "The provided authorization code is invalid or has expired."));
         if (grant != "client_credentials")
             return (400, AadError("unsupported_grant_type", 70003, $"The app requested an unsupported grant type '{grant}'."));
         if (!IsTenant(tenantSegment))
@@ -68,15 +86,7 @@ public sealed class SignIn(Tenant tenant, byte[] signingKey)
             return (400, AadError("unauthorized_client", 700016, $"Application with identifier '{clientId}' was not found in the directory '{tenant.File.TenantName}'."));
         if (!tenant.AcceptsClient(clientId, secret))
             return (401, AadError("invalid_client", 7000215, "Invalid client secret provided. Ensure the secret being sent in the request is the client secret value, not the client secret ID."));
-        var scope = form["scope"].ToString();
-        var audience = scope.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault()?.Replace("/.default", "") ?? "https://graph.microsoft.com";
-        return (200, new JsonObject
-        {
-            ["token_type"] = "Bearer",
-            ["expires_in"] = 3599,
-            ["ext_expires_in"] = 3599,
-            ["access_token"] = Issue(clientId, audience),
-        });
+        return (200, Tokens(clientId, audience, null));
     }
 
     bool IsTenant(string segment) =>
@@ -96,19 +106,50 @@ public sealed class SignIn(Tenant tenant, byte[] signingKey)
 
     static string B64(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
-    /// <summary>A JWT signed with this server's own HMAC key (HS256): only this server checks it.</summary>
+    /// <summary>The token response; a user's sign-in (me) also has the ID token and client_info that name the account.</summary>
+    JsonObject Tokens(string clientId, string audience, UserEntry? me)
+    {
+        var tokens = new JsonObject
+        {
+            ["token_type"] = "Bearer",
+            ["expires_in"] = 3599,
+            ["ext_expires_in"] = 3599,
+            ["access_token"] = Issue(clientId, audience),
+        };
+        if (me == null) return tokens;
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        tokens["id_token"] = Jwt(new JsonObject
+        {
+            ["aud"] = clientId, ["iss"] = $"https://sts.standin/{tenant.TenantId}/v2.0", ["iat"] = now, ["nbf"] = now, ["exp"] = now + 3599,
+            ["oid"] = me.Id, ["sub"] = me.Id, ["tid"] = tenant.TenantId, ["preferred_username"] = me.Upn, ["name"] = me.DisplayName ?? me.Upn, ["ver"] = "2.0",
+        });
+        tokens["client_info"] = B64(Encoding.UTF8.GetBytes(new JsonObject { ["uid"] = me.Id, ["utid"] = tenant.TenantId }.ToJsonString()));
+        return tokens;
+    }
+
+    /// <summary>An access token: a JWT signed with this server's own HMAC key (HS256): only this server checks it.</summary>
     string Issue(string clientId, string audience)
     {
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
-        var header = B64(Encoding.UTF8.GetBytes("{\"typ\":\"JWT\",\"alg\":\"HS256\"}"));
-        var payload = B64(Encoding.UTF8.GetBytes(new JsonObject
+        return Jwt(new JsonObject
         {
             ["aud"] = audience, ["iss"] = $"https://sts.standin/{tenant.TenantId}/", ["iat"] = now, ["nbf"] = now, ["exp"] = now + 3599,
             ["appid"] = clientId, ["tid"] = tenant.TenantId, ["roles"] = new JsonArray("full_access_as_app", "Mail.ReadWrite"),
-        }.ToJsonString()));
+        });
+    }
+
+    string Jwt(JsonObject claims)
+    {
+        var header = B64(Encoding.UTF8.GetBytes("{\"typ\":\"JWT\",\"alg\":\"HS256\"}"));
+        var payload = B64(Encoding.UTF8.GetBytes(claims.ToJsonString()));
         var sig = B64(HMACSHA256.HashData(signingKey, Encoding.ASCII.GetBytes(header + "." + payload)));
         return header + "." + payload + "." + sig;
     }
+
+    /// <summary>Why a request's bearer is refused, or null: a token is needed, and must be valid unless the users file
+    /// lists no apps (then any pair signs in).</summary>
+    public string? Refuses(string? authorization) =>
+        CheckBearer(authorization) is { } problem && (tenant.File.Apps.Count > 0 || authorization == null) ? problem : null;
 
     /// <summary>Null when the bearer token is one this server issued and is still valid; else the reason.</summary>
     public string? CheckBearer(string? authorization)

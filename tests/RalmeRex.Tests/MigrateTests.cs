@@ -147,11 +147,13 @@ public class MigrateTests(StandInServer server)
     }
 
     // J12: manual tenant/client/secret in MicrosoftLoginWindow is checked against the tenant and saved (app.db + credential
-    // store); a saved connection is used again from the list, and deleted from it.
+    // store); a wrong secret is refused by the sign-in and saves nothing; a saved connection is used again from the list,
+    // and deleted from it.
     [AvaloniaFact]
     public async Task Connection_is_validated_saved_used_and_deleted()
     {
-        var secret = new string('s', 40);
+        var secret = StandInServer.ClientSecret;
+        var wrong = new string('s', 40);
         var window = new RalmeRex.Views.MicrosoftLoginWindow();
         window.Show();
         var vm = (ServerLoginWindowViewModel)window.DataContext!;
@@ -160,12 +162,19 @@ public class MigrateTests(StandInServer server)
         window.FindControl<Avalonia.Controls.TextBox>("EmailTxt")!.Text = StandInServer.Admin;
         window.FindControl<Avalonia.Controls.TextBox>("TenantTxt")!.Text = StandInServer.TenantId;
         window.FindControl<Avalonia.Controls.TextBox>("ClientTxt")!.Text = StandInServer.ClientId;
+        window.FindControl<Avalonia.Controls.TextBox>("ClientSecretTxt")!.Text = wrong;
+        Click(window, "LoginButton_Click", window.FindControl<Avalonia.Controls.Button>("LoginButton")!);
+        var status = window.FindControl<Avalonia.Controls.TextBlock>("StatusText")!;
+        await Until(() => status.Text?.StartsWith("ClientSecretCredential authentication failed") == true);
+        Assert.False(vm.IsLoggedIn);
+        var settings = new RalmeRex.Services.SettingsService();
+        Assert.DoesNotContain(await settings.GetSavedCredentialsListAsync(), c => c.ClientSecret == wrong);
+
         window.FindControl<Avalonia.Controls.TextBox>("ClientSecretTxt")!.Text = secret;
         Click(window, "LoginButton_Click", window.FindControl<Avalonia.Controls.Button>("LoginButton")!);
         await Until(() => vm.IsLoggedIn);
         window.Close();
 
-        var settings = new RalmeRex.Services.SettingsService();
         var saved = (await settings.GetSavedCredentialsListAsync()).Single(c => c.ClientId == StandInServer.ClientId && c.Username == StandInServer.Admin);
         Assert.Equal(secret, saved.ClientSecret);
 
@@ -185,7 +194,12 @@ public class MigrateTests(StandInServer server)
     [AvaloniaFact]
     public async Task Automatic_app_registration_returns_a_tenant_app_and_secret()
     {
-        var result = await new AzureAppRegistrationHelper().RegisterOrRetrieveAppAsync();
+        // The sign-in opens the desktop browser (xdg-open): here the browser stand-in, which signs in at the stand-in.
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", Path.Combine(StandInServer.Root, "stubs", "Office365StandIn", "browser") + ":" + path);
+        AzureAppRegistrationHelper.AppRegistrationResult result;
+        try { result = await new AzureAppRegistrationHelper().RegisterOrRetrieveAppAsync(); }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(StandInServer.TenantId, result.TenantId);

@@ -20,7 +20,19 @@ public sealed class StandInServer : IAsyncLifetime
     public const string Group = "sales@contoso.onmicrosoft.com";
     public const string TenantId = "7d3c0f8e-5a41-4c1b-9e2f-0a6b2c4d8e10";
     public const string ClientId = "11111111-2222-3333-4444-555555555555";
-    public const string ClientSecret = "standin-secret";
+    public const string ClientSecret = "sTi8Q~StandIn.Contoso.SampleApp.Secret_0";
+
+    // The repository's root folder.
+    public static string Root
+    {
+        get
+        {
+            var root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "RalmeRex.slnx")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+            return root;
+        }
+    }
 
     public async ValueTask InitializeAsync()
     {
@@ -31,10 +43,7 @@ public sealed class StandInServer : IAsyncLifetime
     // The program's setting then points at it.
     public static async Task<(Process Process, string Url)> StartAsync(string data, int throttleEvery)
     {
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "RalmeRex.slnx")))
-            root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var dll = Path.Combine(root, "stubs", "Office365StandIn", "bin", "Debug", "net10.0", "Office365StandIn.dll");
+        var dll = Path.Combine(Root, "stubs", "Office365StandIn", "bin", "Debug", "net10.0", "Office365StandIn.dll");
         var cert = Environment.GetEnvironmentVariable("O365_STANDIN_CERT") ?? "/var/tmp/o365-standin/standin-cert.pfx";
 
         var listener = new TcpListener(IPAddress.Loopback, 0);

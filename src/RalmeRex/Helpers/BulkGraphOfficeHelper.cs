@@ -152,7 +152,7 @@ namespace RalmeRex.Helpers
         public static GraphServiceClient CreateGraphClient(string clientId, string tenantId, string clientSecret)
         {
             var scopes = new[] { "https://graph.microsoft.com/.default" };
-            _credentials = new ClientSecretCredential(tenantId, clientId, clientSecret);
+            _credentials = new ClientSecretCredential(tenantId, clientId, clientSecret, MicrosoftEndpoints.SecretOptions);
             var httpClient = new HttpClient(new ResilientRetryHandler(DefaultMaxRetries, TimeSpan.FromSeconds(2), TimeSpan.FromSeconds(60))
             {
                 InnerHandler = new HttpClientHandler
@@ -164,7 +164,7 @@ namespace RalmeRex.Helpers
             httpClient.Timeout = TimeSpan.FromMinutes(30);
             httpClient.DefaultRequestHeaders.Accept.Clear();
             httpClient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            return new GraphServiceClient(httpClient, _credentials, scopes, MicrosoftEndpoints.Graph);
+            return new GraphServiceClient(httpClient, MicrosoftEndpoints.GraphAuthentication(_credentials, scopes), MicrosoftEndpoints.Graph);
         }
         private static async Task<T> ExecuteWithRetryAsync<T>(Func<Task<T>> action, string operation, Sys.Threading.CancellationToken token, int maxRetries = DefaultMaxRetries)
         {

@@ -126,7 +126,7 @@ namespace RalmeRex.Helpers
         public static GraphServiceClient CreateGraphClient(string clientId, string tenantId, string clientSecret)
         {
             var scopes = new[] { "https://graph.microsoft.com/.default" };
-            _credentials = new ClientSecretCredential(tenantId, clientId, clientSecret);
+            _credentials = new ClientSecretCredential(tenantId, clientId, clientSecret, MicrosoftEndpoints.SecretOptions);
             var httpHandlerChain = new ResilientRetryHandler(maxRetries: 6, baseDelay: TimeSpan.FromSeconds(2), maxDelay: TimeSpan.FromSeconds(60))
             {
                 InnerHandler = new HttpClientHandler
@@ -143,7 +143,7 @@ namespace RalmeRex.Helpers
             httpClient.DefaultRequestHeaders.Accept.Add(
                 new MediaTypeWithQualityHeaderValue("application/json"));
 
-            var client = new GraphServiceClient(httpClient,  _credentials, scopes, MicrosoftEndpoints.Graph);
+            var client = new GraphServiceClient(httpClient,  MicrosoftEndpoints.GraphAuthentication(_credentials, scopes), MicrosoftEndpoints.Graph);
             return client;
         }
 

@@ -1,5 +1,8 @@
 using System;
 using System.Net;
+using Azure.Core;
+using Azure.Identity;
+using Microsoft.Graph.Authentication;
 
 namespace RalmeRex.Helpers
 {
@@ -19,6 +22,16 @@ namespace RalmeRex.Helpers
         public static Uri Ews(string url) => BaseUrl is { } baseUrl ? new Uri(baseUrl + "/EWS/Exchange.asmx") : new Uri(url);
 
         // The sign-in authority of a tenant.
-        public static string Authority(string tenantId) => (BaseUrl ?? "https://login.microsoftonline.com") + "/" + tenantId;
+        public static string Authority(string tenantId) => AuthorityHost + tenantId;
+
+        // The sign-in host the credentials ask for their tokens.
+        public static Uri AuthorityHost => new((BaseUrl ?? "https://login.microsoftonline.com") + "/");
+
+        // A client secret credential's options: the sign-in host above, without instance discovery on a local server.
+        public static ClientSecretCredentialOptions SecretOptions => new() { AuthorityHost = AuthorityHost, DisableInstanceDiscovery = IsLocal };
+
+        // Graph's token sender: it sends the credential's token to Graph's own hosts, and to the setting's host where it is set.
+        public static AzureIdentityAuthenticationProvider GraphAuthentication(TokenCredential credential, string[] scopes) =>
+            new(credential, BaseUrl is { } url ? [new Uri(url).Host] : null, null, true, scopes);
     }
 }
