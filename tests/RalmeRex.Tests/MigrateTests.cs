@@ -241,12 +241,7 @@ public class MigrateTests(StandInServer server)
     [AvaloniaFact]
     public async Task Automatic_app_registration_returns_a_tenant_app_and_secret()
     {
-        // The sign-in opens the desktop browser (xdg-open): here the browser stand-in, which signs in at the stand-in.
-        var path = Environment.GetEnvironmentVariable("PATH");
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(StandInServer.Root, "stubs", "Office365StandIn", "browser") + ":" + path);
-        AzureAppRegistrationHelper.AppRegistrationResult result;
-        try { result = await new AzureAppRegistrationHelper().RegisterOrRetrieveAppAsync(); }
-        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        var result = await new AzureAppRegistrationHelper().RegisterOrRetrieveAppAsync();
 
         Assert.True(result.Success, result.ErrorMessage);
         Assert.Equal(StandInServer.TenantId, result.TenantId);

@@ -22,18 +22,6 @@ public sealed class StandInServer : IAsyncLifetime
     public const string ClientId = "11111111-2222-3333-4444-555555555555";
     public const string ClientSecret = "sTi8Q~StandIn.Contoso.SampleApp.Secret_0";
 
-    // The repository's root folder.
-    public static string Root
-    {
-        get
-        {
-            var root = AppContext.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "RalmeRex.slnx")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-            return root;
-        }
-    }
-
     public async ValueTask InitializeAsync()
     {
         (_process, BaseUrl) = await StartAsync(DataFolder, throttleEvery: 0);
@@ -43,7 +31,10 @@ public sealed class StandInServer : IAsyncLifetime
     // The program's setting then points at it.
     public static async Task<(Process Process, string Url)> StartAsync(string data, int throttleEvery)
     {
-        var dll = Path.Combine(Root, "stubs", "Office365StandIn", "bin", "Debug", "net10.0", "Office365StandIn.dll");
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "RalmeRex.slnx")))
+            root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        var dll = Path.Combine(root, "stubs", "Office365StandIn", "bin", "Debug", "net10.0", "Office365StandIn.dll");
         var cert = Environment.GetEnvironmentVariable("O365_STANDIN_CERT") ?? "/var/tmp/o365-standin/standin-cert.pfx";
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -74,6 +65,10 @@ public sealed class StandInServer : IAsyncLifetime
             }
         }
         Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", url);
+        // The automatic sign-in opens the desktop browser (xdg-open): here the browser stand-in, which signs in at the stand-in.
+        var browser = Path.Combine(root, "stubs", "Office365StandIn", "browser");
+        if (!(Environment.GetEnvironmentVariable("PATH") ?? "").StartsWith(browser))
+            Environment.SetEnvironmentVariable("PATH", browser + ":" + Environment.GetEnvironmentVariable("PATH"));
         return (process, url);
     }
 
