@@ -20,6 +20,7 @@ public partial class MailView : UserControl
 
         var contextMenu = new ContextMenu();
         contextMenu.Bind(IsVisibleProperty, new Binding("IsRootNode"));
+        contextMenu.Opening += (_, e) => e.Cancel = panel.DataContext is Models.TreeNode { IsRootNode: false }; // no empty popup where the menu is hidden
 
         var migrateItem = new MenuItem
         {

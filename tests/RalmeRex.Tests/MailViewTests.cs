@@ -146,6 +146,15 @@ public class MailViewTests
         WaitFor(() => vm.FilteredMessages.OfType<MessageInfo>().Count() == 2);
         Assert.IsType<GroupHeaderItem>(vm.FilteredMessages[0]);
 
+        // The folder menu (Migrate, Remove) opens on the archive's own node only.
+        foreach (var (node, opens) in new[] { (root, true), (inbox, false) })
+        {
+            var item = view.FindControl<TreeView>("FolderTree")!.GetVisualDescendants().OfType<StackPanel>().First(p => p.DataContext == node && p.ContextMenu != null);
+            item.RaiseEvent(new Avalonia.Input.ContextRequestedEventArgs { RoutedEvent = Control.ContextRequestedEvent });
+            Assert.Equal(opens, item.ContextMenu!.IsOpen);
+            item.ContextMenu.Close();
+        }
+
         // Quick filters: Read shows the read mail; Unread after it turns Read off and shows the unread one.
         var toggles = view.GetVisualDescendants().OfType<ToggleButton>().ToList();
         foreach (var (filter, subject) in new[] { ("Read", "Lunch?"), ("Unread", "Quarterly report") })
