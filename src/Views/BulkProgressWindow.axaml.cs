@@ -52,7 +52,7 @@ namespace RalmeRex
                 {
                     await viewModel.AddFileToDataGrid(migrationInfo);
                 }
-                if (VisualRoot is Window parentWindow)
+                if (HostWindow is Window parentWindow)
                 {
                     await MessageBox.ShowAsync(parentWindow, "Ready to start Bulk Migration! Click Start button to start the migration.", "Message");
                 }

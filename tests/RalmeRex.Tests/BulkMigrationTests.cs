@@ -55,12 +55,24 @@ public class BulkMigrationTests(StandInServer server)
         }
 
         var progress = new BulkProgressViewModel(credentials, rows.BulkMigrationList, rows.DestinationPath);
+        var owner = new Window();
+        owner.Show();
         var window = new BulkProgressWindow { DataContext = progress };
-        progress.TotalFiles = progress.MigrationJobs.Count;
-        foreach (var job in progress.MigrationJobs.ToList())
-            await progress.AddFileToDataGrid(job);
-        try { await window.ProcessFilesAsync(progress, CancellationToken.None); }
-        finally { App.IsDemo = false; }
+        try
+        {
+            _ = window.ShowDialog(owner);
+            // it says it is ready when it opens: OK, then Start, and the demo notice's "continue"
+            MailViewTests.WaitFor(() => window.OwnedWindows.OfType<Views.MessageBox>().Any());
+            var ready = window.OwnedWindows.OfType<Views.MessageBox>().Single();
+            Assert.Equal("Ready to start Bulk Migration! Click Start button to start the migration.", ready.FindControl<TextBlock>("MessageText")!.Text);
+            ready.FindControl<Button>("OkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            window.GetVisualDescendants().OfType<Button>().Single(b => b.Content is StackPanel { Children: [_, TextBlock { Text: "Start" }] })
+                .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            MailViewTests.WaitFor(() => window.OwnedWindows.OfType<Views.DemoNotificationWindow>().Any());
+            window.OwnedWindows.OfType<Views.DemoNotificationWindow>().Single().FindControl<Button>("ContinueDemoButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            MailViewTests.WaitFor(() => window.Result == DialogResult.Ok, 90000);
+        }
+        finally { App.IsDemo = false; owner.Close(); }
         return (rows, progress);
     }
 

@@ -1,11 +1,15 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using System.Globalization;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
+using RalmeRex.Converters;
 using RalmeRex.Models;
 using RalmeRex.ViewModels;
 using RalmeRex.Views;
@@ -52,6 +56,16 @@ public class CalendarViewTests
         var schedule = calendar.DayView.FindControl<ItemsControl>("DaySchedule")!;
         var dayAppointment = schedule.GetVisualDescendants().OfType<Border>().Single(b => b.Classes.Contains("appointment-info"));
         Assert.Equal(new Point(0, 600), dayAppointment.TranslatePoint(default, schedule));
+        // a click on it opens its details: the folder's title, the subject, its start and end
+        window.MouseDown(dayAppointment.TranslatePoint(new Point(5, 5), window)!.Value, MouseButton.Left);
+        window.MouseUp(dayAppointment.TranslatePoint(new Point(5, 5), window)!.Value, MouseButton.Left);
+        var details = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(dayAppointment)!).Content!;
+        await UiTest.WaitUntil(() => details.IsEffectivelyVisible);
+        var detailTexts = UiTest.Texts(details);
+        Assert.Contains(calendar.SelectedNode!.Name, detailTexts);
+        Assert.Contains("Team meeting", detailTexts);
+        Assert.Contains(DateTimeToStringConverter.Format(new DateTime(2024, 3, 11, 10, 0, 0), CultureInfo.CurrentCulture), detailTexts);
+        Assert.Contains(DateTimeToStringConverter.Format(new DateTime(2024, 3, 11, 11, 0, 0), CultureInfo.CurrentCulture), detailTexts);
 
         // Week view: the holiday in the day headings, the meeting in Monday's column
         view.FindControl<ToggleButton>("WeekViewButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));

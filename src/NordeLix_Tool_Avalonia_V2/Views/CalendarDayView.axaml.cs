@@ -68,7 +68,7 @@ namespace RalmeRex.Views
                                         {
                                             [!TextBlock.TextProperty] = new Avalonia.Data.Binding
                                             {
-                                                Path = "DataContext.Content", RelativeSource = new Avalonia.Data.RelativeSource
+                                                Path = "DataContext.SelectedNode", RelativeSource = new Avalonia.Data.RelativeSource
                                                 {
                                                      Mode = RelativeSourceMode.FindAncestor, AncestorType = typeof(CalendarView), Tree = TreeType.Logical
                                                 },
@@ -82,7 +82,7 @@ namespace RalmeRex.Views
                                         Margin = new Avalonia.Thickness(20),
                                         [Grid.RowProperty] = 1,
                                         Children = {
-                                            new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding { Path = "DetailedDate" }, FontSize = 18, Margin = new(5, 0, 5, 10) },
+                                            new TextBlock { [!TextBlock.TextProperty] = new Avalonia.Data.Binding { Path = "Subject" }, FontSize = 18, Margin = new(5, 0, 5, 10) },
                                             new Panel { Height = .5, Background = Avalonia.Media.Brushes.Gray, Opacity = .8 },
                                             new StackPanel
                                             {
@@ -97,7 +97,7 @@ namespace RalmeRex.Views
                                                     {
                                                         [!TextBlock.TextProperty] = new Avalonia.Data.Binding
                                                         {
-                                                            Path = "Start",
+                                                            Path = "StartDate",
                                                             Converter = this.FindResource("DateTimeToStringConverter") as IValueConverter
                                                         },
                                                         FontSize = 14, VerticalAlignment = VerticalAlignment.Center
@@ -119,7 +119,7 @@ namespace RalmeRex.Views
                                                     {
                                                         [!TextBlock.TextProperty] = new Avalonia.Data.Binding
                                                         {
-                                                            Path = "End",
+                                                            Path = "EndDate",
                                                             Converter = this.FindResource("DateTimeToStringConverter") as IValueConverter
                                                         },
                                                         FontSize = 14, VerticalAlignment = VerticalAlignment.Center
