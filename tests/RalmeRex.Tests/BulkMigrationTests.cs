@@ -62,14 +62,13 @@ public class BulkMigrationTests(StandInServer server)
         {
             _ = window.ShowDialog(owner);
             // it says it is ready when it opens: OK, then Start, and the demo notice's "continue"
-            MailViewTests.WaitFor(() => window.OwnedWindows.OfType<Views.MessageBox>().Any());
-            var ready = window.OwnedWindows.OfType<Views.MessageBox>().Single();
-            Assert.Equal("Ready to start Bulk Migration! Click Start button to start the migration.", ready.FindControl<TextBlock>("MessageText")!.Text);
-            ready.FindControl<Button>("OkButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            MailViewTests.WaitFor(() => MailViewTests.MessageText(window) != null);
+            Assert.Equal("Ready to start Bulk Migration! Click Start button to start the migration.", MailViewTests.MessageText(window));
+            MailViewTests.Click(window.OwnedWindows.OfType<Views.MessageBox>().Single(), "OkButton");
             window.GetVisualDescendants().OfType<Button>().Single(b => b.Content is StackPanel { Children: [_, TextBlock { Text: "Start" }] })
                 .RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             MailViewTests.WaitFor(() => window.OwnedWindows.OfType<Views.DemoNotificationWindow>().Any());
-            window.OwnedWindows.OfType<Views.DemoNotificationWindow>().Single().FindControl<Button>("ContinueDemoButton")!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            MailViewTests.Click(window.OwnedWindows.OfType<Views.DemoNotificationWindow>().Single(), "ContinueDemoButton");
             MailViewTests.WaitFor(() => window.Result == DialogResult.Ok, 90000);
         }
         finally { App.IsDemo = false; owner.Close(); }

@@ -57,8 +57,9 @@ public class CalendarViewTests
         var dayAppointment = schedule.GetVisualDescendants().OfType<Border>().Single(b => b.Classes.Contains("appointment-info"));
         Assert.Equal(new Point(0, 600), dayAppointment.TranslatePoint(default, schedule));
         // a click on it opens its details: the folder's title, the subject, its start and end
-        window.MouseDown(dayAppointment.TranslatePoint(new Point(5, 5), window)!.Value, MouseButton.Left);
-        window.MouseUp(dayAppointment.TranslatePoint(new Point(5, 5), window)!.Value, MouseButton.Left);
+        var onAppointment = dayAppointment.TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(onAppointment, MouseButton.Left);
+        window.MouseUp(onAppointment, MouseButton.Left);
         var details = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(dayAppointment)!).Content!;
         await UiTest.WaitUntil(() => details.IsEffectivelyVisible);
         var detailTexts = UiTest.Texts(details);

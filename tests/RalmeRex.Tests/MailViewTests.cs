@@ -44,7 +44,7 @@ public class MailViewTests
     internal static string? MessageText(Window owner) =>
         Owned(owner).OfType<MessageBox>().LastOrDefault()?.FindControl<TextBlock>("MessageText")?.Text;
 
-    private static void Click(Control control, string name) =>
+    internal static void Click(Control control, string name) =>
         control.FindControl<Button>(name)!.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     // The main window as App creates it (App itself builds no window in headless).
