@@ -98,8 +98,11 @@ namespace RalmeRex.ViewModels
             catch (OperationCanceledException)
             {
             }
-            IsLoading = false;
-            ItemsCount = $"{FilteredMessages.Count} Messages Found.";
+            finally
+            {
+                IsLoading = false;
+                ItemsCount = $"{FilteredMessages.Count} Messages Found.";
+            }
         }
 
         private async Task ProcessNodeAsync(OlmStorage OLM,TreeNode node, CancellationToken token)
