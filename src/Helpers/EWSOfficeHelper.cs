@@ -335,7 +335,7 @@ namespace RalmeRex.Helpers
                                 if (folder != null)
                                 { 
                                     // Create only the folder the user checked (no special-folder suppression)
-                                    var targetFolderId = await CreateSubFolder(service, rootFolderId, folder.Name, node.FolderType);
+                                    var targetFolderId = await CreateSubFolder(service, rootFolderId, folder.Name, child.FolderType);
 
                                     // Now migrate all *checked* messages in that folder
                                     await MigrateFolderAsync(child, folder, pst, service, this, targetFolderId, viewModel, tracker, token);
@@ -522,6 +522,16 @@ namespace RalmeRex.Helpers
                                 {
                                     Log($"[SKIP] Invalid failed entry format for EntryId={entryId}", history );
                                     continue;
+                                }
+
+                                if (!App.IsDemo && validMessages.Count > 0 && parts[1] != targetFolderId)
+                                {
+                                    await EnsureValidOAuthAsync(service);
+                                    var (s0, f0, m0) = await EwsUploader.UploadFailedMailAsync(validMessages, new FolderId(targetFolderId), service, folderName, ewsHelper, history, tracker, token);
+                                    success += s0;
+                                    failed += f0;
+                                    alreadyMigrated += m0;
+                                    validMessages.Clear();
                                 }
 
                                 targetFolderId = parts[1];
