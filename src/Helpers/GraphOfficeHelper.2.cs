@@ -23,6 +23,7 @@ namespace RalmeRex.Helpers
         int alreadyMigrated;
         int skipped;
         int batchDelay;
+        int inFlight;
 
         async Task ProducerAsync(int maxRequests, int maxBatchBytes, int maxSingleBytes, CancellationToken token)
         {
@@ -42,6 +43,7 @@ namespace RalmeRex.Helpers
                             Log($"[RETRY-LIMIT] Dropping message after {failedItem.RetryCount} attempts: Entry Id: {failedItem.EntryId}, Folder Id: {failedItem.FolderId}, Index: {failedItem.MessageIndex} in folder '{failedItem.FolderName}'");
                             continue;
                         }
+                        Interlocked.Increment(ref inFlight);
                         await ChannelGlobal.Writer.WriteAsync(failedItem, token);
                     }
 
@@ -89,6 +91,7 @@ namespace RalmeRex.Helpers
 
                     int estimatedSize = EstimateMessageRequestSize(mapiMessage);
                     var messageIndex = ++maxIndex;
+                    Interlocked.Increment(ref inFlight);
                     await ChannelGlobal.Writer.WriteAsync(
                         (mapiMessage, estimatedSize, entryId, targetFolderId, OlmFolder.Name, messageIndex, 0),
                         token);
@@ -109,6 +112,7 @@ namespace RalmeRex.Helpers
                             continue;
                         }
 
+                        Interlocked.Increment(ref inFlight);
                         await ChannelGlobal.Writer.WriteAsync(retryItem, token);
                     }
 
@@ -118,7 +122,7 @@ namespace RalmeRex.Helpers
                         continue;
                     }
 
-                    round++;
+                    round = Volatile.Read(ref inFlight) > 0 && !(App.IsDemo && (Volatile.Read(ref success) >= GraphBatchMaxRequests || Volatile.Read(ref alreadyMigrated) >= GraphBatchMaxRequests)) ? 0 : round + 1;
                     await Task.Delay(150, token); // small pause between retries
                 }
             }
@@ -196,6 +200,7 @@ namespace RalmeRex.Helpers
                             _retryQueue.Enqueue((item.item, item.size, item.entryId, item.targetFolderId, item.sourceFolderName, item.index, item.retry + 1));
                             Log($"[ERROR] Single message post failed for '{item.item.Subject ?? "No Subject"}': {ex.Message}");
                         }
+                        Interlocked.Decrement(ref inFlight);
                         continue;
                     }
 
@@ -210,6 +215,7 @@ namespace RalmeRex.Helpers
                     currentBytes += estimatedSize;
                 }
 
+                await FlushBatchAsync();
                 if (!await ChannelGlobal.Reader.WaitToReadAsync(token))
                     break;
             }
@@ -229,6 +235,7 @@ namespace RalmeRex.Helpers
                 }
                 finally
                 {
+                    Interlocked.Add(ref inFlight, -batchList.Count);
                     batchList.Clear();
                     batchList.TrimExcess();
                     batchList = new List<(MapiMessage, int, string, string, string, int, int)>();
