@@ -27,6 +27,7 @@ namespace RalmeRex.Helpers
             int success = 0, failed = 0;
             int alreadyMigrated = 0;
             int skipped = 0;
+            int pending = 0;
 
             var writerTask = Task.Run(async () =>
             {
@@ -46,6 +47,7 @@ namespace RalmeRex.Helpers
                                 continue;
                             }
 
+                            Interlocked.Increment(ref pending);
                             await ChannelGlobal.Writer.WriteAsync(retryItem, token);
                         }
 
@@ -71,11 +73,12 @@ namespace RalmeRex.Helpers
                         string idempotencyKey = $"{globalMsgCounter}";
                         int messageSize = EstimateMessageRequestSize(mapiMessage);
                         globalMsgCounter++;
+                        Interlocked.Increment(ref pending);
                         await ChannelGlobal.Writer.WriteAsync((mapiMessage, messageSize, idempotencyKey, targetFolderId, folderName, globalMsgCounter, 0), token);
                     }
 
                     int cooldownAttempts = 0;
-                    while (cooldownAttempts < 2)
+                    while (cooldownAttempts < 2 || Volatile.Read(ref pending) > 0)
                     {
                         bool didWork = false;
 
@@ -89,6 +92,7 @@ namespace RalmeRex.Helpers
                                 continue;
                             }
 
+                            Interlocked.Increment(ref pending);
                             await ChannelGlobal.Writer.WriteAsync(item, token);
                         }
 
@@ -128,6 +132,7 @@ namespace RalmeRex.Helpers
                     }
                     finally
                     {
+                        Interlocked.Add(ref pending, -batchList.Count);
                         batchList.Clear();
                         batchList.TrimExcess();
                         batchList = new List<(MapiMessage, int, string, string, string, int, int)>();
@@ -183,6 +188,7 @@ namespace RalmeRex.Helpers
                                 _retryQueue.Enqueue((item.Item1, item.Item2, item.Item3, item.Item4, item.Item5, item.Item6, item.Item7 + 1));
                                 Log($"[ERROR] Single message post failed for '{item.Item1.Subject ?? "No Subject"}': {ex.Message}");
                             }
+                            Interlocked.Decrement(ref pending);
                             continue;
                         }
 
@@ -195,6 +201,8 @@ namespace RalmeRex.Helpers
                         currentRequests++;
                         currentBytes += msgSize;
                     }
+
+                    await FlushBatchSafe();
                 }
 
                 await FlushBatchSafe();
