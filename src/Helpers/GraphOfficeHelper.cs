@@ -154,8 +154,12 @@ namespace RalmeRex.Helpers
 
                 if (hasAttachments)
                 {
-                    var att = mapi.Attachments.FirstOrDefault(x => x.BinaryData == null || x.BinaryData.Length == 0);
-                    await UploadFailedAttachmentsAsync(messageResponse.Id, att, entryId, history, tracker, token);
+                    foreach (var att in mapi.Attachments.Where(x => x?.BinaryData != null && x.BinaryData.Length > 0 && !x.IsInline))
+                    {
+                        // a failed attachment is logged and recorded for its own retry; the message itself is migrated
+                        try { await UploadFailedAttachmentsAsync(messageResponse.Id, att, entryId, history, tracker, token); }
+                        catch (Exception ex) when (ex is not OperationCanceledException) { }
+                    }
                 }
 
                 tracker.MarkAsProcessed(entryId, "S", null);
@@ -183,8 +187,10 @@ namespace RalmeRex.Helpers
                     _retryQueue.Enqueue((mapi, estimatedBytes, entryId, folderId, folderName, idx, attempt + 1));
                     continue;
                 }
+                failed++;
+                tracker.MarkAsProcessed(entryId, "F", folderId);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is not OperationCanceledException)
             {
                 failed++;
                 tracker.MarkAsProcessed(entryId, "F", folderId); 
@@ -261,6 +267,8 @@ namespace RalmeRex.Helpers
         public async Task UploadFailedAttachmentsAsync(OlmStorage olm, HistoryInfo history, IncrementalHelper tracker, CancellationToken token)
         {
             history.IsFailedAttachmentProcessing = true;
+            try
+            {
             var failedAttachments = tracker.EnumerateFailedAttachments().ToList();
 
             if (failedAttachments.Count == 0)
@@ -328,7 +336,11 @@ namespace RalmeRex.Helpers
             }
 
             Log($"[RETRY-ATTACHMENTS] Completed retry: success={success}, failed={failed}");
+            }
+            finally
+            {
             history.IsFailedAttachmentProcessing = false;
+            }
         }
         private async Task UploadFailedAttachmentsAsync(string messageId, MapiAttachment attachment, string entryId, HistoryInfo history, IncrementalHelper tracker, CancellationToken token)
         {
@@ -339,20 +351,24 @@ namespace RalmeRex.Helpers
             {
                 if (attachment.BinaryData.Length > SimpleAttachmentMaxBytes)
                 {
-                    await UploadFailedLargeAttachmentAsync(history.UserEmail, messageId, entryId, attachment, history, tracker, token).ConfigureAwait(false);
+                    if (!await UploadFailedLargeAttachmentAsync(history.UserEmail, messageId, entryId, attachment, history, tracker, token).ConfigureAwait(false))
+                        throw new InvalidOperationException($"Attachment '{attachment.DisplayName ?? attachment.LongFileName ?? "attachment"}' upload did not complete.");
                 }
                 else
                 {
-                    await UploadFailedSmallAsync(history.UserEmail, attachment, messageId, entryId, history, tracker, token).ConfigureAwait(false);
+                    if (!await UploadFailedSmallAsync(history.UserEmail, attachment, messageId, entryId, history, tracker, token).ConfigureAwait(false))
+                        throw new InvalidOperationException($"Attachment '{attachment.DisplayName ?? attachment.LongFileName ?? "attachment"}' upload did not complete.");
                 }
             }
             catch (ServiceException sex)
             {
                 Log($"[RETRY-FAIL] Attachment '{attachment.DisplayName ?? attachment.LongFileName ?? "attachment"}' for messageId '{messageId}', Entry Id: {entryId}: {sex.ResponseStatusCode} {sex.Message}");
+                throw;
             }
             catch (Exception ex)
             {
                 Log($"Failed to upload attachment '{attachment.DisplayName ?? attachment.LongFileName ?? "attachment"}' for messageId '{messageId}', Entry Id: {entryId}: {ex.Message}");
+                throw;
             }
         }
         private async Task<bool> UploadSmallAsync(MapiAttachment att, string messageId, string mentryId, IncrementalHelper tracker, CancellationToken token)
