@@ -43,17 +43,17 @@ namespace RalmeRex.Helpers
             await _tokenLock.WaitAsync();
             try
             {
-                await RefreshTokenAsync();
+                await RefreshTokenAsync(forceRefresh: true);
             }
             finally { _tokenLock.Release(); }
         }
 
-        private async Task RefreshTokenAsync()
+        private async Task RefreshTokenAsync(bool forceRefresh = false)
         {
             try
             {
                 Console.WriteLine("Refreshing authentication token...");
-                var result = await _app.AcquireTokenForClient(_scopes).ExecuteAsync();
+                var result = await _app.AcquireTokenForClient(_scopes).WithForceRefresh(forceRefresh).ExecuteAsync();
 
                 _currentToken = result.AccessToken;
                 _tokenExpiry = result.ExpiresOn.DateTime;
