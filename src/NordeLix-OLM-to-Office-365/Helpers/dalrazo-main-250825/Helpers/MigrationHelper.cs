@@ -36,6 +36,17 @@ namespace RalmeRex.Helpers
         }
 
         #region Folder Migration Methods
+        private async Task<User?> FindTargetUserAsync(UserCollectionResponse? page)
+        {
+            while (page != null)
+            {
+                User? user = page.Value?.SingleOrDefault(u => u.Mail == viewModel.TargetMailbox);
+                if (user != null || string.IsNullOrEmpty(page.OdataNextLink)) return user;
+                page = await _graphClient.Users.WithUrl(page.OdataNextLink).GetAsync();
+            }
+            return null;
+        }
+
         private async Task ProcessMailMessagesAsync(OlmFolder sourceFolder, CancellationToken token)
         {
             long processedCount = 0;
@@ -143,6 +154,11 @@ namespace RalmeRex.Helpers
                     Log($"[{DateTime.Now}] Migration was stopped by user.");
                     break;
                 }
+                catch (Exception ex)
+                {
+                    failed++;
+                    Log($"Failed to migrate message: {ex.Message}");
+                }
             }
             if (App.IsEmailPaused)
             {
@@ -202,7 +218,7 @@ namespace RalmeRex.Helpers
             var calendarList = new List<(MapiMessage Message, string EntryId)>();
 
             UserCollectionResponse? userCollection = await users.GetAsync();
-            User? currentUser = userCollection?.Value?.SingleOrDefault(u => u.Mail == viewModel.TargetMailbox);
+            User? currentUser = await FindTargetUserAsync(userCollection);
             if (currentUser == null) return;
 
             if (viewModel.IsIncrementalChecked)
@@ -336,7 +352,7 @@ namespace RalmeRex.Helpers
             var contactList = new List<MapiMessage>();
 
             UserCollectionResponse? userCollection = await users.GetAsync();
-            User? currentUser = userCollection?.Value?.SingleOrDefault(u => u.Mail == viewModel.TargetMailbox);
+            User? currentUser = await FindTargetUserAsync(userCollection);
             if (currentUser == null) return;
 
             if (viewModel.IsIncrementalChecked)
@@ -461,7 +477,7 @@ namespace RalmeRex.Helpers
 
             var users = _graphClient.Users;
             UserCollectionResponse? userCollection = await users.GetAsync();
-            User? currentUser = userCollection?.Value?.SingleOrDefault(u => u.Mail == viewModel.TargetMailbox);
+            User? currentUser = await FindTargetUserAsync(userCollection);
             if (currentUser == null) return;
 
             var olm = new OlmStorage(PstPath);
