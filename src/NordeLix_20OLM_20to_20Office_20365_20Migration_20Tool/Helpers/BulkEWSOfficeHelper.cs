@@ -468,6 +468,19 @@ namespace RalmeRex.Helpers
                                 continue;
                             }
 
+                            if (!App.IsDemo && validMessages.Count > 0 && targetFolderId != parts[1])
+                            {
+                                await EnsureValidOAuthAsync(service, history.LogFilePath);
+
+                                var (s0, f0, a0) = await BulkEWSUploader.UploadFailedMailAsync(
+                                    validMessages, new FolderId(targetFolderId), service,
+                                    folderName, this, history, tracker, token);
+
+                                success += s0; failed += f0; alreadyMigrated += a0;
+
+                                validMessages.Clear();
+                            }
+
                             targetFolderId = parts[1];
 
                             var message = pst.ExtractMessage(parentEntryId);
