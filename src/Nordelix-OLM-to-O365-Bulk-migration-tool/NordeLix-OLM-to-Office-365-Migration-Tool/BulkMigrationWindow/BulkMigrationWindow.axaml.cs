@@ -484,7 +484,7 @@ namespace RalmeRex
                 {
                     foreach (var sFile in files)
                     {
-                        string filePath = Uri.UnescapeDataString(sFile.Path.AbsolutePath);
+                        string filePath = sFile.Path.LocalPath;
                         item.OstFilePath = filePath;
                     }
                 }
