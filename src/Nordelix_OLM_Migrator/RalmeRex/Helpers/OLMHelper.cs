@@ -116,7 +116,7 @@ namespace RalmeRex.Helpers
                     i++;
                 }
 
-                if (i < n && i > overlapStart)
+                if (i > overlapStart)
                 {
                     var overlapCount = i - overlapStart;
                     var width = 1.0 / overlapCount;
@@ -134,7 +134,7 @@ namespace RalmeRex.Helpers
                 i++;
             }
 
-            if (sortedAppointments.Count > 0)
+            if (sortedAppointments.Count > 0 && startIndex == n - 1)
                 sortedAppointments[n - 1].Width = 1.0;
 
             return Tasks::Task.FromResult(new ObservableCollection<AppointmentInfo>(sortedAppointments));
