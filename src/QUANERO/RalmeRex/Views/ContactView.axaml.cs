@@ -67,6 +67,8 @@ namespace RalmeRex.Views
 
                 if (ContactsFolderTree.SelectedItem is TreeNode node && !string.IsNullOrEmpty(node.EntryIdString))
                 {
+                    try
+                    {
                     using var fileStream = new FileStream(node.File, FileMode.Open, FileAccess.Read, FileShare.Read);
                     using var olmStorage = new Aspose.Email.Storage.Olm.OlmStorage(fileStream);
                     var olmFolder = OlmStorageExtension.GetFolder(olmStorage, node.EntryIdString);
@@ -79,6 +81,10 @@ namespace RalmeRex.Views
                         }
 
                         vm.Contacts = new ObservableCollection<ContactInfo>(vm.Contacts.OrderBy(contact => contact.FullName));
+                    }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
 
