@@ -89,9 +89,9 @@ namespace RalmeRex.Converters
 
         private static Uri CreateDataUri(string html)
         {
-            var decodedHtml = WebUtility.HtmlDecode(string.IsNullOrWhiteSpace(html)
+            var decodedHtml = string.IsNullOrWhiteSpace(html)
                 ? "<html><body></body></html>"
-                : html);
+                : html;
 
             var encoded = System.Convert.ToBase64String(Encoding.UTF8.GetBytes(decodedHtml));
             return new Uri($"data:text/html;charset=utf-8;base64,{encoded}", UriKind.Absolute);
