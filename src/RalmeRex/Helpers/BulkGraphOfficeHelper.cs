@@ -746,6 +746,13 @@ namespace RalmeRex.Helpers
             }, token);
 
             await Task.WhenAll(consumer, producer);
+            // Retries queued after the channel was completed can no longer be posted; record them as failed
+            while (_retryQueue.TryDequeue(out var leftover))
+            {
+                failed++;
+                tracker.MarkAsProcessed(leftover.EntryId, "F", leftover.FolderId);
+                Log(file.PstFileInfo.LogPath, $"[RETRY-LEFT] Message not migrated after {leftover.RetryCount} attempts: Entry Id: {leftover.EntryId}, Folder Id: {leftover.FolderId}, Index: {leftover.Index} in folder '{leftover.FolderName}'");
+            }
             Log(file.PstFileInfo.LogPath, $"Folder '{folder.Name}' completed: success: {success}, failed: {failed} , skipped: {skipped} , already migrated: {alreadyMigrated}");
 
             return targetFolderId;
@@ -1335,10 +1342,24 @@ namespace RalmeRex.Helpers
                     {
                         try
                         {
-                            var contactResponse = await ExecuteWithRetryAsync(
-                                () => batchResponse.GetResponseByIdAsync<Microsoft.Graph.Models.Contact>(requestId),
-                                "GetContactsBatchItem",
-                                token).ConfigureAwait(false);
+                            Microsoft.Graph.Models.Contact contactResponse;
+                            try
+                            {
+                                contactResponse = await batchResponse.GetResponseByIdAsync<Microsoft.Graph.Models.Contact>(requestId).ConfigureAwait(false);
+                            }
+                            catch (ServiceException batchEx) when (IsTransient<Microsoft.Graph.Models.Contact>(batchEx))
+                            {
+                                // Subrequest was throttled: resend this contact on its own
+                                var retryContact = BuildGraphContact(requestIdToMapi[requestId]);
+                                var retryEntryId = requestIdToEntryId[requestId];
+                                contactResponse = await ExecuteWithRetryAsync(
+                                    () => _graphClient.Users[file.MigrationInfo.UserName].Contacts.PostAsync(
+                                        retryContact,
+                                        cfg => cfg.Headers.Add("Idempotency-Key", retryEntryId),
+                                        token),
+                                    "PostContactSingle",
+                                    token).ConfigureAwait(false);
+                            }
 
                             if (contactResponse == null)
                             {
@@ -2121,7 +2142,7 @@ namespace RalmeRex.Helpers
                 Body = new ItemBody
                 {
                     ContentType = !string.IsNullOrEmpty(message.BodyHtml) ? BodyType.Html : BodyType.Text,
-                    Content = message.BodyHtml ?? message.Body ?? ""
+                    Content = !string.IsNullOrEmpty(message.BodyHtml) ? message.BodyHtml : (message.Body ?? "")
                 },
                 ToRecipients = GetRecipients(message, MapiRecipientType.MAPI_TO).Select(r => new Recipient { EmailAddress = r }).ToList(),
                 CcRecipients = GetRecipients(message, MapiRecipientType.MAPI_CC).Select(r => new Recipient { EmailAddress = r }).ToList(),
@@ -2178,6 +2199,11 @@ namespace RalmeRex.Helpers
                         string? line;
                         while ((line = reader.ReadLine()) != null)
                         {
+                            if ((line.StartsWith(" ") || line.StartsWith("\t")) && headers.Count > 0)
+                            {
+                                headers[headers.Count - 1].Value += " " + line.Trim();
+                                continue;
+                            }
                             var idx = line.IndexOf(':');
                             if (idx > 0)
                             {
