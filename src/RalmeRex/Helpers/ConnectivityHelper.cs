@@ -73,7 +73,10 @@ namespace RalmeRex.Helpers
         public static async Task WaitIfOfflineAsync(CancellationToken token)
         {
             while (!IsOnline)
+            {
+                token.ThrowIfCancellationRequested();
                 await Task.WhenAny(WaitForNextOnlineAsync(token), Task.Delay(TimeSpan.FromSeconds(2), token));
+            }
             token.ThrowIfCancellationRequested();
         }
 
