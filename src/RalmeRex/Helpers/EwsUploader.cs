@@ -1332,7 +1332,8 @@ namespace RalmeRex.Helpers
                     new ExtendedPropertyDefinition(DefaultExtendedPropertySet.PublicStrings,
                         "OriginalOrganizer",
                         MapiPropertyType.String);
-                appointment.SetExtendedProperty(originalOrganizerProp, mapiCalendar.Organizer?.EmailAddress);
+                if (!string.IsNullOrWhiteSpace(mapiCalendar.Organizer?.EmailAddress))
+                    appointment.SetExtendedProperty(originalOrganizerProp, mapiCalendar.Organizer.EmailAddress);
 
                 // --- Recurrence ---
                 if (mapiCalendar.Recurrence?.RecurrencePattern != null)
@@ -1383,6 +1384,14 @@ namespace RalmeRex.Helpers
                             else
                             {
                                 // Absolute monthly recurrence
+                                if (pattern is MapiCalendarYearlyAndMonthlyRecurrencePattern yrMonthPattern)
+                                {
+                                    appointment.Recurrence = new Recurrence.MonthlyPattern(
+                                        appointment.Start,
+                                        (int)yrMonthPattern.Period,
+                                        (int)yrMonthPattern.Day);
+                                    break;
+                                }
                                 var monthlyPattern = (MapiCalendarMonthlyRecurrencePattern)pattern;
                                 appointment.Recurrence = new Recurrence.MonthlyPattern(
                                     appointment.Start,
@@ -1483,6 +1492,7 @@ namespace RalmeRex.Helpers
                         {
                             writer.WriteLine($"{DateTime.Now} [ERROR] Migrating item : {ex.Message}");
                         }
+                        throw;
                     }
                 }, token);
 
