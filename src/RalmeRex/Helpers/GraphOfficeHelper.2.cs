@@ -571,6 +571,7 @@ namespace RalmeRex.Helpers
                 int skipped = 0;
 
                 string folderName = "";
+                string bufferFolderName = "", bufferFolderId = "";
 
                 int maxRequests = Math.Min(_config?.GraphBatchSize ?? GraphBatchMaxRequests, GraphBatchMaxRequests);
                 int batchDelay = _config?.BatchDelayMs ?? 200;
@@ -634,6 +635,17 @@ namespace RalmeRex.Helpers
                         {
                             token.ThrowIfCancellationRequested();
 
+                            if (messageBuffer.Count > 0 && item.targetFolderId != bufferFolderId)
+                            {
+                                var (prevSuccess, prevFailed) = await MigrateBatch(new List<(MapiMessage message, string entryId)>(messageBuffer), bufferFolderName, bufferFolderId, tracker, token);
+                                success += prevSuccess;
+                                failed += prevFailed;
+
+                                messageBuffer.Clear();
+                            }
+
+                            bufferFolderName = item.folderName;
+                            bufferFolderId = item.targetFolderId;
                             messageBuffer.Add((item.message, item.entryId));
 
                             if (messageBuffer.Count >= 10)
@@ -648,7 +660,7 @@ namespace RalmeRex.Helpers
 
                         if (messageBuffer.Count > 0)
                         {
-                            var (batchSuccess, batchFailed) = await MigrateBatch(new List<(MapiMessage message, string entryId)>(messageBuffer), folderName, "", tracker, token);
+                            var (batchSuccess, batchFailed) = await MigrateBatch(new List<(MapiMessage message, string entryId)>(messageBuffer), bufferFolderName, bufferFolderId, tracker, token);
                             success += batchSuccess;
                             failed += batchFailed;
 
