@@ -236,6 +236,15 @@ namespace RalmeRex.Helpers
                             await Task.Delay(delayMsStatus, token);
                             _retryQueue.Enqueue((context.msg, context.estimatedBytes, context.entryId, context.folderId, context.folderName, context.idx, context.attempt + 1));
                         }
+                        else
+                        {
+                            failed++;
+                            tracker?.MarkAsProcessed(context.entryId, "F", context.folderId);
+                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
                     }
                     catch (Exception ex)
                     {
