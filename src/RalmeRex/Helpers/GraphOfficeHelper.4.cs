@@ -356,7 +356,7 @@ namespace RalmeRex.Helpers
                 Body = new ItemBody
                 {
                     ContentType = !string.IsNullOrEmpty(message.BodyHtml) ? BodyType.Html : BodyType.Text,
-                    Content = message.BodyHtml ?? message.Body ?? string.Empty
+                    Content = !string.IsNullOrEmpty(message.BodyHtml) ? message.BodyHtml : (message.Body ?? string.Empty)
                 },
                 ToRecipients = GetRecipients(message, MapiRecipientType.MAPI_TO)
                                 .Select(r => new Recipient { EmailAddress = r })
@@ -427,6 +427,11 @@ namespace RalmeRex.Helpers
                             string line;
                             while ((line = reader.ReadLine()) != null)
                             {
+                                if ((line.StartsWith(" ") || line.StartsWith("\t")) && headers.Count > 0)
+                                {
+                                    headers[headers.Count - 1].Value += " " + line.Trim();
+                                    continue;
+                                }
                                 var parts = line.IndexOf(':');
                                 if (parts > 0)
                                 {
