@@ -228,7 +228,8 @@ namespace RalmeRex.Helpers
                     currentBytes = 0;
                 }
 
-                while (await ChannelGlobal.Reader.WaitToReadAsync(token))
+                token.ThrowIfCancellationRequested();
+                if (ChannelGlobal.Reader.TryPeek(out _))
                 {
                     while (ChannelGlobal.Reader.TryRead(out var item))
                     {
@@ -283,7 +284,7 @@ namespace RalmeRex.Helpers
                     }
                 }
 
-                // Final batch flush after channel is completed
+                // Final batch flush after channel is drained
                 await FlushBatchAsync();
             }
         }
