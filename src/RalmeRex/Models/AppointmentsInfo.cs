@@ -32,7 +32,7 @@ public class AppointmentInfo : IComparable<AppointmentInfo>
 				StartDate = calendar.StartDate,
 				EndDate = calendar.EndDate,
 				YOffset = calendar.StartDate.TimeOfDay.TotalMinutes,
-				Duration = (int)(calendar.EndDate.TimeOfDay.TotalMinutes - calendar.StartDate.TimeOfDay.TotalMinutes),
+				Duration = (int)(calendar.EndDate - calendar.StartDate).TotalMinutes,
 				Color = new Avalonia.Media.SolidColorBrush(ColorSelector.GetRandomColor(), 1)
 			};
 		}
@@ -46,7 +46,7 @@ public class AppointmentInfo : IComparable<AppointmentInfo>
 				StartDate = calendar.StartDate,
 				EndDate = calendar.EndDate,
 				YOffset = calendar.StartDate.TimeOfDay.TotalMinutes,
-				Duration = (int)(calendar.EndDate.TimeOfDay.TotalMinutes - calendar.StartDate.TimeOfDay.TotalMinutes),
+				Duration = (int)(calendar.EndDate - calendar.StartDate).TotalMinutes,
 				Color = new Avalonia.Media.SolidColorBrush(ColorSelector.GetRandomColor(), 1)
 			};
 		}
