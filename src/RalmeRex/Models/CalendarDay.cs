@@ -36,7 +36,7 @@ namespace RalmeRex.Models
         public bool ShowOverflow => IsMaximized ? Count > 3 : Count > 2;
 
         public int Count => Events.Count + Appointments.Count;
-        public string OverflowText => HasAdditionalItems ? $"+{Count - (IsMaximized ? Math.Min(2, Count) : Math.Min(1, Count))}" : string.Empty;
+        public string OverflowText => HasAdditionalItems ? $"+{Count - (IsMaximized ? Math.Min(3, Count) : Math.Min(2, Count))}" : string.Empty;
 
         public ObservableCollection<EventInfo> Events { get; set; }
         public ObservableCollection<AppointmentInfo> Appointments { get; set; }
