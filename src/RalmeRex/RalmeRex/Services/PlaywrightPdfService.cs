@@ -166,8 +166,9 @@ public sealed class PlaywrightPdfService : IAsyncDisposable
         await _initializationGate.WaitAsync().ConfigureAwait(false);
         try
         {
+            bool replaced = !ReferenceEquals(current, _browserResourcesTask);
             current = _browserResourcesTask;
-            if (!forceRecreate)
+            if (!forceRecreate || replaced)
             {
                 var resources = await current.ConfigureAwait(false);
                 if (resources.Browser.IsConnected)
