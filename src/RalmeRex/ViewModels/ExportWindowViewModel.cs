@@ -65,7 +65,7 @@ namespace RalmeRex.ViewModels
             OstFiles = pstFile;
             foreach (var x in OstFiles)
             {
-                CreateTreeAsync(x);
+                CreateTreeAsync(x).GetAwaiter().GetResult();
             }
         }
 
