@@ -33,7 +33,7 @@ public partial class HistoryWindowViewModel : ViewModelBase
 
     public ObservableCollection<HistoryInfo> HistoryCollection { get; set; } = new();
 
-    private ImmutableHashSet<string> TFolders = ImmutableHashSet.Create(StringComparer.OrdinalIgnoreCase, new[] { "Deleted Items", "Junk", "RSS Feeds", "Journal", "Archive Folders", "Conversation Action Settings", "Drafts", "Outbox", "Infected Items", "Infected", "Quarantine", "Recoverable Items", "Calendar Logging", "Junk E-Mail Quarantine", "Quarantine", "Conflicts", "Junk Email Validation", "Outbox", "Tasks", "Calendar", "Contacts", "Notes" });
+    private ImmutableHashSet<string> TFolders = ImmutableHashSet.Create(StringComparer.OrdinalIgnoreCase, new[] { "Deleted Items", "Junk", "RSS Feeds", "Journal", "Archive Folders", "Conversation Action Settings", "Drafts", "Outbox", "Infected Items", "Infected", "Quarantine", "Recoverable Items", "Calendar Logging", "Junk E-Mail Quarantine", "Quarantine", "Conflicts", "Junk Email Validation", "Outbox" });
 
     private const int InitialLoadCount = 20;
     private const int PageLoadCount = 10;
@@ -119,6 +119,7 @@ public partial class HistoryWindowViewModel : ViewModelBase
     {
         IsLoading = true;
         HistoryCollection.Clear();
+        _loadedCount = 0;
 
         var appDataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NordeLix OLM to Office 365 Migration Tool");
 
