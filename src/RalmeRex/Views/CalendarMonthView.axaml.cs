@@ -60,7 +60,7 @@ public partial class CalendarMonthView : UserControl
         var headerText = new TextBlock();
         headerText.Bind(TextBlock.TextProperty, new Binding("DataContext.SelectedNode")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(CalendarView) },
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(CalendarView), Tree = TreeType.Logical },
             Converter = this.FindResource("TreeNodeToTitleConverter") as IValueConverter
         });
         header.Child = headerText;
