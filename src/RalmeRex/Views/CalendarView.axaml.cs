@@ -105,7 +105,7 @@ namespace RalmeRex.Views
                 var context = CalendarFolderTree.SelectedItem as TreeNode;
                 if (context != null && !string.IsNullOrEmpty(context.EntryIdString))
                 {
-                    viewModel.CalendarDictionary = await OLMHelper.FetchCalendarItemsForDateAsync(context.File, context.EntryIdString).ConfigureAwait(false);
+                    viewModel.CalendarDictionary = await OLMHelper.FetchCalendarItemsForDateAsync(context.File, context.EntryIdString).ConfigureAwait(true);
                     foreach (var calendarList in viewModel.CalendarDictionary.Values)
                     {
                         foreach (var calendar in calendarList)
