@@ -124,6 +124,7 @@ public partial class ProgressWindow : Window
         catch (Exception ex)
         {
             // log error
+            if (viewModel.LogFilePath != null)
             lock (LogFileLock)
             {
                 using StreamWriter logFile = new StreamWriter(viewModel.LogFilePath, true);
@@ -220,7 +221,7 @@ public partial class ProgressWindow : Window
                 }
                 catch (OperationCanceledException)
                 {
-                    token.ThrowIfCancellationRequested();
+                    throw;
                 }
                 catch (Exception)
                 {
@@ -280,7 +281,7 @@ public partial class ProgressWindow : Window
                     archiveRootId = await ewsHelper.GetInPlaceArchiveRootFolderId(ewsService, viewModel);
                 }
 
-                if (archiveRootId == null) return;
+                if (archiveRootId == null) throw new Exception("Root folder not found for the target mailbox.");
             }
             catch (ServiceResponseException ex) when (ex.ErrorCode == ServiceError.ErrorExpiredSubscription)
             {
@@ -362,6 +363,8 @@ public partial class ProgressWindow : Window
                 using StreamWriter logFile = new StreamWriter(viewModel.LogFilePath, true);
                 logFile.WriteLine($"{DateTime.Now}:: [Migration Error] {ex.Message}");
             }
+            Error = string.IsNullOrWhiteSpace(ex.Message) ? "An unexpected error occurred during migration." : ex.Message;
+            Result = DialogResult.Error;
         }
 
         viewModel.IsRunning = false;
