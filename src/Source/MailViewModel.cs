@@ -86,6 +86,8 @@ namespace RalmeRex.ViewModels
         FileStream? _olmStream;
         string? _openOlmKey;
         private string _currentGroupLabel = "";
+        int _loadVersion;
+        TaskCompletionSource<bool>? _loadDone;
 
         public MailViewModel(IOLMDataService olmDataService, ISettingsService settingsService)
         {
@@ -152,6 +154,9 @@ namespace RalmeRex.ViewModels
             FilterRead = false;
             FilterUnread = false;
             FilterHasAttachments = false;
+            IsReadChecked = false;
+            IsUnreadChecked = false;
+            IsHasAttachmentsChecked = false;
 
             await LoadMoreCommand();
         }
@@ -163,6 +168,8 @@ namespace RalmeRex.ViewModels
                 return;
 
             IsLoading = true;
+            _loadDone = new TaskCompletionSource<bool>();
+            int version = _loadVersion;
             try
             {
                 var OLM = await GetOlmAsync();
@@ -178,7 +185,7 @@ namespace RalmeRex.ViewModels
 
                 int count = 0;
 
-                while (LoadIndex < total && count < 20)
+                while (LoadIndex < total && count < 20 && version == _loadVersion)
                 {
                     int remaining = total - LoadIndex;
                     int loadCount = Math.Min(100, remaining);
@@ -194,7 +201,7 @@ namespace RalmeRex.ViewModels
 
                     foreach (var entityInfo in messageInfos)
                     {
-                        if (count >= 20) break;
+                        if (count >= 20 || version != _loadVersion) break;
 
                         try
                         {
@@ -211,7 +218,7 @@ namespace RalmeRex.ViewModels
                         finally { LoadIndex++; }
                     }
 
-                    if (filteredMessages.Count > 0)
+                    if (filteredMessages.Count > 0 && version == _loadVersion)
                     {
                         await Dispatcher.UIThread.InvokeAsync(() =>
                         {
@@ -223,7 +230,9 @@ namespace RalmeRex.ViewModels
             catch (Exception) { }
             finally
             {
+                var done = _loadDone;
                 IsLoading = false;
+                done?.TrySetResult(true);
             }
         }
 
@@ -272,6 +281,11 @@ namespace RalmeRex.ViewModels
         [RelayCommand]
         public async Task FilterMessages()
         {
+            int version = ++_loadVersion;
+            while (IsLoading && _loadDone != null)
+                await _loadDone.Task;
+            if (version != _loadVersion)
+                return;
             LoadIndex = 0;
             _currentGroupLabel = "";
             Messages.Clear();
