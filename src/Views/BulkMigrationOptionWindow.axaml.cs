@@ -115,6 +115,9 @@ namespace RalmeRex
             checkArchive.IsChecked = false;
             rbtnArchive.IsChecked = false;
             ArchiveText.Text = "";
+            checkGroup.IsChecked = false;
+            rbtnGroup.IsChecked = false;
+            GroupText.Text = "";
         }
 
         private void ArchiveRadioButton_Checked(object sender, RoutedEventArgs e)
