@@ -126,6 +126,8 @@ namespace RalmeRex
             {
                 var tasks = new List<Task>();
 
+                do
+                {
                 while (viewModel.ConcurrentQueue.TryDequeue(out var item))
                 {
                     item.OstFileInfo.ProcessingCancellationTokenSource = new System.Threading.CancellationTokenSource();
@@ -223,7 +225,8 @@ namespace RalmeRex
 
                                     await Dispatcher.UIThread.InvokeAsync(() =>
                                     {
-                                        item.OstFileInfo.Status = Status.Completed;
+                                        if (item.OstFileInfo.Status != Status.Failed && item.OstFileInfo.Status != Status.Canceled)
+                                            item.OstFileInfo.Status = Status.Completed;
                                     }, DispatcherPriority.Background);
                                 }
                             }
@@ -232,6 +235,7 @@ namespace RalmeRex
                                 DisposeTrackerSafely(item.OstFileInfo.Tracker);
                             }
 
+                            if (item.OstFileInfo.Status == Status.Completed)
                             using (var logWriter = new StreamWriter(item.OstFileInfo.LogPath, true))
                             {
                                 logWriter.WriteLine($"{DateTime.Now}:: Migration completed.");
@@ -282,6 +286,13 @@ namespace RalmeRex
                         }
                     }, token));
                 }
+
+                    var running = tasks.Where(t => !t.IsCompleted).ToList();
+                    if (running.Count > 0)
+                    {
+                        await Task.WhenAny(running);
+                    }
+                } while (viewModel.ConcurrentQueue.Count > 0 || tasks.Any(t => !t.IsCompleted));
 
                 await Task.WhenAll(tasks);
             }
@@ -370,6 +381,11 @@ namespace RalmeRex
                 {
                     logWriter.WriteLine($"{DateTime.Now} Unable to retrieve {(item.MigrationInfo.SelectedMailboxType == Helpers.Enums.MailboxType.Group ? "Group mailbox" : "In-Place Archive")} root folder.");
                 }
+                await Dispatcher.UIThread.InvokeAsync(() =>
+                {
+                    item.OstFileInfo.Status = Status.Failed;
+                    item.OstFileInfo.Error = "Unable to retrieve root folder.";
+                }, DispatcherPriority.Background);
                 return;
             }
 
@@ -428,7 +444,7 @@ namespace RalmeRex
         {
             try
             {
-                if (item.OstFileInfo.Status == Status.Completed || item.OstFileInfo.Status == Status.Failed)
+                if (item.OstFileInfo.Status == Status.Completed || item.OstFileInfo.Status == Status.Failed || item.OstFileInfo.Status == Status.Canceled)
                 {
                     await Dispatcher.UIThread.InvokeAsync(() =>
                     {
@@ -452,11 +468,6 @@ namespace RalmeRex
                     if (remainingFile != null)
                     {
                         await viewModel.AddFileToDataGrid(remainingFile);
-                    }
-
-                    if (viewModel.ConcurrentQueue.Count > 0)
-                    {
-                        ProcessFilesAsync(viewModel, viewModel.globalCancellationToken);
                     }
                 }
             }
