@@ -31,7 +31,8 @@ public partial class CalendarMonthView : UserControl
                 {
                     RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                     {
-                        AncestorType = typeof(CalendarView)
+                        AncestorType = typeof(CalendarView),
+                        Tree = TreeType.Logical
                     },
                     Converter = (IValueConverter?)this.FindResource("TreeNodeToTitleConverter")
                 }
