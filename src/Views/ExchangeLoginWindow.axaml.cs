@@ -95,9 +95,11 @@ namespace RalmeRex
                     }
                     return;
                 }
-                catch (Exception)
+                catch (Exception exception)
                 {
-
+                    this.Cursor = new Cursor(StandardCursorType.Arrow);
+                    await Views.MessageBox.ShowAsync(this, exception.Message, "Message", false, "OK");
+                    return;
                 }
                 this.Close();
             }
