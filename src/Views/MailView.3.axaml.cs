@@ -303,7 +303,12 @@ public partial class MailView : UserControl
             Icon = new PathIcon { Data = this.FindResource("OpenRegular") as Geometry }
         };
         openItem.Bind(MenuItem.CommandParameterProperty, new Binding());
-        openItem.Click += OpenAttachment_Click;
+        openItem.Click += (_, args) =>
+        {
+            if (openItem.CommandParameter is { } attachment)
+                MailViewModel?.OpenAttachmentCommand?.Execute(attachment);
+            args.Handled = true;
+        };
         flyout.Items.Add(openItem);
 
         var saveItem = new MenuItem
@@ -312,7 +317,12 @@ public partial class MailView : UserControl
             Icon = new PathIcon { Data = this.FindResource("SaveRegular") as Geometry }
         };
         saveItem.Bind(MenuItem.CommandParameterProperty, new Binding());
-        saveItem.Click += SaveAttachment_Click;
+        saveItem.Click += (_, args) =>
+        {
+            if (saveItem.CommandParameter is { } attachment)
+                MailViewModel?.SaveAttachmentCommand?.Execute(attachment);
+            args.Handled = true;
+        };
         flyout.Items.Add(saveItem);
 
         menuButton.Flyout = flyout;
