@@ -67,7 +67,7 @@ namespace RalmeRex
                 if (sender is MenuItem mi &&
                     mi.CommandParameter is MapiAttachment attachment)
                 {
-                    string ext = System.IO.Path.GetExtension(attachment.FileName);
+                    string ext = System.IO.Path.GetExtension(attachment.FileName) ?? string.Empty;
                     string initialName = string.IsNullOrWhiteSpace(attachment.FileName)
                         ? "Attachment"
                         : attachment.FileName;
@@ -101,8 +101,9 @@ namespace RalmeRex
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await MessageBox.ShowAsync(HostWindow, $"Could not save the attachment: {ex.Message}", "Error");
             }
         }
         private async void SaveMessage_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
@@ -254,8 +255,10 @@ namespace RalmeRex
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                    MessageBox.ShowAsync(HostWindow, $"Could not save the message: {ex.Message}", "Error"));
             }
         }
         private async void PrintMessage_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
