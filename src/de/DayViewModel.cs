@@ -84,10 +84,16 @@ namespace RalmeRex.ViewModels
             }
 
             if (CalendarDay.Appointments.Count > 0)
-                CalendarDay.Appointments =
+            {
+                var adjusted =
                     await OLMHelper.AdjustOverlappingAppointments(CalendarDay.Appointments).ConfigureAwait(false);
+                await Dispatcher.UIThread.InvokeAsync(() => { CalendarDay.Appointments = adjusted; });
+            }
 
-            TodayButtonClicked?.Invoke(this, new CustomEventArgs { Message = "Today button clicked in Day View." });
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                TodayButtonClicked?.Invoke(this, new CustomEventArgs { Message = "Today button clicked in Day View." });
+            });
         }
     }
 }
