@@ -145,7 +145,7 @@ namespace RalmeRex.ViewModels
                 foreach (var exception in calendarItem.Recurrence.RecurrencePattern.Exceptions)
                 {
                     if (exception.OriginalStartDate.Date == date.Date)
-                        return true;
+                        return false;
                 }
             }
 
@@ -172,10 +172,13 @@ namespace RalmeRex.ViewModels
 
                 case MapiCalendarRecurrencePatternType.Week:
                     var weeklyPattern = (MapiCalendarWeeklyRecurrencePattern)pattern;
+                    var dayFlag = (MapiCalendarDayOfWeek)(1 << (int)dateToCheck.DayOfWeek);
+                    patternStartDate = patternStartDate.AddDays(-(int)patternStartDate.DayOfWeek);
                     while (patternStartDate <= dateToCheck)
                     {
-                        if (patternStartDate == dateToCheck)
-                            return true;
+                        if (dateToCheck < patternStartDate.AddDays(7))
+                            return dateToCheck >= startDate.Date &&
+                                   (dateToCheck == startDate.Date || (weeklyPattern.DayOfWeek & dayFlag) != 0);
                         patternStartDate = patternStartDate.AddDays(7 * weeklyPattern.Period);
                     }
 
