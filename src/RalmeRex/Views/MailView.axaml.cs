@@ -33,9 +33,16 @@ namespace RalmeRex.Views
 
             string fileName = node.File;
             var paths = new ObservableCollection<string>() { fileName };
+            try
+            {
             var vm = new ExportWindowViewModel(paths);
             var win = new ExportWindow(HostWindow) { DataContext = vm };
             await win.ShowDialog(HostWindow);
+            }
+            catch (Exception ex)
+            {
+                await MessageBox.ShowAsync(HostWindow!, ex.Message, "Error", false, "OK");
+            }
         }
 
         private async void RemoveNode_Click(object? sender, RoutedEventArgs e)
