@@ -78,7 +78,7 @@ public partial class MailView : UserControl
         {
             foreach (var file in files)
             {
-                await OpenFile(Uri.UnescapeDataString(file.Path.AbsolutePath));
+                await OpenFile(file.Path.LocalPath);
             }
         }
     }
@@ -304,7 +304,7 @@ public partial class MailView : UserControl
                 var param = menuItem.CommandParameter;
                 if (param is MapiAttachment attachment)
                 {
-                    var ext = System.IO.Path.GetExtension(attachment.FileName);
+                    var ext = System.IO.Path.GetExtension(attachment.FileName) ?? string.Empty;
 
                     var storage = topLevel.StorageProvider;
                     var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
