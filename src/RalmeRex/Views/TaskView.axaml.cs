@@ -26,6 +26,8 @@ public partial class TaskView : UserControl
         var selectedFolder = TasksFolderTree.SelectedItem as TreeNode;
         if (selectedFolder != null && !string.IsNullOrEmpty(selectedFolder.EntryIdString))
         {
+            try
+            {
             using var fileStream = new FileStream(selectedFolder.File, FileMode.Open, FileAccess.Read, FileShare.Read);
             using var olmStorage = new Aspose.Email.Storage.Olm.OlmStorage(fileStream);
             var folder = olmStorage.GetFolder(selectedFolder.EntryIdString);
@@ -37,6 +39,10 @@ public partial class TaskView : UserControl
                     vm.Tasks.Add(TaskInfo.FromMapiMessage(msg));
                 }
                 vm.Tasks = new ObservableCollection<TaskInfo>(vm.Tasks.OrderBy(c => c.Subject));
+            }
+            }
+            catch (Exception)
+            {
             }
         }
 
