@@ -27,6 +27,8 @@ public partial class NoteView : UserControl
             {
                 if (!string.IsNullOrEmpty(item.EntryIdString))
                 {
+                    try
+                    {
                     using (FileStream fileStream = new FileStream(item.File, FileMode.Open, FileAccess.Read, FileShare.Read))
                     using (var olmStorage = new Aspose.Email.Storage.Olm.OlmStorage(fileStream))
                     {
@@ -41,6 +43,10 @@ public partial class NoteView : UserControl
                             vm.Notes = new System.Collections.ObjectModel.ObservableCollection<NoteInfo>(
                                 vm.Notes.OrderBy(x => x.Subject));
                         }
+                    }
+                    }
+                    catch (Exception)
+                    {
                     }
                 }
             }
