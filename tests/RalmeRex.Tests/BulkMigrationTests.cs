@@ -38,7 +38,7 @@ public class BulkMigrationTests(StandInServer server)
 
     // What BulkMigrationWindow ("Browse CSV file", Next), BulkMicrosoftLoginWindow and BulkProgressWindow do with a CSV.
     private static async Task<(BulkMigrationViewModel Rows, BulkProgressViewModel Progress)> RunCsvAsync(
-        string csv, string logFolder, MailboxType type, string subFolder, Credentials? credentials = null, bool mailOnly = false)
+        string csv, string logFolder, MailboxType type, string subFolder, Credentials? credentials = null, bool mailOnly = false, int? maxConcurrency = null)
     {
         App.IsDemo = true;
         var rows = new BulkMigrationViewModel { DestinationPath = logFolder };
@@ -58,6 +58,7 @@ public class BulkMigrationTests(StandInServer server)
         var owner = new Window();
         owner.Show();
         var window = new BulkProgressWindow { DataContext = progress };
+        window.MaxConcurrency = maxConcurrency ?? window.MaxConcurrency;
         try
         {
             _ = window.ShowDialog(owner);
@@ -109,6 +110,20 @@ public class BulkMigrationTests(StandInServer server)
             Assert.Contains("Project kickoff", landed);
             Assert.Contains("contact via graph: Dana Miller", Under(listing, "Contacts")); // the archive's "Address Book"
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Rows_past_the_concurrency_limit_are_done_before_the_window_says_it_is()
+    {
+        var folder = NewFolder();
+        var csv = Path.Combine(folder, "mapping.csv");
+        File.WriteAllLines(csv, [$"{Archive(folder, "iota")},{StandInServer.Admin}", $"{Archive(folder, "kappa")},{StandInServer.Adele}"]);
+
+        // one at a time: the second row is queued when the first is done
+        var (_, progress) = await RunCsvAsync(csv, folder, MailboxType.Primary, "Bulk " + Guid.NewGuid().ToString("N")[..8], mailOnly: true, maxConcurrency: 1);
+
+        Assert.Equal(2, progress.ProcessedFiles.Count);
+        Assert.All(progress.ProcessedFiles, f => Assert.Equal(Status.Completed, f.Status));
     }
 
     [AvaloniaFact]
