@@ -95,8 +95,18 @@ public class CalendarViewTests
         // Picking a day opens the drawer with that day's events
         month.SelectedDay = month.CalendarDays.Single(d => d.Date == new DateTime(2024, 3, 15));
         await UiTest.WaitUntil(() => calendar.MonthView.FindControl<Border>("Offcanvas")!.IsVisible);
-        Assert.Single(calendar.MonthView.FindControl<ListBox>("EventsListBox")!.Items);
+        var events = calendar.MonthView.FindControl<ListBox>("EventsListBox")!;
+        Assert.Single(events.Items);
         await Task.Delay(400); // the drawer's own animation delay
+        // a click on the event opens its details under the folder's title
+        await UiTest.WaitUntil(() => events.GetVisualDescendants().OfType<Border>().Any(b => FlyoutBase.GetAttachedFlyout(b) != null));
+        var monthEvent = events.GetVisualDescendants().OfType<Border>().Single(b => FlyoutBase.GetAttachedFlyout(b) != null);
+        var onEvent = monthEvent.TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(onEvent, MouseButton.Left);
+        window.MouseUp(onEvent, MouseButton.Left);
+        var eventDetails = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(monthEvent)!).Content!;
+        await UiTest.WaitUntil(() => eventDetails.IsEffectivelyVisible);
+        Assert.Contains(calendar.SelectedNode!.Name, UiTest.Texts(eventDetails));
         window.Close();
         Dispatcher.UIThread.RunJobs();
     }
