@@ -1,5 +1,5 @@
 // ResilientRetryHandler.GetBackoffDelay as MigrationHelper.cs holds it: that file stays out of the build
-// (its other methods belong to another product, see README), and GraphOfficeHelper.4 calls this one.
+// (its other methods belong to another product, see README), and GraphOfficeHelper.Requests.cs calls this one.
 namespace RalmeRex.Helpers
 {
     public partial class GraphOfficeHelper

@@ -8,7 +8,7 @@ namespace RalmeRex.Helpers
 
 namespace RalmeRex.Helpers
 {
-    // Imported statically by GraphOfficeHelper.3; holds nothing that is called.
+    // Imported statically by GraphOfficeHelper.BatchedMigration.cs; holds nothing that is called.
     public static class CommonHelper
     {
     }
