@@ -16,7 +16,7 @@ using Xunit;
 
 namespace RalmeRex.Tests;
 
-// J11 (bulk migration from a CSV) and J13 (migration history), begun behind the licence check: the licensing
+// Bulk migration from a CSV and the migration history, begun behind the licence check: the licensing
 // stand-in refuses, so the program runs as a demo (App.IsDemo), and the tests make the windows' view models themselves.
 [Collection("StandIn")]
 public class BulkMigrationTests(StandInServer server)

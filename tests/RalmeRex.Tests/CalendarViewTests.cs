@@ -17,7 +17,7 @@ using Xunit;
 
 namespace RalmeRex.Tests;
 
-// J7: the calendar tab as MainWindow hosts it (CalendarView over MainWindowViewModel.CalendarView),
+// The calendar tab as MainWindow hosts it (CalendarView over MainWindowViewModel.CalendarView),
 // filled the way MailView fills it after opening an archive (PopulateTree, UpdateCalendar).
 public class CalendarViewTests
 {

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace RalmeRex.Tests;
 
-// J8: the contacts, tasks and notes tabs as MainWindow hosts them, filled the way MailView fills them
+// The contacts, tasks and notes tabs as MainWindow hosts them, filled the way MailView fills them
 // after opening an archive (PopulateTree selects the first folder; the view loads its items).
 public class ContactTaskNoteViewTests
 {

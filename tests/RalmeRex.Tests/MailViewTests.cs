@@ -181,7 +181,7 @@ public class MailViewTests
         WaitFor(() => MessageText(main) != null);
         Assert.Equal("Please purchase a suitable license to use this feature.", MessageText(main));
 
-        // J5: nor print (the web view's print dialog is for a licensed copy).
+        // Nor print (the web view's print dialog is for a licensed copy).
         Owned(main).OfType<MessageBox>().Single().Close();
         typeof(MailView).GetMethod("PrintMessage_Click", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(view, [null, new RoutedEventArgs()]);
         WaitFor(() => MessageText(main) != null);

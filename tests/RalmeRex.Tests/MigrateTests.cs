@@ -10,7 +10,7 @@ using Xunit;
 
 namespace RalmeRex.Tests;
 
-// Migration to Office 365 (J9, J10, J12) against the Office 365 stand-in, started behind the licence check
+// Migration to Office 365 against the Office 365 stand-in, started behind the licence check
 // the way ExportWindow does: its view model builds the tree, ExportProgressViewModel carries the choices and
 // the connection, and ProgressWindow runs the job.
 [Collection("StandIn")]
@@ -193,7 +193,7 @@ public class MigrateTests(StandInServer server)
         Assert.Contains("[Picked] 2 item(s)", await server.ListAsync(StandInServer.Lee));
     }
 
-    // J12: manual tenant/client/secret in MicrosoftLoginWindow is checked against the tenant and saved (app.db + credential
+    // Manual tenant/client/secret in MicrosoftLoginWindow is checked against the tenant and saved (app.db + credential
     // store); a wrong secret is refused by the sign-in and saves nothing; a saved connection is used again from the list,
     // and deleted from it.
     [AvaloniaFact]
