@@ -12,9 +12,9 @@ namespace RalmeRex
 {
     public partial class BulkMigrationWindow : Window
     {
-        private partial class XamlClosure_5
+        private partial class ColumnTemplates
         {
-            public static Object Build_16(IServiceProvider serviceProvider)
+            public static Object BuildMigrateToCell(IServiceProvider serviceProvider)
             {
                 var comboBox = new ComboBox
                 {
@@ -32,7 +32,7 @@ namespace RalmeRex
                 return comboBox;
             }
 
-            public static Object Build_17(IServiceProvider serviceProvider)
+            public static Object BuildDateFilterHeader(IServiceProvider serviceProvider)
             {
                 return new TextBlock
                 {
@@ -42,7 +42,7 @@ namespace RalmeRex
                 };
             }
 
-            public static Object Build_18(IServiceProvider serviceProvider)
+            public static Object BuildDateFilterCell(IServiceProvider serviceProvider)
             {
                 var checkBox = new CheckBox();
                 checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsDateFilterChecked")
@@ -53,7 +53,7 @@ namespace RalmeRex
                 return checkBox;
             }
 
-            public static Object Build_19(IServiceProvider serviceProvider)
+            public static Object BuildFromHeader(IServiceProvider serviceProvider)
             {
                 return new TextBlock
                 {
@@ -63,7 +63,7 @@ namespace RalmeRex
                 };
             }
 
-            public static Object Build_20(IServiceProvider serviceProvider)
+            public static Object BuildFromCell(IServiceProvider serviceProvider)
             {
                 var viewbox = new Viewbox
                 {
@@ -79,7 +79,7 @@ namespace RalmeRex
                 return viewbox;
             }
 
-            public static Object Build_21(IServiceProvider serviceProvider)
+            public static Object BuildToHeader(IServiceProvider serviceProvider)
             {
                 return new TextBlock
                 {
@@ -89,7 +89,7 @@ namespace RalmeRex
                 };
             }
 
-            public static Object Build_22(IServiceProvider serviceProvider)
+            public static Object BuildToCell(IServiceProvider serviceProvider)
             {
                 var viewbox = new Viewbox
                 {
@@ -105,7 +105,7 @@ namespace RalmeRex
                 return viewbox;
             }
 
-            public static Object Build_23(IServiceProvider serviceProvider)
+            public static Object BuildSubFolderHeader(IServiceProvider serviceProvider)
             {
                 return new TextBlock
                 {
@@ -115,7 +115,7 @@ namespace RalmeRex
                 };
             }
 
-            public static Object Build_24(IServiceProvider serviceProvider)
+            public static Object BuildSubFolderCell(IServiceProvider serviceProvider)
             {
                 var textBox = new TextBox();
                 textBox.Bind(TextBox.TextProperty, new Binding("SubFolderName")
@@ -128,7 +128,7 @@ namespace RalmeRex
                 return textBox;
             }
 
-            public static Object Build_25(IServiceProvider serviceProvider)
+            public static Object BuildIncrementalHeader(IServiceProvider serviceProvider)
             {
                 return new TextBlock
                 {
@@ -138,7 +138,7 @@ namespace RalmeRex
                 };
             }
 
-            public static Object Build_26(IServiceProvider serviceProvider)
+            public static Object BuildIncrementalCell(IServiceProvider serviceProvider)
             {
                 var checkBox = new CheckBox();
                 checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsIncrementalChecked"));

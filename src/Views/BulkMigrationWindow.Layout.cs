@@ -434,16 +434,16 @@ namespace RalmeRex
         private Control BuildColumn8Cell() => BuildNotesCell();
         private Control BuildColumn9Header() => BuildMigrateToHeader();
         // its StaticResource (MailboxTypeToStringConverter) is looked up from the application's resources
-        private Control BuildColumn9Cell() => (Control)XamlClosure_5.Build_16(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null));
-        private Control BuildColumn10Header() => (Control)XamlClosure_5.Build_17(null);
-        private Control BuildColumn10Cell() => (Control)XamlClosure_5.Build_18(null);
-        private Control BuildColumn11Header() => (Control)XamlClosure_5.Build_19(null);
-        private Control BuildColumn11Cell() => (Control)XamlClosure_5.Build_20(null);
-        private Control BuildColumn12Header() => (Control)XamlClosure_5.Build_21(null);
-        private Control BuildColumn12Cell() => (Control)XamlClosure_5.Build_22(null);
-        private Control BuildColumn13Header() => (Control)XamlClosure_5.Build_23(null);
-        private Control BuildColumn13Cell() => (Control)XamlClosure_5.Build_24(null);
-        private Control BuildColumn14Header() => (Control)XamlClosure_5.Build_25(null);
-        private Control BuildColumn14Cell() => (Control)XamlClosure_5.Build_26(null);
+        private Control BuildColumn9Cell() => (Control)ColumnTemplates.BuildMigrateToCell(Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null));
+        private Control BuildColumn10Header() => (Control)ColumnTemplates.BuildDateFilterHeader(null);
+        private Control BuildColumn10Cell() => (Control)ColumnTemplates.BuildDateFilterCell(null);
+        private Control BuildColumn11Header() => (Control)ColumnTemplates.BuildFromHeader(null);
+        private Control BuildColumn11Cell() => (Control)ColumnTemplates.BuildFromCell(null);
+        private Control BuildColumn12Header() => (Control)ColumnTemplates.BuildToHeader(null);
+        private Control BuildColumn12Cell() => (Control)ColumnTemplates.BuildToCell(null);
+        private Control BuildColumn13Header() => (Control)ColumnTemplates.BuildSubFolderHeader(null);
+        private Control BuildColumn13Cell() => (Control)ColumnTemplates.BuildSubFolderCell(null);
+        private Control BuildColumn14Header() => (Control)ColumnTemplates.BuildIncrementalHeader(null);
+        private Control BuildColumn14Cell() => (Control)ColumnTemplates.BuildIncrementalCell(null);
     }
 }

@@ -18,7 +18,7 @@ public partial class CalendarMonthView : UserControl
     private ListBox AppointmentsListBox;
 
     // Set only where another loader replaces the populate step; none here
-    private static Action<CalendarMonthView>? ayl;
+    private static Action<CalendarMonthView>? populateOverride;
 
     private void InitializeComponent()
     {
@@ -27,16 +27,16 @@ public partial class CalendarMonthView : UserControl
 
     private static void PopulateTrampoline(CalendarMonthView view)
     {
-        if (ayl != null)
+        if (populateOverride != null)
         {
-            ayl(view);
+            populateOverride(view);
             return;
         }
-        ayp(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), view);
+        BuildLayout(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), view);
     }
 
     // Month grid with its navigation bar, and the drawer (Offcanvas) with the selected day's events and appointments
-    private static void ayp(IServiceProvider serviceProvider, CalendarMonthView view)
+    private static void BuildLayout(IServiceProvider serviceProvider, CalendarMonthView view)
     {
         var provider = new RootObjectServiceProvider(serviceProvider, view);
         var nameScope = new NameScope();
@@ -59,8 +59,8 @@ public partial class CalendarMonthView : UserControl
         var monthGrid = new ListBox
         {
             Name = "MonthViewListBox",
-            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)XamlClosure_9.Build_1(provider)),
-            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_9.Build_2(provider))
+            ItemsPanel = new FuncTemplate<Panel?>(() => (Panel)DayTemplates.BuildDaysPanel(provider)),
+            ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)DayTemplates.BuildDayCell(provider))
         };
         Grid.SetRow(monthGrid, 1);
         nameScope.Register("MonthViewListBox", monthGrid);
@@ -118,17 +118,17 @@ public partial class CalendarMonthView : UserControl
         nameScope.Complete();
     }
 
-    private partial class XamlClosure_9
+    private partial class DayTemplates
     {
         // Item of a calendar entry inside a day cell
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildEntryItem(IServiceProvider serviceProvider)
         {
             var rootProvider = serviceProvider?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider;
             return ((CalendarMonthView)rootProvider!.RootObject).BuildEventItem();
         }
 
         // Items panel of the month grid: seven days per row.
-        public static object Build_1(IServiceProvider serviceProvider)
+        public static object BuildDaysPanel(IServiceProvider serviceProvider)
         {
             var grid = new UniformGrid();
             grid.SetValue(UniformGrid.ColumnsProperty, 7, BindingPriority.Template);
@@ -136,7 +136,7 @@ public partial class CalendarMonthView : UserControl
         }
 
         // Template of a single day cell.
-        public static object Build_2(IServiceProvider serviceProvider)
+        public static object BuildDayCell(IServiceProvider serviceProvider)
         {
             var rootProvider = serviceProvider?.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider;
             var root = (CalendarMonthView)rootProvider!.RootObject;
@@ -174,7 +174,7 @@ public partial class CalendarMonthView : UserControl
 
             var visibleEntries = new ItemsControl
             {
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_3(serviceProvider))
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildEntryItem(serviceProvider))
             };
             Grid.SetRow(visibleEntries, 0);
             visibleEntries.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleItems"));

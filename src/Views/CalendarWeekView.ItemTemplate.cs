@@ -20,9 +20,9 @@ namespace RalmeRex.Views;
 
 public partial class CalendarWeekView : UserControl
 {
-    private partial class XamlClosure_13
+    private partial class ItemTemplates
     {
-        public static object Build_3(IServiceProvider serviceProvider)
+        public static object BuildItem(IServiceProvider serviceProvider)
         {
             var root = (serviceProvider.GetService(typeof(IRootObjectProvider)) as IRootObjectProvider)?.RootObject as CalendarWeekView;
 

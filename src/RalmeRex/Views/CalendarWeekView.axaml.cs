@@ -18,7 +18,7 @@ namespace RalmeRex.Views
         private static IDataTemplate CreateDayHeaderItemTemplate(CalendarWeekView view)
         {
             var provider = new RootObjectServiceProvider(null, view);
-            return CreateDayTemplate(new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_13.Build_3(provider)));
+            return CreateDayTemplate(new FuncDataTemplate<object>((_, _) => (Control)ItemTemplates.BuildItem(provider)));
         }
 
         // Schedule: seven day columns with the day's appointments placed by their offsets

@@ -3,7 +3,7 @@ using System;
 
 namespace RalmeRex.Views;
 
-// Hands the view that builds its layout in code to the template builders (Build_2, Build_3) as their root object,
+// Hands the view that builds its layout in code to the template builders (the month view's BuildDayCell and BuildEntryItem, the week view's BuildItem) as their root object,
 // the way compiled XAML does.
 internal sealed class RootObjectServiceProvider(IServiceProvider? parent, object root) : IServiceProvider, IRootObjectProvider
 {
