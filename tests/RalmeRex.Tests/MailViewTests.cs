@@ -74,7 +74,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public void J1_start_shows_the_licence_window_and_every_activation_is_refused()
+    public void Start_shows_the_licence_window_and_every_activation_is_refused()
     {
         var main = ShowMainWindow();
         var licence = main.OwnedWindows.OfType<OnlineLicenseWindow>().Single();
@@ -100,7 +100,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public void J14_J15_activate_and_offline_windows_refuse_and_the_offline_window_shows_the_hardware_id()
+    public void Activate_and_offline_windows_refuse_and_the_offline_window_shows_the_hardware_id()
     {
         var tlli = new TreeksLicensingLibrary2.EasyIntegration.TLLInterface();
         var owner = new Window();
@@ -131,7 +131,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public async Task J2_J5_J6_an_archive_shows_its_folders_a_page_of_messages_a_body_and_an_attachment()
+    public async Task An_archive_shows_its_folders_a_page_of_messages_a_body_and_an_attachment()
     {
         var (main, view, vm) = await OpenTestArchiveAsync();
 
@@ -189,7 +189,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public async Task J3_search_over_the_ticked_folders_finds_two_and_then_none()
+    public async Task Search_over_the_ticked_folders_finds_two_and_then_none()
     {
         var (_, _, vm) = await OpenTestArchiveAsync();
         void Tick(TreeNode node) { node.IsChecked = true; foreach (var child in node.Nodes) Tick(child); }
@@ -230,7 +230,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public async Task J4_a_message_saved_in_each_format_reads_back()
+    public async Task A_message_saved_in_each_format_reads_back()
     {
         var (_, _, vm) = await OpenTestArchiveAsync();
         var inbox = vm.Nodes[0].Nodes.Single(n => n.Name == "Inbox");
@@ -290,7 +290,7 @@ public class MailViewTests
     }
 
     [AvaloniaFact]
-    public void J16_J17_about_opens_from_the_mail_view_and_closing_asks_first()
+    public void About_opens_from_the_mail_view_and_closing_asks_first()
     {
         var main = ShowMainWindow();
         var view = main.GetVisualDescendants().OfType<MailView>().Single();

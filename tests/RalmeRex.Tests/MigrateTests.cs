@@ -94,7 +94,7 @@ public class MigrateTests(StandInServer server)
     }
 
     [AvaloniaFact]
-    public async Task J9_Migrate_from_the_mail_view_lands_only_the_ticked_types_and_an_incremental_run_from_the_menu_adds_the_rest_once()
+    public async Task Migrate_from_the_mail_view_lands_only_the_ticked_types_and_an_incremental_run_from_the_menu_adds_the_rest_once()
     {
         var (main, view, mail) = await MailViewTests.OpenTestArchiveAsync();
         const string success = "Your data has been migrated successfully to your Microsoft account, Please check log file for more details.";
