@@ -1,3 +1,4 @@
+using Aspose.Email.Mapi;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -109,6 +110,22 @@ public class CalendarViewTests
         Assert.Contains(calendar.SelectedNode!.Name, UiTest.Texts(eventDetails));
         window.Close();
         Dispatcher.UIThread.RunJobs();
+    }
+
+    // The month view's recurrence rule: a weekly event on two weekdays falls on both, and not where an occurrence was removed
+    [AvaloniaFact]
+    public void A_weekly_event_on_two_weekdays_falls_on_both_but_not_on_a_removed_occurrence()
+    {
+        var month = (MonthViewModel)App.ServiceProvider!.GetRequiredService<MainWindowViewModel>().CalendarView.MonthView.DataContext!;
+        var pattern = new MapiCalendarWeeklyRecurrencePattern { DayOfWeek = MapiCalendarDayOfWeek.Monday | MapiCalendarDayOfWeek.Wednesday, StartDate = new DateTime(2024, 3, 11) };
+        pattern.Exceptions.Add(new MapiCalendarExceptionInfo { OriginalStartDate = new DateTime(2024, 3, 18, 10, 0, 0) });
+        var meeting = new MapiCalendar { StartDate = new DateTime(2024, 3, 11, 10, 0, 0) };
+        meeting.Recurrence.RecurrencePattern = pattern;
+
+        Assert.True(month.DateOccursInRecurrencePattern(meeting, new DateTime(2024, 3, 13)));
+        Assert.True(month.DateOccursInRecurrencePattern(meeting, new DateTime(2024, 3, 25)));
+        Assert.False(month.DateOccursInRecurrencePattern(meeting, new DateTime(2024, 3, 12)));
+        Assert.False(month.DateOccursInRecurrencePattern(meeting, new DateTime(2024, 3, 18)));
     }
 }
 
