@@ -127,6 +127,19 @@ public class CalendarViewTests
         Assert.False(month.DateOccursInRecurrencePattern(meeting, new DateTime(2024, 3, 12)));
         Assert.False(month.DateOccursInRecurrencePattern(meeting, new DateTime(2024, 3, 18)));
     }
+
+    // A month cell shows two entries (three when maximized) and counts the ones it leaves out
+    [AvaloniaFact]
+    public void A_day_with_four_entries_counts_the_ones_it_does_not_show()
+    {
+        var day = new CalendarDay();
+        for (var i = 0; i < 4; i++)
+            day.Events.Add(new EventInfo { Subject = "Event " + i });
+
+        Assert.Equal("+2", day.OverflowText);
+        day.IsMaximized = true;
+        Assert.Equal("+1", day.OverflowText);
+    }
 }
 
 internal static class UiTest
