@@ -15,6 +15,22 @@ public class HelperTests
         Assert.Equal(new DateTime(2026, 12, 7), new DateTime(2026, 12, 13).StartOfWeek(DayOfWeek.Monday));
     }
 
+    // The day view's layout: appointments that overlap share the column side by side, also when they end the day
+    [Fact]
+    public async Task Overlapping_appointments_that_end_the_day_share_the_column()
+    {
+        var day = new DateTime(2024, 3, 11);
+        var laidOut = await OLMHelper.AdjustOverlappingAppointments(new System.Collections.ObjectModel.ObservableCollection<RalmeRex.Models.AppointmentInfo>
+        {
+            new() { Subject = "Stand-up", StartDate = day.AddHours(9), EndDate = day.AddHours(9.5) },
+            new() { Subject = "Review", StartDate = day.AddHours(10), EndDate = day.AddHours(11) },
+            new() { Subject = "Call", StartDate = day.AddHours(10.5), EndDate = day.AddHours(11.5) },
+        });
+
+        Assert.Equal([1.0, 0.5, 0.5], laidOut.Select(a => a.Width));
+        Assert.Equal([0.0, 0.0, 0.5], laidOut.Select(a => a.XOffset));
+    }
+
     // Brushes belong to Avalonia's UI thread: run where the headless App runs.
     [AvaloniaFact]
     public void A_sender_keeps_its_colour_and_the_dark_theme_lightens_it()
