@@ -139,6 +139,11 @@ public class BulkMigrationTests(StandInServer server)
         var listing = await server.ListAsync(StandInServer.Group);
         foreach (var (kind, subject) in new[] { ("Contacts", "Dana Miller"), ("Calendar", "Team meeting"), ("Tasks", "Send invoices"), ("Notes", "Wi-Fi password") })
             Assert.Contains(subject, Under(listing, kind));
+
+        // the history counts every type the run took: 4 mails, a contact, 2 events, a task and a note
+        var history = (HistoryWindowViewModel)new HistoryWindow().DataContext!;
+        await history.LoadHistoryData();
+        Assert.Equal(9, history.HistoryCollection.Single(h => h.OstFileName == "eta.olm").TotalItems);
     }
 
     [AvaloniaFact]
