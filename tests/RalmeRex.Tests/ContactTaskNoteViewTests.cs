@@ -57,6 +57,17 @@ public class ContactTaskNoteViewTests
         // The search box filters the list by subject
         main.NoteView.FilterText = "nothing like it";
         Assert.Empty(main.NoteView.FilteredNotes);
+
+        // An archive that is gone when its folder is picked again leaves the lists empty
+        File.Delete(archive);
+        foreach (var (view, treeName) in new (UserControl, string)[] { (contactView, "ContactsFolderTree"), (taskView, "TasksFolderTree"), (noteView, "NotesFolderTree") })
+        {
+            var tree = view.FindControl<TreeView>(treeName)!;
+            var folder = tree.SelectedItem;
+            tree.SelectedItem = null;
+            tree.SelectedItem = folder;
+        }
+        await UiTest.WaitUntil(() => main.ContactView.Contacts.Count + main.TaskView.Tasks.Count + main.NoteView.Notes.Count == 0);
         window.Close();
     }
 }
