@@ -95,4 +95,13 @@ public class ConverterTests
         Assert.Equal(false, converter.Convert(new List<object> { "secret", "secret" }, typeof(bool), null!, Culture));
         Assert.Equal(false, converter.Convert(new List<object> { null!, "x" }, typeof(bool), null!, Culture));
     }
+
+    // The reading pane gets the mail's HTML as it is: markup written as text in it stays text
+    [Fact]
+    public void Mail_body_text_that_spells_out_markup_stays_text()
+    {
+        var uri = ((Uri)new MailBodyThemeConverter().Convert("<p>Type &lt;b&gt; for bold</p>", typeof(Uri), null!, Culture)).OriginalString;
+        var html = System.Text.Encoding.UTF8.GetString(System.Convert.FromBase64String(uri[(uri.IndexOf("base64,") + 7)..]));
+        Assert.Equal("<p>Type &lt;b&gt; for bold</p>", html);
+    }
 }
