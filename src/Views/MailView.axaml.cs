@@ -332,9 +332,9 @@ public partial class MailView : UserControl
                 }
             }
         }
-        catch(Exception)
+        catch(Exception ex)
         {
-            // ignored
+            await MessageBox.ShowAsync(HostWindow!, $"Could not save the attachment: {ex.Message}", "Error", false, "OK");
         }
     }
 
@@ -505,9 +505,10 @@ public partial class MailView : UserControl
                     }
             }
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            // ignored
+            await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                MessageBox.ShowAsync(HostWindow!, $"Could not save the message: {ex.Message}", "Error", false, "OK"));
         }
     }
 
