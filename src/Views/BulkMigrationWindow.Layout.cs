@@ -417,7 +417,7 @@ namespace RalmeRex
             return new FuncDataTemplate(_ => true, (_, _) => build());
         }
 
-        // Column templates: the builders of Views/BulkMigrationWindow.axaml.cs and BulkMigration.axaml.cs
+        // Column templates: the builders of BulkMigrationWindow.axaml.cs and BulkMigrationWindow.ColumnTemplates.cs
         private Control BuildColumn1Header() => BuildSelectAllHeader();
         private Control BuildColumn1Cell() => BuildSelectCell();
         private Control BuildColumn2Cell() => BuildSourceCell();
