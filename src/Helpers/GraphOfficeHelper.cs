@@ -349,16 +349,17 @@ namespace RalmeRex.Helpers
 
             try
             {
+                bool uploaded;
                 if (attachment.BinaryData.Length > SimpleAttachmentMaxBytes)
                 {
-                    if (!await UploadFailedLargeAttachmentAsync(history.UserEmail, messageId, entryId, attachment, history, tracker, token).ConfigureAwait(false))
-                        throw new InvalidOperationException($"Attachment '{attachment.DisplayName ?? attachment.LongFileName ?? "attachment"}' upload did not complete.");
+                    uploaded = await UploadFailedLargeAttachmentAsync(history.UserEmail, messageId, entryId, attachment, history, tracker, token).ConfigureAwait(false);
                 }
                 else
                 {
-                    if (!await UploadFailedSmallAsync(history.UserEmail, attachment, messageId, entryId, history, tracker, token).ConfigureAwait(false))
-                        throw new InvalidOperationException($"Attachment '{attachment.DisplayName ?? attachment.LongFileName ?? "attachment"}' upload did not complete.");
+                    uploaded = await UploadFailedSmallAsync(history.UserEmail, attachment, messageId, entryId, history, tracker, token).ConfigureAwait(false);
                 }
+                if (!uploaded)
+                    throw new InvalidOperationException($"Attachment '{attachment.DisplayName ?? attachment.LongFileName ?? "attachment"}' upload did not complete.");
             }
             catch (ServiceException sex)
             {
