@@ -58,12 +58,7 @@ public class CalendarViewTests
         var dayAppointment = schedule.GetVisualDescendants().OfType<Border>().Single(b => b.Classes.Contains("appointment-info"));
         Assert.Equal(new Point(0, 600), dayAppointment.TranslatePoint(default, schedule));
         // a click on it opens its details: the folder's title, the subject, its start and end
-        var onAppointment = dayAppointment.TranslatePoint(new Point(5, 5), window)!.Value;
-        window.MouseDown(onAppointment, MouseButton.Left);
-        window.MouseUp(onAppointment, MouseButton.Left);
-        var details = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(dayAppointment)!).Content!;
-        await UiTest.WaitUntil(() => details.IsEffectivelyVisible);
-        var detailTexts = UiTest.Texts(details);
+        var detailTexts = UiTest.Texts(await ClickForDetails(window, dayAppointment));
         Assert.Contains(calendar.SelectedNode!.Name, detailTexts);
         Assert.Contains("Team meeting", detailTexts);
         Assert.Contains(DateTimeToStringConverter.Format(new DateTime(2024, 3, 11, 10, 0, 0), CultureInfo.CurrentCulture), detailTexts);
@@ -102,14 +97,20 @@ public class CalendarViewTests
         // a click on the event opens its details under the folder's title
         await UiTest.WaitUntil(() => events.GetVisualDescendants().OfType<Border>().Any(b => FlyoutBase.GetAttachedFlyout(b) != null));
         var monthEvent = events.GetVisualDescendants().OfType<Border>().Single(b => FlyoutBase.GetAttachedFlyout(b) != null);
-        var onEvent = monthEvent.TranslatePoint(new Point(5, 5), window)!.Value;
-        window.MouseDown(onEvent, MouseButton.Left);
-        window.MouseUp(onEvent, MouseButton.Left);
-        var eventDetails = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(monthEvent)!).Content!;
-        await UiTest.WaitUntil(() => eventDetails.IsEffectivelyVisible);
-        Assert.Contains(calendar.SelectedNode!.Name, UiTest.Texts(eventDetails));
+        Assert.Contains(calendar.SelectedNode!.Name, UiTest.Texts(await ClickForDetails(window, monthEvent)));
         window.Close();
         Dispatcher.UIThread.RunJobs();
+    }
+
+    // Clicks a control with the headless mouse and returns its details flyout's content once it shows
+    private static async Task<Control> ClickForDetails(Window window, Control target)
+    {
+        var at = target.TranslatePoint(new Point(5, 5), window)!.Value;
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+        var details = (Control)((Flyout)FlyoutBase.GetAttachedFlyout(target)!).Content!;
+        await UiTest.WaitUntil(() => details.IsEffectivelyVisible);
+        return details;
     }
 
     // The month view's recurrence rule: a weekly event on two weekdays falls on both, and not where an occurrence was removed
