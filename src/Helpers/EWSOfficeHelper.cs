@@ -355,7 +355,7 @@ namespace RalmeRex.Helpers
                 using (StreamWriter sw = new StreamWriter(viewModel.LogFilePath, append: true))
                 {
                     sw.WriteLine($"{DateTime.Now} [Error in generating tracker': unexpected error]");
-                    return;
+                    throw;
                 }
             }
         }

@@ -144,6 +144,19 @@ public class MigrateTests(StandInServer server)
         MailViewTests.WaitFor(() => !window.IsVisible);
         Assert.Equal(DialogResult.Error, window.Result);
         Assert.Equal("In-Place Archive not found for the user.", window.Error);
+
+        // A server that refuses every write: the first folder is not created, and the run ends in the error, not in "Success".
+        var (refusing, _) = await StandInServer.StartAsync(Path.Combine(Path.GetTempPath(), "o365-refusing-" + Guid.NewGuid().ToString("N")), throttleEvery: 1);
+        try
+        {
+            window = await RunAsync(Prepare(MailboxType.Archive, StandInServer.Admin, false));
+        }
+        finally
+        {
+            refusing.Kill(entireProcessTree: true);
+            Environment.SetEnvironmentVariable("NORDELIX_MICROSOFT_URL", server.BaseUrl);
+        }
+        Assert.Equal(DialogResult.Error, window.Result);
     }
 
     [AvaloniaFact]
